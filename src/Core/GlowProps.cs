@@ -6,13 +6,17 @@ using UnityEngine;
 namespace BraneNo.Core
 {
     /// <summary>
-    /// A colour choice for an item: unset, white, or a hue in degrees from 0 to 359.
+    /// A colour choice for an item: unset, white, or a hue in degrees from 0 to 359, toned or not
+    /// with its own saturation and brightness (0 to 100).
     /// </summary>
     internal struct GlowValue
     {
         public bool IsSet;
         public bool White;
         public int Hue;
+        public bool Toned;
+        public int Sat;
+        public int Val;
 
         /// <summary>
         /// Empty or non-numeric text gives unset, and only lowercase "white" means white. Hues wrap
@@ -23,15 +27,19 @@ namespace BraneNo.Core
             if (string.IsNullOrEmpty(raw)) return default(GlowValue);
             if (raw == "white") return new GlowValue { IsSet = true, White = true };
             int hue;
-            if (!int.TryParse(raw, out hue)) return default(GlowValue);
-            return new GlowValue { IsSet = true, Hue = ((hue % 360) + 360) % 360 };
+            // A toned colour is stored as hue:saturation:brightness, e.g. "120:80:90".
+            string[] parts = raw.Split(':');
+            if (!int.TryParse(parts[0], out hue)) return default(GlowValue);
+            var value = new GlowValue { IsSet = true, Hue = ((hue % 360) + 360) % 360 };
+            if (parts.Length == 3 && int.TryParse(parts[1], out value.Sat) && int.TryParse(parts[2], out value.Val)) value.Toned = true;
+            return value;
         }
 
         public override string ToString()
         {
             // Writes exactly the text Parse accepts, so a stored value reads back the same. Unset
             // gives an empty string, which Parse reads back as unset.
-            return IsSet ? (White ? "white" : Hue.ToString()) : "";
+            return IsSet ? (White ? "white" : Toned ? Hue + ":" + Sat + ":" + Val : Hue.ToString()) : "";
         }
 
         // Re-hue a colour, leaving unsaturated colours (white metal, grey, black) alone.

@@ -92,9 +92,9 @@ internal static class Topology
     /// <summary>
     /// The number is zero-based, so 0 gives Ammo1.
     /// </summary>
-    internal static GearSlot AmmoSlot(int number) => (GearSlot)((int)GearSlot.Ammo1 + number);
+    internal static GearSlot AmmoSlot(int number) => (GearSlot)((int)GearSlot.Ammo + number);
 
-    internal static bool IsAmmoSlot(GearSlot slot) => slot >= GearSlot.Ammo1 && slot <= GearSlot.Ammo3;
+    internal static bool IsAmmoSlot(GearSlot slot) => slot >= GearSlot.Ammo && slot <= GearSlot.Ammo3;
 
     internal static bool IsExtraTrinketSlot(GearSlot slot) => slot == GearSlot.Trinket2 || slot == GearSlot.Trinket3;
     internal static bool IsExtraUtilitySlot(GearSlot slot) => slot == GearSlot.Utility2 || slot == GearSlot.Utility3;

@@ -807,7 +807,7 @@ namespace BraneNo.UI
                 if (slot.Item == null) return;
                 // Quickslots and the kinds after them, and the coin pile, are
                 // picked up as a drag; everything else is taken out.
-                if (slot.Kind >= GearSlot.QuickSlot1 || slot.Kind == GearSlot.Coins)
+                if (slot.Kind >= GearSlot.Quick1 || slot.Kind == GearSlot.Coins)
                 {
                     StartDrag(s_gui, slot.Item, player.GetInventory());
                     return;
@@ -843,7 +843,7 @@ namespace BraneNo.UI
 
             // Quickslots and the kinds after them, coins, extra slots and
             // items already worn are left as placed.
-            if (kind >= GearSlot.QuickSlot1 || kind == GearSlot.Coins || Topology.IsExtraSlot(kind) || item.m_equipped) return;
+            if (kind >= GearSlot.Quick1 || kind == GearSlot.Coins || Topology.IsExtraSlot(kind) || item.m_equipped) return;
 
             ItemDrop.ItemData right = RightItem.Invoke(player);
             bool holdsOffhand;

@@ -340,7 +340,7 @@ namespace BraneNo.UI
             rect.anchoredPosition = new Vector2(x, -y);
         }
 
-        internal static TMP_Text Text(Transform parent, TMP_Text template, string value, float size, Color color, TextAlignmentOptions align)
+        internal static TMP_Text Text(Transform parent, TMP_Text template, string value, float size, Color color, TextAlignmentOptions align = TextAlignmentOptions.Center)
         {
             // Created inactive so the template's font is set before Awake runs.
             GameObject go = Rect("Text", parent).gameObject;

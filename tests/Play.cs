@@ -1,0 +1,22 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A new character in the one world of this test run, with every setting back at its default.</summary>
+internal static class Play
+{
+    private static readonly string s_config = Path.Combine(Path.GetTempPath(), "gearhold-tests-" + System.Guid.NewGuid().ToString("N"));
+
+    internal static Session New()
+    {
+        foreach (ConfigEntryBase entry in Chainloader.PluginInfos.Values.SelectMany(p => p.Instance.Config.Entries))
+            entry.BoxedValue = entry.DefaultValue;
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        return new Session(s_config);
+    }
+}
