@@ -85,6 +85,33 @@ namespace Example
                     if (!GameHost.Give(w[1], w.Count > 2 ? int.Parse(w[2]) : 1)) Write("not picked up: " + w[1]);
                     Frames.Run();
                     break;
+                case "inventory":
+                    if (w[1] == "open") InventoryGui.instance.Show();
+                    else InventoryGui.instance.Hide();
+                    Frames.Run();
+                    break;
+                case "drag":
+                    Click(GridCell(int.Parse(w[1]) - 1, int.Parse(w[2]) - 1), "");
+                    break;
+                case "click":
+                    Click(Find(w[1]), w.Count > 2 ? w[2] : "");
+                    break;
+                case "equip":
+                    player.EquipItem(Item(player, w[1], false));
+                    Frames.Run();
+                    break;
+                case "unequip":
+                    player.UnequipItem(Item(player, w[1], true));
+                    Frames.Run();
+                    break;
+                case "use":
+                    player.UseItem(null, Item(player, w[1], false), true);
+                    Frames.Run();
+                    break;
+                case "relog":
+                    GameHost.Relog();
+                    Frames.Run();
+                    break;
                 case "config":
                     ConfigEntryBase entry = Chainloader.PluginInfos.Values.Select(p => p.Instance?.Config[w[1], w[2]]).FirstOrDefault(e => e != null)
                         ?? throw new ArgumentException("no setting [" + w[1] + "] " + w[2]);
@@ -93,7 +120,7 @@ namespace Example
                     Frames.Run();
                     break;
                 case "show":
-                    Show(w[1], player);
+                    Show(w, player);
                     break;
                 case "quit":
                     foreach (PluginInfo info in Chainloader.PluginInfos.Values.Where(p => p.Instance != null))
@@ -106,21 +133,98 @@ namespace Example
             }
         }
 
-        private void Show(string what, Player player)
+        private void Show(List<string> w, Player player)
         {
-            switch (what)
+            switch (w[1])
             {
                 case "inventory":
                     ShowInventory(player.GetInventory());
+                    break;
+                case "screen":
+                    Transform root = GameHost.Screen;
+                    if (w.Count > 2) root = Find(w[2]).transform;
+                    Tree(root, 0).ForEach(Write);
+                    UITooltip tip = UITooltip.s_current;
+                    if (tip != null && tip.gameObject.activeInHierarchy && tip.m_topic.Length > 0)
+                        Write("tooltip: " + Localize(tip.m_topic) + " – " + Localize(tip.m_text).Replace("\n", " / "));
+                    break;
+                case "equipped":
+                    var items = player.GetInventory().GetAllItems();
+                    Write("worn: " + string.Join(", ", items.Where(player.IsItemEquiped).Select(i => Describe(i) + " (" + i.m_shared.m_itemType + ")")));
+                    Write("marked worn: " + string.Join(", ", items.Where(i => i.m_equipped && !player.IsItemEquiped(i)).Select(Describe)));
+                    Write("foods: " + string.Join(", ", player.GetFoods().Select(f => Localize(f.m_name) + " (" + Mathf.RoundToInt(f.m_time) + " s)")));
+                    Write("effects: " + string.Join(", ", player.GetSEMan().GetStatusEffects().Select(e => e.name)));
+                    Write("modifiers: movement " + player.GetEquipmentMovementModifier() + ", run stamina " + player.GetEquipmentRunStaminaModifier());
                     break;
                 case "data":
                     foreach (var pair in player.m_customData.OrderBy(p => p.Key, StringComparer.Ordinal))
                         Write(pair.Key + " = " + (pair.Value.Length > 120 ? pair.Value.Substring(0, 120) + "…" : pair.Value));
                     break;
                 default:
-                    throw new ArgumentException("show inventory|data");
+                    throw new ArgumentException("show inventory|equipped|screen|data");
             }
         }
+
+        /// <summary>The visible UI under a node: names with their texts, images and buttons; empty branches are left out.</summary>
+        private static List<string> Tree(Transform node, int depth)
+        {
+            var lines = new List<string>();
+            CanvasGroup group = node.GetComponent<CanvasGroup>();
+            if (!node.gameObject.activeSelf || (group != null && group.alpha <= 0f)) return lines;
+            var parts = new List<string>();
+            TMPro.TMP_Text text = node.GetComponent<TMPro.TMP_Text>();
+            if (text != null && text.enabled && text.text.Length > 0) parts.Add("\"" + Localize(text.text).Replace("\n", " / ") + "\"");
+            UnityEngine.UI.Image image = node.GetComponent<UnityEngine.UI.Image>();
+            if (image != null && image.enabled && image.sprite != null)
+                parts.Add("[image " + image.sprite.name + (image.color != Color.white ? " #" + ColorUtility.ToHtmlStringRGBA(image.color) : "") + "]");
+            UnityEngine.UI.Button button = node.GetComponent<UnityEngine.UI.Button>();
+            if (button != null) parts.Add(button.interactable ? "[button]" : "[button, not clickable]");
+            foreach (Transform child in node) lines.AddRange(Tree(child, depth + 1));
+            if (parts.Count > 0 || lines.Count > 0)
+                lines.Insert(0, new string(' ', depth * 2) + node.name + (parts.Count > 0 ? " " + string.Join(" ", parts) : ""));
+            return lines;
+        }
+
+        /// <summary>The text as shown: tokens translated, rich-text tags taken out (a tab stop shows as a gap).</summary>
+        private static string Localize(string text) =>
+            System.Text.RegularExpressions.Regex.Replace(Localization.instance.Localize(text).Replace("<pos=", " <"), "<[^>]*>", "");
+
+        /// <summary>The active object whose path ends with the given names (e.g. "BraneNoPanel/Body/SlotHelmet").</summary>
+        private static GameObject Find(string path)
+        {
+            string[] names = path.Split('/');
+            foreach (Transform t in GameHost.Screen.GetComponentsInChildren<Transform>(false))
+            {
+                Transform at = t;
+                int i = names.Length - 1;
+                while (i >= 0 && at != null && at.name == names[i]) { at = at.parent; i--; }
+                if (i < 0) return t.gameObject;
+            }
+            throw new ArgumentException("nothing on screen at " + path);
+        }
+
+        private static GameObject GridCell(int x, int y)
+        {
+            if (!InventoryGui.IsVisible()) throw new InvalidOperationException("open the inventory first");
+            return InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>(false)
+                .FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y)?.gameObject ?? throw new ArgumentException("no grid cell " + (x + 1) + " " + (y + 1));
+        }
+
+        /// <summary>A pointer click: left, or "right", "shift-right", "alt-right" (the key held while clicking).</summary>
+        private static void Click(GameObject target, string how)
+        {
+            KeyCode held = how.StartsWith("shift") ? KeyCode.LeftShift : how.StartsWith("alt") ? KeyCode.LeftAlt : KeyCode.None;
+            Input.Hold(held, true);
+            UnityEngine.EventSystems.EventSystem.Click(target, how.EndsWith("right")
+                ? UnityEngine.EventSystems.PointerEventData.InputButton.Right : UnityEngine.EventSystems.PointerEventData.InputButton.Left);
+            Input.Hold(held, false);
+            Frames.Run();
+        }
+
+        /// <summary>The first item of this prefab in the inventory, worn ones first when asked.</summary>
+        private static ItemDrop.ItemData Item(Player player, string prefab, bool worn) =>
+            player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
+                .OrderBy(i => i.m_equipped != worn).FirstOrDefault() ?? throw new ArgumentException("no " + prefab + " in the inventory");
 
         private void ShowInventory(Inventory inventory)
         {

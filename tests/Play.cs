@@ -19,4 +19,12 @@ internal static class Play
         if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
         return new Session(s_config);
     }
+
+    internal static string ConfigPath => s_config;
+
+    /// <summary>The active object of this name on screen (null when none).</summary>
+    internal static UnityEngine.GameObject OnScreen(string name) =>
+        GameHost.Screen.GetComponentsInChildren<UnityEngine.Transform>(false).FirstOrDefault(t => t.name == name)?.gameObject;
+
+    internal static ItemDrop.ItemData ItemAt(int x, int y) => Player.m_localPlayer.GetInventory().GetItemAt(x, y);
 }

@@ -87,7 +87,7 @@ internal static class Topology
     /// <summary>
     /// This relies on enum order: every armour slot must be declared at or before Shield.
     /// </summary>
-    internal static bool IsArmorSlot(GearSlot slot) => slot <= GearSlot.Shield;
+    internal static bool IsArmorSlot(GearSlot slot) => slot <= GearSlot.Shield && slot != GearSlot.Coins;
 
     /// <summary>
     /// The number is zero-based, so 0 gives Ammo1.

@@ -139,6 +139,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         internal IEnumerable<Component> Components => m_components.Where(c => !c.m_destroyed);
         internal void RemoveComponent(Component c) => m_components.Remove(c);
 

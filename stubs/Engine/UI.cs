@@ -44,15 +44,14 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
 
-    public enum PointerButton { Left, Right, Middle }
-
     public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
+        public enum InputButton { Left, Right, Middle }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public PointerButton button { get; set; }
+        public InputButton button { get; set; }
     }
 
     public class EventSystem : UIBehaviour
@@ -68,6 +67,29 @@ namespace UnityEngine.EventSystems
             currentSelectedGameObject = selected;
             if (old != null) old.GetComponent<UI.Selectable>()?.OnDeselect(new BaseEventData());
             if (selected != null) selected.GetComponent<UI.Selectable>()?.OnSelect(new BaseEventData());
+        }
+
+        /// <summary>Host side: what a pointer does on a click: it enters the object, presses, selects what is
+        /// selectable there (or nothing) and clicks. Each event goes to the nearest object up the hierarchy
+        /// that handles it; entering reaches every handler up the hierarchy.</summary>
+        public static void Click(GameObject target, PointerEventData.InputButton button)
+        {
+            var data = new PointerEventData { button = button };
+            for (Transform t = target.transform; t != null; t = t.parent)
+                foreach (IPointerEnterHandler h in t.gameObject.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+            foreach (IPointerDownHandler h in Nearest<IPointerDownHandler>(target)) h.OnPointerDown(data);
+            current?.SetSelectedGameObject(target.GetComponentInParent<UI.Selectable>()?.gameObject);
+            foreach (IPointerClickHandler h in Nearest<IPointerClickHandler>(target)) h.OnPointerClick(data);
+        }
+
+        private static T[] Nearest<T>(GameObject target)
+        {
+            for (Transform t = target.transform; t != null; t = t.parent)
+            {
+                T[] found = t.gameObject.GetComponents<T>();
+                if (found.Length > 0) return found;
+            }
+            return new T[0];
         }
     }
 }
@@ -119,10 +141,15 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && interactable && isActiveAndEnabled) onClick.Invoke();
+        }
     }
 
     public class Slider : Selectable

@@ -21,6 +21,9 @@ public static class GameHost
 
     public static PlayerProfile Profile => Game.instance.GetPlayerProfile();
 
+    /// <summary>The root of everything on screen (the inventory screen and the HUD).</summary>
+    public static Transform Screen { get; private set; }
+
     /// <summary>Starts the world once: item database, session, screens. A new character each call.</summary>
     public static void StartWorld(string playerName = "Viking", long playerID = 4242)
     {
@@ -39,8 +42,10 @@ public static class GameHost
             EventSystem.current = s_world.AddComponent<EventSystem>();
             StoreGui.instance = s_world.AddComponent<StoreGui>();
             foreach (var (key, text) in s_words) Localization.instance.AddWord(key, text);
-            BuildScreens(prefabs.transform);
+            Sprite.Create(new Texture2D(8, 8) { name = "text_field" }, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(3, 3, 3, 3));
+            new Material(new Shader("Custom/LitGui")) { name = "lithud" };
         }
+        if (Screen == null) BuildScreens();
         Game.instance.SetPlayerProfile(new PlayerProfile(playerName, playerID));
     }
 
@@ -61,15 +66,16 @@ public static class GameHost
         return player;
     }
 
-    /// <summary>Saves the character, leaves the world and spawns it again.</summary>
+    /// <summary>Saves the character, leaves the world (its screens go with it) and enters again.</summary>
     public static Player Relog()
     {
         Player player = Player.m_localPlayer;
         Profile.SavePlayerData(player);
-        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
         Object.Destroy(player.gameObject);
+        Object.Destroy(Screen.gameObject);
         Object.FlushDestroyed();
         Player.m_localPlayer = null;
+        BuildScreens();
         return SpawnPlayer();
     }
 
@@ -109,10 +115,13 @@ public static class GameHost
         return Object.FindObjectsOfType<TombStone>().LastOrDefault();
     }
 
-    private static void BuildScreens(Transform prefabs)
+    private static void BuildScreens()
     {
         var canvas = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         canvas.transform.SetParent(s_world.transform, false);
+        Screen = canvas.transform;
+        Transform prefabs = Rect("Prefabs", canvas.transform, 0, 0, 0, 0);
+        prefabs.gameObject.SetActive(false);
 
         // The inventory screen: player column on the left, crafting column on the right.
         RectTransform screen = Rect("Inventory_screen", canvas.transform, 0, 0, 1920, 1080);
@@ -153,9 +162,6 @@ public static class GameHost
         inventoryGui.m_containerGrid = Grid("ContainerGrid", container, element);
         gui.SetActive(true);
 
-        new GameObject("text_field_sprite_holder").transform.SetParent(s_world.transform, false);
-        Sprite.Create(new Texture2D(8, 8) { name = "text_field" }, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(3, 3, 3, 3));
-        new Material(new Shader("Custom/LitGui")) { name = "lithud" };
 
         // The HUD with the hotkey bar.
         RectTransform hudRoot = Rect("hudroot", canvas.transform, 0, 0, 1920, 1080);
@@ -181,7 +187,7 @@ public static class GameHost
         var go = new GameObject("InventoryElement", typeof(RectTransform));
         go.transform.SetParent(prefabs, false);
         ((RectTransform)go.transform).sizeDelta = new Vector2(64, 64);
-        go.AddComponent<Image>();
+        go.AddComponent<Image>().sprite = Sprite.Create(new Texture2D(4, 4) { name = "item_slot" }, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
         InventoryElement element = go.AddComponent<InventoryElement>();
         go.AddComponent<UIInputHandler>();
         element.m_icon = Img("icon", go.transform, null, 0, 0, 48, 48);

@@ -216,14 +216,14 @@ public class UIInputHandler : UIBehaviour, IPointerClickHandler, IPointerDownHan
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        if (eventData.button == PointerButton.Left) m_onLeftClick?.Invoke(this);
-        else if (eventData.button == PointerButton.Right) m_onRightClick?.Invoke(this);
+        if (eventData.button == PointerEventData.InputButton.Left) m_onLeftClick?.Invoke(this);
+        else if (eventData.button == PointerEventData.InputButton.Right) m_onRightClick?.Invoke(this);
     }
 
     public void OnPointerDown(PointerEventData eventData)
     {
-        if (eventData.button == PointerButton.Left) m_onLeftDown?.Invoke(this);
-        else if (eventData.button == PointerButton.Right) m_onRightDown?.Invoke(this);
+        if (eventData.button == PointerEventData.InputButton.Left) m_onLeftDown?.Invoke(this);
+        else if (eventData.button == PointerEventData.InputButton.Right) m_onRightDown?.Invoke(this);
     }
 
     public void OnPointerEnter(PointerEventData eventData) => m_onPointerEnter?.Invoke(this);

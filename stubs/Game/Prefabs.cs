@@ -94,7 +94,6 @@ internal static class Prefabs
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = "$" + token;
-        shared.m_description = "$" + token + "_description";
         shared.m_itemType = type;
         var icon = new Texture2D(2, 2) { name = prefab + "_icon" };
         shared.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f)) };
