@@ -108,6 +108,14 @@ namespace Example
                     player.UseItem(null, Item(player, w[1], false), true);
                     Frames.Run();
                     break;
+                case "craft":
+                    if (!GameHost.Craft(w[1])) Write("no recipe makes " + w[1]);
+                    Frames.Run();
+                    break;
+                case "key":
+                    Input.Press(w[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray());
+                    Frames.Run();
+                    break;
                 case "relog":
                     GameHost.Relog();
                     Frames.Run();
@@ -155,6 +163,10 @@ namespace Example
                     Write("foods: " + string.Join(", ", player.GetFoods().Select(f => Localize(f.m_name) + " (" + Mathf.RoundToInt(f.m_time) + " s)")));
                     Write("effects: " + string.Join(", ", player.GetSEMan().GetStatusEffects().Select(e => e.name)));
                     Write("modifiers: movement " + player.GetEquipmentMovementModifier() + ", run stamina " + player.GetEquipmentRunStaminaModifier());
+                    VisEquipment vis = player.GetComponent<VisEquipment>();
+                    Write("drawn: " + string.Join(", ", new[] { "right", "left", "rightBack", "leftBack", "helmet", "chest", "leg", "shoulder", "utility" }
+                        .Where(slot => vis.CurrentHash(slot) != 0)
+                        .Select(slot => slot + " " + (ObjectDB.instance.GetItemPrefab(vis.CurrentHash(slot))?.name ?? vis.CurrentHash(slot).ToString()))));
                     break;
                 case "data":
                     foreach (var pair in player.m_customData.OrderBy(p => p.Key, StringComparer.Ordinal))
@@ -206,8 +218,7 @@ namespace Example
         private static GameObject GridCell(int x, int y)
         {
             if (!InventoryGui.IsVisible()) throw new InvalidOperationException("open the inventory first");
-            return InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>(false)
-                .FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y)?.gameObject ?? throw new ArgumentException("no grid cell " + (x + 1) + " " + (y + 1));
+            return Find("PlayerGrid/Cell " + (x + 1) + "," + (y + 1));
         }
 
         /// <summary>A pointer click: left, or "right", "shift-right", "alt-right" (the key held while clicking).</summary>

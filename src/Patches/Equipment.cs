@@ -169,7 +169,15 @@ internal static class Equipment
         // The hidden-right check keeps the shield when the weapon was only hidden.
         if (Access.RightItem(player) == null && s_hiddenRight(player) == null &&
             leftItem != null && leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
-            player.UnequipItem(leftItem);
+        {
+            // Busy, so the shield stays in its cell, where the next one-handed weapon finds it.
+            s_busy = true;
+            try
+            {
+                player.UnequipItem(leftItem);
+            }
+            finally { s_busy = false; }
+        }
     }
 
     /// <summary>

@@ -324,6 +324,7 @@ public class Player : Humanoid
     {
         foreach (Food food in m_foods) food.m_time -= Time.deltaTime;
         m_foods.RemoveAll(f => f.m_time <= 0f);
+        UpdateModifiers();
         if (this != m_localPlayer || !TakeInput()) return;
         for (int i = 1; i <= 8; i++)
             if (ZInput.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);

@@ -157,7 +157,7 @@ public class InventoryGrid : MonoBehaviour
                 for (int x = 0; x < width; x++)
                 {
                     GameObject go = Instantiate(m_elementPrefab, transform);
-                    go.name = "Element (" + x + "," + y + ")";
+                    go.name = "Cell " + (x + 1) + "," + (y + 1);
                     ((RectTransform)go.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
                     InventoryElement element = go.GetComponent<InventoryElement>();
                     element.m_pos = new Vector2i(x, y);

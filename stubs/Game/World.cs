@@ -179,7 +179,7 @@ public class VisEquipment : MonoBehaviour
     public void SetShoulderItem(int hash, int variant, int quality) => m_shoulderItem = hash;
     public void SetUtilityItem(int hash) => m_utilityItem = hash;
 
-    /// <summary>Host side: the hash shown in each slot ("right", "left", "chest", "legs", "helmet", "shoulder",
+    /// <summary>Host side: the hash shown in each slot ("right", "left", "chest", "leg", "helmet", "shoulder",
     /// "utility", "leftBack", "rightBack").</summary>
     public int CurrentHash(string slot) => (int)typeof(VisEquipment).GetField("m_current" + char.ToUpper(slot[0]) + slot.Substring(1) + "ItemHash",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
