@@ -116,6 +116,21 @@ namespace Example
                     Input.Press(w[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray());
                     Frames.Run();
                     break;
+                case "buy":
+                    StoreGui.instance.BuyItem(w[1], int.Parse(w[2]));
+                    Frames.Run();
+                    break;
+                case "look":
+                    GameHost.LookAtItemStand(w[1] == "itemstand");
+                    break;
+                case "chest":
+                    if (w[1] == "add") GameHost.Chest.GetInventory().AddItem(w[2], w.Count > 3 ? int.Parse(w[3]) : 1, 1, 0, 0, "");
+                    else GameHost.Chest.GetInventory().StackAll(player.GetInventory(), true);
+                    Frames.Run();
+                    break;
+                case "portal":
+                    GameHost.UsePortal();
+                    break;
                 case "relog":
                     GameHost.Relog();
                     Frames.Run();
@@ -168,12 +183,15 @@ namespace Example
                         .Where(slot => vis.CurrentHash(slot) != 0)
                         .Select(slot => slot + " " + (ObjectDB.instance.GetItemPrefab(vis.CurrentHash(slot))?.name ?? vis.CurrentHash(slot).ToString()))));
                     break;
+                case "chest":
+                    Write("chest: " + string.Join(", ", GameHost.Chest.GetInventory().GetAllItems().Select(Describe)));
+                    break;
                 case "data":
                     foreach (var pair in player.m_customData.OrderBy(p => p.Key, StringComparer.Ordinal))
                         Write(pair.Key + " = " + (pair.Value.Length > 120 ? pair.Value.Substring(0, 120) + "…" : pair.Value));
                     break;
                 default:
-                    throw new ArgumentException("show inventory|equipped|screen|data");
+                    throw new ArgumentException("show inventory|equipped|screen|chest|data");
             }
         }
 

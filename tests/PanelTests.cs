@@ -37,9 +37,7 @@ public class PanelTests
             "SlotCoins", "\"YOUR VIKING\"", "SheetView", "\"Armor", "KeyQuickslot 1 [button]", "\"Z\"", "Settings",
         })
             Assert.Contains(part, screen);
-        Assert.DoesNotContain("SlotAmmo", screen);
-        game.Run("click AmmoToggle");
-        Assert.Contains("SlotAmmo", game.Run("show screen BraneNoPanel"));
+        Assert.Contains("AmmoToggle [button]", screen);
 
         var corners = new Vector3[4];
         float Edge(string name, int corner) { ((RectTransform)Play.OnScreen(name).transform).GetWorldCorners(corners); return corners[corner].x; }

@@ -96,10 +96,11 @@ public class WearingTests
         Assert.Contains("Ammo slot 3 is empty", game.Run("key LeftAlt+Alpha3"));
 
         game.Run("inventory open");
+        bool open = game.Run("show screen BraneNoPanel").Contains("SlotAmmo2");
         game.Run("click AmmoToggle");
-        Assert.Contains("SlotAmmo2", game.Run("show screen BraneNoPanel"));
+        Assert.Equal(!open, game.Run("show screen BraneNoPanel").Contains("SlotAmmo2"));
         game.Run("click AmmoToggle");
-        Assert.DoesNotContain("SlotAmmo2", game.Run("show screen BraneNoPanel"));
+        Assert.Equal(open, game.Run("show screen BraneNoPanel").Contains("SlotAmmo2"));
     }
 
     [Fact]

@@ -110,7 +110,7 @@ namespace BraneNo.Patches
             // Coin stacks in the carry grid go into the slot; what doesn't
             // fit there goes into the purse. Dragged items and rows below
             // the grid stay untouched.
-            if (Plugin.AutoStoreCoins.Value && slot != drag)
+            if (Plugin.AutoStoreCoins.Value && (slot == null || slot != drag))
             {
                 int gridRows = Topology.GridRows(player);
                 // The list is copied with ToArray because RemoveItem changes it inside the loop.

@@ -128,7 +128,7 @@ namespace BraneNo.Patches
 
         private static void EmptyDisabledSlots(Player player)
         {
-            foreach (var slot in Topology.ExtraSlots)
+            foreach (var slot in Topology.CountedSlots)
             {
                 if (Topology.IsEnabled(slot))
                     continue;

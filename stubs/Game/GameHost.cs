@@ -17,6 +17,7 @@ public static class GameHost
         ("msg_stackall_none", "Nothing to stack"), ("msg_broke", "{0} broke"), ("msg_missingrequirement", "Missing requirements"),
         ("msg_crafted", "Crafted"), ("msg_nomore", "You can't eat more of that yet"), ("msg_isfull", "You are too full to eat"),
         ("msg_notenoughcoins", "Not enough coins"), ("msg_sold", "Bought"), ("KEY_Hide", "R"),
+        ("msg_noteleport", "You can't teleport carrying that"), ("msg_teleported", "Teleported"),
     };
 
     public static PlayerProfile Profile => Game.instance.GetPlayerProfile();
@@ -103,6 +104,31 @@ public static class GameHost
         if (recipe == null) return false;
         InventoryGui.instance.SetCraftRecipe(recipe);
         InventoryGui.instance.DoCrafting(Player.m_localPlayer);
+        return true;
+    }
+
+    /// <summary>The player looks at a new item stand (true) or at nothing (false).</summary>
+    public static ItemStand LookAtItemStand(bool look)
+    {
+        Player player = Player.m_localPlayer;
+        player.m_hovering = look ? new GameObject("ItemStand").AddComponent<ItemStand>().gameObject : null;
+        return look ? player.m_hovering.GetComponent<ItemStand>() : null;
+    }
+
+    /// <summary>The chest beside the player.</summary>
+    public static Container Chest => s_chest != null ? s_chest : (s_chest = new GameObject("Chest").AddComponent<Container>());
+    private static Container s_chest;
+
+    /// <summary>The player steps through a portal, as far as what is carried allows.</summary>
+    public static bool UsePortal()
+    {
+        Player player = Player.m_localPlayer;
+        if (!player.IsTeleportable())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
+            return false;
+        }
+        player.Message(MessageHud.MessageType.Center, "$msg_teleported");
         return true;
     }
 

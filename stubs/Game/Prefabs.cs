@@ -51,7 +51,7 @@ internal static class Prefabs
             s.m_runStaminaModifier = -0.1f;
         });
         Food("CookedMeat", "item_cookedmeat", "Cooked boar meat", 30f, 10f);
-        Food("Raspberry", "item_raspberries", "Raspberries", 7f, 20f);
+        Food("Raspberry", "item_raspberries", "Raspberries", 7f, 20f).m_foodBurnTime = 60f;
         Food("Bread", "item_bread", "Bread", 23f, 70f);
         Item("MeadHealthMinor", "item_mead_hp_minor", "Minor healing mead", Type.Consumable, s =>
         {
@@ -126,6 +126,6 @@ internal static class Prefabs
             s.m_damages = damages;
         });
 
-    private static void Food(string prefab, string token, string english, float health, float stamina) =>
+    private static ItemDrop.ItemData.SharedData Food(string prefab, string token, string english, float health, float stamina) =>
         Item(prefab, token, english, Type.Consumable, s => { s.m_maxStackSize = 20; s.m_weight = 0.5f; s.m_food = health; s.m_foodStamina = stamina; s.m_foodBurnTime = 1200f; });
 }

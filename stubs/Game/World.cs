@@ -120,6 +120,23 @@ public class Container : MonoBehaviour
     public Inventory GetInventory() => m_inventory;
 }
 
+/// <summary>A stand that shows one item handed to it.</summary>
+public class ItemStand : MonoBehaviour, IItemReceiver
+{
+    public ItemDrop.ItemData m_item;
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (m_item != null) return false;
+        m_item = item.Clone();
+        m_item.m_stack = 1;
+        m_item.m_equipped = false;
+        if (user.IsItemEquiped(item)) user.UnequipItem(item);
+        user.GetInventory().RemoveOneItem(item);
+        return true;
+    }
+}
+
 public class TombStone : MonoBehaviour
 {
     private Container m_container;
