@@ -25,6 +25,7 @@ namespace Example
         };
 
         private static Session s_current;
+        private static readonly List<GameObject> s_removed = new List<GameObject>();
         private readonly StringBuilder m_output = new StringBuilder();
         private readonly Action<string> m_echo;
         public bool Quit { get; private set; }
@@ -130,6 +131,29 @@ namespace Example
                     break;
                 case "portal":
                     GameHost.UsePortal();
+                    break;
+                case "die":
+                    GameHost.Die();
+                    Frames.Run();
+                    break;
+                case "grave":
+                    if (!GameHost.InteractWithGrave()) Write("no grave here");
+                    Frames.Run();
+                    break;
+                case "data":
+                    if (w[1] == "set") player.m_customData[w[2]] = w[3];
+                    else player.m_customData.Remove(w[2]);
+                    break;
+                case "prefab":
+                    GameObject prefab = w[1] == "remove" ? ObjectDB.instance.GetItemPrefab(w[2]) : s_removed.FirstOrDefault(p => p.name == w[2]);
+                    if (prefab == null) throw new ArgumentException("no prefab " + w[2]);
+                    if (w[1] == "remove") { ObjectDB.instance.m_items.Remove(prefab); s_removed.Add(prefab); }
+                    else { s_removed.Remove(prefab); ObjectDB.instance.m_items.Add(prefab); }
+                    break;
+                case "othermod":
+                    player.GetInventory().SetHeight(int.Parse(w[2]));
+                    Write("another mod set the inventory height to " + w[2]);
+                    Frames.Run();
                     break;
                 case "relog":
                     GameHost.Relog();

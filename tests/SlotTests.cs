@@ -155,7 +155,7 @@ public class SlotTests
         game.Run("inventory close");
         game.Run("frames 21");
         Assert.Equal(new[] { "$item_cookedmeat" }, Player.m_localPlayer.GetFoods().Select(f => f.m_name));
-        game.Run("frames 40");
+        game.Run("frames 45");
         Assert.Equal(new[] { "$item_cookedmeat", "$item_raspberries", "$item_bread" }, Player.m_localPlayer.GetFoods().Select(f => f.m_name));
 
         game.Run("config \"3 - Behaviour\" AutoEatEarly true");

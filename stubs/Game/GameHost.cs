@@ -132,13 +132,23 @@ public static class GameHost
         return true;
     }
 
-    /// <summary>The local player dies and leaves a grave.</summary>
-    public static TombStone Die()
+    /// <summary>The local player dies, leaves a grave and spawns again.</summary>
+    public static Player Die()
     {
         Player player = Player.m_localPlayer;
         player.m_health = 0f;
         player.CreateTombStone();
-        return Object.FindObjectsOfType<TombStone>().LastOrDefault();
+        Profile.SavePlayerData(player);
+        Object.Destroy(player.gameObject);
+        Object.FlushDestroyed();
+        return SpawnPlayer();
+    }
+
+    /// <summary>The local player uses the newest grave.</summary>
+    public static bool InteractWithGrave()
+    {
+        TombStone grave = Object.FindObjectsOfType<TombStone>().LastOrDefault();
+        return grave != null && grave.Interact(Player.m_localPlayer, false);
     }
 
     private static void BuildScreens()
