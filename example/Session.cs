@@ -159,10 +159,14 @@ namespace Example
                     GameHost.Relog();
                     Frames.Run();
                     break;
+                case "slide":
+                    Find(w[1]).GetComponent<UnityEngine.UI.Slider>().value = float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture);
+                    Frames.Run();
+                    break;
                 case "config":
                     ConfigEntryBase entry = Chainloader.PluginInfos.Values.Select(p => p.Instance?.Config[w[1], w[2]]).FirstOrDefault(e => e != null)
                         ?? throw new ArgumentException("no setting [" + w[1] + "] " + w[2]);
-                    entry.SetSerializedValue(w.Count > 3 ? w[3] : "");
+                    if (w.Count > 3) entry.SetSerializedValue(w[3]);
                     Write("[" + w[1] + "] " + w[2] + " = " + entry.GetSerializedValue());
                     Frames.Run();
                     break;
@@ -233,6 +237,8 @@ namespace Example
                 parts.Add("[image " + image.sprite.name + (image.color != Color.white ? " #" + ColorUtility.ToHtmlStringRGBA(image.color) : "") + "]");
             UnityEngine.UI.Button button = node.GetComponent<UnityEngine.UI.Button>();
             if (button != null) parts.Add(button.interactable ? "[button]" : "[button, not clickable]");
+            UnityEngine.UI.Slider slider = node.GetComponent<UnityEngine.UI.Slider>();
+            if (slider != null) parts.Add($"[slider {slider.value} of {slider.minValue}..{slider.maxValue}]");
             foreach (Transform child in node) lines.AddRange(Tree(child, depth + 1));
             if (parts.Count > 0 || lines.Count > 0)
                 lines.Insert(0, new string(' ', depth * 2) + node.name + (parts.Count > 0 ? " " + string.Join(" ", parts) : ""));
@@ -243,18 +249,24 @@ namespace Example
         private static string Localize(string text) =>
             System.Text.RegularExpressions.Regex.Replace(Localization.instance.Localize(text).Replace("<pos=", " <"), "<[^>]*>", "");
 
-        /// <summary>The active object whose path ends with the given names (e.g. "BraneNoPanel/Body/SlotHelmet").</summary>
+        /// <summary>The active object whose path ends with the given names (e.g. "BraneNoPanel/Body/SlotHelmet"), else the
+        /// button labelled with that text.</summary>
         private static GameObject Find(string path)
         {
             string[] names = path.Split('/');
-            foreach (Transform t in GameHost.Screen.GetComponentsInChildren<Transform>(false))
+            Transform[] all = GameHost.Screen.GetComponentsInChildren<Transform>(false);
+            Transform named = all.FirstOrDefault(t => t.name == path);
+            if (named != null) return named.gameObject;
+            foreach (Transform t in all)
             {
                 Transform at = t;
                 int i = names.Length - 1;
                 while (i >= 0 && at != null && at.name == names[i]) { at = at.parent; i--; }
                 if (i < 0) return t.gameObject;
             }
-            throw new ArgumentException("nothing on screen at " + path);
+            return all.Select(t => t.GetComponent<UnityEngine.UI.Button>()).FirstOrDefault(b => b != null
+                    && b.GetComponentsInChildren<TMPro.TMP_Text>(false).Any(text => Localize(text.text) == path))?.gameObject
+                ?? throw new ArgumentException("nothing on screen at " + path);
         }
 
         private static GameObject GridCell(int x, int y)

@@ -186,6 +186,7 @@ namespace UnityEngine
         {
             var map = new Dictionary<Object, Object>();
             GameObject copy = CopyTree(source, parent, map);
+            copy.name = source.name + "(Clone)";
             foreach (Object clone in map.Values)
                 if (clone is Component c && !(c is Transform)) Remap(c, map);
             foreach (MonoBehaviour b in copy.GetComponentsInChildren<MonoBehaviour>(false)) b.AwakeOnce();

@@ -207,6 +207,7 @@ public static class GameHost
         GameObject hotkey = new GameObject("HotkeyElement", typeof(RectTransform));
         hotkey.transform.SetParent(prefabs, false);
         ((RectTransform)hotkey.transform).sizeDelta = new Vector2(64, 64);
+        hotkey.AddComponent<Image>().sprite = Sprite.Create(new Texture2D(4, 4) { name = "hotbar_slot" }, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
         Text("binding", hotkey.transform, "", 0, 28);
         Img("icon", hotkey.transform, null, 0, 0, 48, 48);
         Text("amount", hotkey.transform, "", 0, -24);
