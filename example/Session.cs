@@ -155,6 +155,23 @@ namespace Example
                     Write("another mod set the inventory height to " + w[2]);
                     Frames.Run();
                     break;
+                case "type":
+                    GameObject field = Find(w[1]);
+                    UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(field);
+                    field.GetComponent<TMPro.TMP_InputField>().text = w.Count > 2 ? w[2] : "";
+                    UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+                    Frames.Run();
+                    break;
+                case "charselect":
+                    GameHost.Logout();
+                    Player preview = GameHost.CharacterSelect();
+                    Frames.Run(2);
+                    Write("character select: " + Drawn(preview));
+                    break;
+                case "play":
+                    GameHost.Login();
+                    Frames.Run();
+                    break;
                 case "relog":
                     GameHost.Relog();
                     Frames.Run();
@@ -206,10 +223,7 @@ namespace Example
                     Write("foods: " + string.Join(", ", player.GetFoods().Select(f => Localize(f.m_name) + " (" + Mathf.RoundToInt(f.m_time) + " s)")));
                     Write("effects: " + string.Join(", ", player.GetSEMan().GetStatusEffects().Select(e => e.name)));
                     Write("modifiers: movement " + player.GetEquipmentMovementModifier() + ", run stamina " + player.GetEquipmentRunStaminaModifier());
-                    VisEquipment vis = player.GetComponent<VisEquipment>();
-                    Write("drawn: " + string.Join(", ", new[] { "right", "left", "rightBack", "leftBack", "helmet", "chest", "leg", "shoulder", "utility" }
-                        .Where(slot => vis.CurrentHash(slot) != 0)
-                        .Select(slot => slot + " " + (ObjectDB.instance.GetItemPrefab(vis.CurrentHash(slot))?.name ?? vis.CurrentHash(slot).ToString()))));
+                    Write(Drawn(player));
                     break;
                 case "chest":
                     Write("chest: " + string.Join(", ", GameHost.Chest.GetInventory().GetAllItems().Select(Describe)));
@@ -233,10 +247,13 @@ namespace Example
             TMPro.TMP_Text text = node.GetComponent<TMPro.TMP_Text>();
             if (text != null && text.enabled && text.text.Length > 0) parts.Add("\"" + Localize(text.text).Replace("\n", " / ") + "\"");
             UnityEngine.UI.Image image = node.GetComponent<UnityEngine.UI.Image>();
-            if (image != null && image.enabled && image.sprite != null)
-                parts.Add("[image " + image.sprite.name + (image.color != Color.white ? " #" + ColorUtility.ToHtmlStringRGBA(image.color) : "") + "]");
+            if (image != null && image.enabled)
+                parts.Add(image.sprite != null ? "[image " + image.sprite.name + (image.color != Color.white ? " #" + ColorUtility.ToHtmlStringRGBA(image.color) : "") + "]"
+                    : "[shape #" + ColorUtility.ToHtmlStringRGBA(image.color) + "]");
             UnityEngine.UI.Button button = node.GetComponent<UnityEngine.UI.Button>();
             if (button != null) parts.Add(button.interactable ? "[button]" : "[button, not clickable]");
+            UnityEngine.UI.RawImage picture = node.GetComponent<UnityEngine.UI.RawImage>();
+            if (picture != null && picture.texture != null) parts.Add("[picture " + picture.texture.name + "]");
             UnityEngine.UI.Slider slider = node.GetComponent<UnityEngine.UI.Slider>();
             if (slider != null) parts.Add($"[slider {slider.value} of {slider.minValue}..{slider.maxValue}]");
             foreach (Transform child in node) lines.AddRange(Tree(child, depth + 1));
@@ -246,26 +263,39 @@ namespace Example
         }
 
         /// <summary>The text as shown: tokens translated, rich-text tags taken out (a tab stop shows as a gap).</summary>
+        private static bool Visible(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.alpha <= 0f) return false;
+            }
+            return true;
+        }
+
         private static string Localize(string text) =>
             System.Text.RegularExpressions.Regex.Replace(Localization.instance.Localize(text).Replace("<pos=", " <"), "<[^>]*>", "");
 
         /// <summary>The active object whose path ends with the given names (e.g. "BraneNoPanel/Body/SlotHelmet"), else the
-        /// button labelled with that text.</summary>
+        /// button labelled with that text, else the object whose tooltip is titled so; "PATH#N" is the N-th of these.</summary>
         private static GameObject Find(string path)
         {
+            int nth = 1, hash = path.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(path.Substring(hash + 1), out nth)) path = path.Substring(0, hash);
+            else nth = 1;
             string[] names = path.Split('/');
-            Transform[] all = GameHost.Screen.GetComponentsInChildren<Transform>(false);
-            Transform named = all.FirstOrDefault(t => t.name == path);
-            if (named != null) return named.gameObject;
-            foreach (Transform t in all)
+            Transform[] all = GameHost.Screen.GetComponentsInChildren<Transform>(false).Where(Visible).ToArray();
+            bool PathEnds(Transform t)
             {
-                Transform at = t;
                 int i = names.Length - 1;
-                while (i >= 0 && at != null && at.name == names[i]) { at = at.parent; i--; }
-                if (i < 0) return t.gameObject;
+                for (Transform at = t; i >= 0 && at != null && at.name == names[i]; at = at.parent) i--;
+                return i < 0;
             }
-            return all.Select(t => t.GetComponent<UnityEngine.UI.Button>()).FirstOrDefault(b => b != null
-                    && b.GetComponentsInChildren<TMPro.TMP_Text>(false).Any(text => Localize(text.text) == path))?.gameObject
+            return all.Where(t => t.name == path).Concat(all.Where(PathEnds))
+                .Concat(all.Where(t => t.GetComponent<UnityEngine.UI.Button>() != null
+                    && t.GetComponentsInChildren<TMPro.TMP_Text>(false).Any(text => Localize(text.text) == path)))
+                .Concat(all.Where(t => t.GetComponent<UITooltip>() is UITooltip tip && Localize(tip.m_topic) == path))
+                .Select(t => t.gameObject).Distinct().Skip(nth - 1).FirstOrDefault()
                 ?? throw new ArgumentException("nothing on screen at " + path);
         }
 
@@ -311,6 +341,33 @@ namespace Example
         private static string Describe(ItemDrop.ItemData item) =>
             (item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "")
             + (item.m_equipped ? " [worn]" : "");
+
+        /// <summary>What the character's visual equipment draws in each slot, and whether it is dyed or glows
+        /// otherwise than its item prefab.</summary>
+        private static string Drawn(Player player)
+        {
+            VisEquipment vis = player.GetComponent<VisEquipment>();
+            var parts = new List<string>();
+            foreach (string slot in new[] { "right", "left", "rightBack", "leftBack", "helmet", "chest", "leg", "shoulder", "utility" })
+            {
+                if (vis.CurrentHash(slot) == 0) continue;
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(vis.CurrentHash(slot));
+                GameObject[] models = vis.Models(slot);
+                bool dyed = models.SelectMany(m => m.GetComponentsInChildren<Renderer>(true)).Any(r =>
+                    Enumerable.Range(0, r.sharedMaterials.Length).Any(i => r.PropertyBlockAt(i)?.GetTexture("_MainTex") != null));
+                ParticleSystem glow = models.Select(m => m.GetComponentInChildren<ParticleSystem>(true)).FirstOrDefault(p => p != null);
+                ParticleSystem plain = prefab?.GetComponentInChildren<ParticleSystem>(true);
+                bool glows = glow != null && plain != null && glow.main.startColor.color != plain.main.startColor.color;
+                parts.Add(slot + " " + (prefab?.name ?? vis.CurrentHash(slot).ToString()) + (dyed ? " (dyed)" : "") + (glows ? " (glow)" : ""));
+            }
+            Material body = vis.m_bodyModel.sharedMaterial;
+            foreach (var (texture, slot) in new[] { ("_ChestTex", "chest"), ("_LegsTex", "leg") })
+            {
+                Material armour = ObjectDB.instance.GetItemPrefab(vis.CurrentHash(slot))?.GetComponent<ItemDrop>().m_itemData.m_shared.m_armorMaterial;
+                if (armour != null && body.GetTexture(texture) != armour.GetTexture(texture)) parts.Add("body " + slot + " (dyed)");
+            }
+            return "drawn: " + string.Join(", ", parts);
+        }
 
         /// <summary>Splits a line into words; double quotes keep spaces inside one word.</summary>
         private static List<string> Split(string line)

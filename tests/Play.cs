@@ -12,6 +12,8 @@ internal static class Play
 {
     private static readonly string s_config = Path.Combine(Path.GetTempPath(), "gearhold-tests-" + System.Guid.NewGuid().ToString("N"));
 
+    static Play() => System.AppDomain.CurrentDomain.ProcessExit += (_, __) => Directory.Delete(s_config, true);
+
     internal static Session New()
     {
         foreach (ConfigEntryBase entry in Chainloader.PluginInfos.Values.SelectMany(p => p.Instance.Config.Entries))

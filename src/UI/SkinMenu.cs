@@ -1807,7 +1807,8 @@ namespace BraneNo.UI
 
             // Left click wears it; the tooltip's own hover handler stays, so the name
             // still shows.
-            UIInputHandler input = go.GetComponentInChildren<UIInputHandler>();
+            // The menu is still hidden while its first build runs, so inactive objects are searched too.
+            UIInputHandler input = go.GetComponentInChildren<UIInputHandler>(true);
             // Left click calls onClick; the other handlers and the tooltip stay as they were.
             if (input != null) input.m_onLeftClick = _ => onClick();
         }

@@ -53,13 +53,7 @@ public static class GameHost
     /// <summary>Spawns the local player as the game does: made, set local, loaded from the profile, then spawned.</summary>
     public static Player SpawnPlayer()
     {
-        var go = new GameObject("Player");
-        go.AddComponent<ZNetView>();
-        VisEquipment vis = go.AddComponent<VisEquipment>();
-        var body = new GameObject("body");
-        body.transform.SetParent(go.transform, false);
-        vis.m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
-        Player player = go.AddComponent<Player>();
+        Player player = MakeCharacter("Player", null);
         player.SetPlayerID(Profile.GetPlayerID(), Profile.GetName());
         Player.m_localPlayer = player;
         Profile.LoadPlayerData(player);
@@ -67,8 +61,33 @@ public static class GameHost
         return player;
     }
 
+    /// <summary>A character object as the player prefab has it: network view, visual equipment with its body
+    /// model, and the Player.</summary>
+    internal static Player MakeCharacter(string name, Transform parent)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.AddComponent<ZNetView>();
+        VisEquipment vis = go.AddComponent<VisEquipment>();
+        var body = new GameObject("body");
+        body.transform.SetParent(go.transform, false);
+        vis.m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
+        var skin = new Material(Prefabs.ArmorShader) { name = "PlayerBody" };
+        skin.SetTexture("_ChestTex", Prefabs.Bands("body_chest_d", "skin"));
+        skin.SetTexture("_LegsTex", Prefabs.Bands("body_legs_d", "skin"));
+        vis.m_bodyModel.sharedMaterial = skin;
+        return go.AddComponent<Player>();
+    }
+
     /// <summary>Saves the character, leaves the world (its screens go with it) and enters again.</summary>
     public static Player Relog()
+    {
+        Logout();
+        return Login();
+    }
+
+    /// <summary>Saves the character and leaves the world for the start screen.</summary>
+    public static void Logout()
     {
         Player player = Player.m_localPlayer;
         Profile.SavePlayerData(player);
@@ -76,9 +95,26 @@ public static class GameHost
         Object.Destroy(Screen.gameObject);
         Object.FlushDestroyed();
         Player.m_localPlayer = null;
+    }
+
+    /// <summary>Enters the world again from the start screen.</summary>
+    public static Player Login()
+    {
+        if (s_start != null) Object.Destroy(s_start.gameObject);
+        Object.FlushDestroyed();
         BuildScreens();
         return SpawnPlayer();
     }
+
+    /// <summary>The start screen's character select showing this profile's character (after Logout).</summary>
+    public static Player CharacterSelect()
+    {
+        if (s_start == null) s_start = new GameObject("StartGui").AddComponent<FejdStartup>();
+        s_start.ShowCharacter(Profile);
+        return s_start.GetPreviewPlayer();
+    }
+
+    private static FejdStartup s_start;
 
     /// <summary>An item of this prefab lying in the world.</summary>
     public static GameObject Drop(string prefabName, int stack)
@@ -212,8 +248,8 @@ public static class GameHost
         Img("icon", hotkey.transform, null, 0, 0, 48, 48);
         Text("amount", hotkey.transform, "", 0, -24);
         Rect("durability", hotkey.transform, 0, -30, 48, 4).gameObject.AddComponent<GuiBar>();
-        Img("equiped", hotkey.transform, null, 0, 0, 64, 64).enabled = false;
-        Img("queued", hotkey.transform, null, 0, 0, 64, 64).enabled = false;
+        Img("equiped", hotkey.transform, "equipped_mark", 0, 0, 64, 64).enabled = false;
+        Img("queued", hotkey.transform, "queued_mark", 0, 0, 64, 64).enabled = false;
         Rect("selected", hotkey.transform, 0, 0, 64, 64).gameObject.SetActive(false);
         HotkeyBar hotkeyBar = bar.gameObject.AddComponent<HotkeyBar>();
         hotkeyBar.m_elementPrefab = hotkey;
@@ -231,11 +267,12 @@ public static class GameHost
         element.m_amount = Text("amount", go.transform, "", 0, -24);
         element.m_quality = Text("quality", go.transform, "", 24, 24);
         element.m_durability = Rect("durability", go.transform, 0, -30, 48, 4).gameObject.AddComponent<GuiBar>();
-        element.m_equiped = Img("equiped", go.transform, null, 0, 0, 64, 64);
-        element.m_queued = Img("queued", go.transform, null, 0, 0, 64, 64);
-        element.m_noteleport = Img("noteleport", go.transform, null, 20, 20, 16, 16);
-        element.m_food = Img("foodicon", go.transform, null, -20, 20, 16, 16);
-        element.m_dropFocus = Img("dropFocus", go.transform, null, 0, 0, 64, 64);
+        element.m_equiped = Img("equiped", go.transform, "equipped_mark", 0, 0, 64, 64);
+        element.m_queued = Img("queued", go.transform, "queued_mark", 0, 0, 64, 64);
+        element.m_noteleport = Img("noteleport", go.transform, "noteleport_mark", 20, 20, 16, 16);
+        element.m_food = Img("foodicon", go.transform, "food_mark", -20, 20, 16, 16);
+        element.m_dropFocus = Img("dropFocus", go.transform, "dropfocus_mark", 0, 0, 64, 64);
+        foreach (Image overlay in new[] { element.m_equiped, element.m_queued, element.m_noteleport, element.m_food, element.m_dropFocus }) overlay.enabled = false;
         element.m_selected = Rect("selected", go.transform, 0, 0, 64, 64).gameObject;
         Text("binding", go.transform, "", -24, 24);
         var tooltipPrefab = new GameObject("InventoryTooltip", typeof(RectTransform));

@@ -394,10 +394,7 @@ public class FejdStartup : MonoBehaviour
     private void SetupCharacterPreview(PlayerProfile profile)
     {
         if (m_playerInstance != null) Destroy(m_playerInstance.gameObject);
-        var go = new GameObject("PreviewPlayer");
-        go.transform.SetParent(transform, false);
-        go.AddComponent<VisEquipment>();
-        m_playerInstance = go.AddComponent<Player>();
+        m_playerInstance = GameHost.MakeCharacter("PreviewPlayer", transform);
         profile.LoadPlayerData(m_playerInstance);
     }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Type = ItemDrop.ItemData.ItemType;
 
 internal static class Prefabs
@@ -31,6 +32,8 @@ internal static class Prefabs
         Weapon("Bow", "item_bow", "Crude bow", Type.Bow, Skills.SkillType.Bows, new HitData.DamageTypes { m_pierce = 22f }).m_ammoType = "$ammo_arrows";
         Weapon("ShieldWood", "item_shield_wood", "Wood shield", Type.Shield, Skills.SkillType.Blocking, default).m_blockPower = 10f;
         Weapon("Torch", "item_torch", "Torch", Type.Torch, Skills.SkillType.Clubs, new HitData.DamageTypes { m_fire = 4f });
+        Weapon("SwordGlowing", "item_sword_glowing", "Glowing sword", Type.OneHandedWeapon, Skills.SkillType.Swords, new HitData.DamageTypes { m_slash = 55f, m_fire = 10f });
+        Effects("SwordGlowing");
         Item("ArrowWood", "item_arrow_wood", "Wood arrow", Type.Ammo, s => { s.m_maxStackSize = 100; s.m_weight = 0.1f; s.m_ammoType = "$ammo_arrows"; });
         Item("ArrowFlint", "item_arrow_flint", "Flint arrow", Type.Ammo, s => { s.m_maxStackSize = 100; s.m_weight = 0.1f; s.m_ammoType = "$ammo_arrows"; });
         Item("BeltStrength", "item_beltstrength", "Megingjord", Type.Utility, s => s.m_equipStatusEffect = Effect("BeltStrength", "Megingjord", "Carry weight +150"));
@@ -84,6 +87,48 @@ internal static class Prefabs
 
     private static GameObject Find(string name) => s_items.Find(g => g.name == name);
 
+    internal static readonly Shader ItemShader = new Shader("Custom/Item", ("_MainTex", ShaderPropertyType.Texture),
+        ("_MetallicGlossMap", ShaderPropertyType.Texture), ("_Color", ShaderPropertyType.Color), ("_EmissionColor", ShaderPropertyType.Color));
+    internal static readonly Shader ArmorShader = new Shader("Custom/Player", ("_MainTex", ShaderPropertyType.Texture),
+        ("_ChestTex", ShaderPropertyType.Texture), ("_LegsTex", ShaderPropertyType.Texture),
+        ("_ChestMetal", ShaderPropertyType.Texture), ("_LegsMetal", ShaderPropertyType.Texture));
+    private static readonly Shader EffectShader = new Shader("Particles/Standard Unlit", ("_MainTex", ShaderPropertyType.Texture), ("_TintColor", ShaderPropertyType.Color));
+
+    /// <summary>A 16x16 texture with three colour areas (a main colour, a darker band and a grey metal band),
+    /// the hue picked from the seed.</summary>
+    internal static Texture2D Bands(string name, string seed)
+    {
+        float hue = (seed.GetStableHashCode() & 0xffff) / 65535f;
+        Color32 main = Color.HSVToRGB(hue, 0.6f, 0.75f), dark = Color.HSVToRGB(hue, 0.7f, 0.35f), metal = new Color(0.7f, 0.7f, 0.72f);
+        var texture = new Texture2D(16, 16) { name = name };
+        var pixels = new Color32[256];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = i / 16 < 8 ? main : i / 16 < 12 ? dark : metal;
+        texture.SetPixels32(pixels);
+        return texture;
+    }
+
+    /// <summary>A weapon with a magical effect: particles, a light, a swing trail and an upgrade shimmer.</summary>
+    private static void Effects(string prefab)
+    {
+        Transform attach = Find(prefab).transform.Find("attach");
+        GameObject fx = Child(attach, "fx");
+        ParticleSystem.MainModule main = fx.AddComponent<ParticleSystem>().main;
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.45f, 0.1f));
+        fx.AddComponent<ParticleSystemRenderer>().sharedMaterials = new[] { new Material(EffectShader) { name = "fx_mat" } };
+        fx.GetComponent<ParticleSystemRenderer>().sharedMaterial.SetColor("_TintColor", new Color(1f, 0.5f, 0.1f));
+        fx.AddComponent<Light>().color = new Color(1f, 0.55f, 0.2f);
+        Child(attach, "trail").AddComponent<MeleeWeaponTrail>();
+        ParticleSystem.MainModule shimmer = Child(attach, "UpgraderGlow").AddComponent<ParticleSystem>().main;
+        shimmer.startColor = new ParticleSystem.MinMaxGradient(new Color(0.3f, 0.6f, 1f));
+    }
+
+    private static GameObject Child(Transform parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        return go;
+    }
+
     private static StatusEffect Effect(string name, string title, string tooltip) =>
         new StatusEffect { name = name, m_name = title, m_tooltip = tooltip };
 
@@ -105,7 +150,15 @@ internal static class Prefabs
         {
             var attach = new GameObject("attach");
             attach.transform.SetParent(go.transform, false);
-            attach.AddComponent<MeshRenderer>();
+            var material = new Material(ItemShader) { name = prefab + "_mat" };
+            material.SetTexture("_MainTex", Bands(prefab + "_d", prefab));
+            attach.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
+        }
+        if (type == Type.Chest || type == Type.Legs)
+        {
+            // What the body itself wears under this piece.
+            shared.m_armorMaterial = new Material(ArmorShader) { name = prefab + "_body" };
+            shared.m_armorMaterial.SetTexture(type == Type.Chest ? "_ChestTex" : "_LegsTex", Bands(prefab + "_body_d", prefab + "body"));
         }
         s_items.Add(go);
         return shared;

@@ -201,6 +201,15 @@ public class VisEquipment : MonoBehaviour
     public int CurrentHash(string slot) => (int)typeof(VisEquipment).GetField("m_current" + char.ToUpper(slot[0]) + slot.Substring(1) + "ItemHash",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
 
+    /// <summary>Host side: the models drawn in a slot (same names as CurrentHash).</summary>
+    public GameObject[] Models(string slot)
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        string name = "m_" + slot + "ItemInstance";
+        object value = (typeof(VisEquipment).GetField(name, flags) ?? typeof(VisEquipment).GetField(name + "s", flags)).GetValue(this);
+        return (value as List<GameObject> ?? new List<GameObject> { value as GameObject }).Where(g => g != null).ToArray();
+    }
+
     private void LateUpdate() => UpdateVisuals();
 
     public void UpdateVisuals()
@@ -215,7 +224,24 @@ public class VisEquipment : MonoBehaviour
         changed |= Many(m_legItem, ref m_currentLegItemHash, m_legItemInstances);
         changed |= Many(m_shoulderItem, ref m_currentShoulderItemHash, m_shoulderItemInstances);
         changed |= Many(m_utilityItem, ref m_currentUtilityItemHash, m_utilityItemInstances);
-        if (changed) UpdateLodgroup();
+        if (changed)
+        {
+            BodyTexture("_ChestTex", m_currentChestItemHash, ref m_nakedChest);
+            BodyTexture("_LegsTex", m_currentLegItemHash, ref m_nakedLegs);
+            UpdateLodgroup();
+        }
+    }
+
+    private Texture m_nakedChest, m_nakedLegs;
+
+    /// <summary>The body wears the armour material's texture for the piece, or its own skin without one.</summary>
+    private void BodyTexture(string property, int itemHash, ref Texture naked)
+    {
+        if (m_bodyModel == null) return;
+        Material body = m_bodyModel.material;
+        if (naked == null) naked = body.GetTexture(property);
+        Material armour = itemHash == 0 ? null : ObjectDB.instance.GetItemPrefab(itemHash)?.GetComponent<ItemDrop>().m_itemData.m_shared.m_armorMaterial;
+        body.SetTexture(property, armour != null && armour.HasProperty(property) && armour.GetTexture(property) != null ? armour.GetTexture(property) : naked);
     }
 
     private bool One(int wanted, ref int current, ref GameObject instance)
@@ -248,7 +274,10 @@ public class VisEquipment : MonoBehaviour
     {
         GameObject prefab = hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
         Transform attach = prefab != null ? prefab.transform.Find("attach") : null;
-        return attach != null ? Instantiate(attach.gameObject, transform) : null;
+        if (attach == null) return null;
+        GameObject model = Instantiate(attach.gameObject, transform);
+        model.name = prefab.name;
+        return model;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
