@@ -231,6 +231,9 @@ namespace Example
                 case "data":
                     foreach (var pair in player.m_customData.OrderBy(p => p.Key, StringComparer.Ordinal))
                         Write(pair.Key + " = " + (pair.Value.Length > 120 ? pair.Value.Substring(0, 120) + "…" : pair.Value));
+                    foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                        foreach (var pair in item.m_customData.OrderBy(p => p.Key, StringComparer.Ordinal))
+                            Write("item " + Describe(item) + ": " + pair.Key + " = " + pair.Value);
                     break;
                 default:
                     throw new ArgumentException("show inventory|equipped|screen|chest|data");

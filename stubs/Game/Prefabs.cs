@@ -158,7 +158,7 @@ internal static class Prefabs
         {
             // What the body itself wears under this piece.
             shared.m_armorMaterial = new Material(ArmorShader) { name = prefab + "_body" };
-            shared.m_armorMaterial.SetTexture(type == Type.Chest ? "_ChestTex" : "_LegsTex", Bands(prefab + "_body_d", prefab + "body"));
+            shared.m_armorMaterial.SetTexture(type == Type.Chest ? "_ChestTex" : "_LegsTex", Bands(prefab + "_body_d", prefab));
         }
         s_items.Add(go);
         return shared;
