@@ -26,6 +26,7 @@ namespace Example
 
         private static Session s_current;
         private static readonly List<GameObject> s_removed = new List<GameObject>();
+        private static Player s_other;
         private readonly StringBuilder m_output = new StringBuilder();
         private readonly Action<string> m_echo;
         public bool Quit { get; private set; }
@@ -172,6 +173,18 @@ namespace Example
                     GameHost.Login();
                     Frames.Run();
                     break;
+                case "other-player":
+                    if (w[1] == "join") s_other = GameHost.JoinRemotePlayer();
+                    else if (w[1] == "wear") GameHost.RemoteWears(s_other, w[2]);
+                    else if (w[1] == "colors") s_other.GetComponent<ZNetView>().GetZDO().Set("BraneNo.Colors", w[2]);
+                    else UnityEngine.Object.Destroy(s_other.gameObject);
+                    Frames.Run();
+                    break;
+                case "file":
+                    string file = Path.Combine(Paths.ConfigPath, w[2]);
+                    if (w[1] == "write") File.WriteAllText(file, w[3]);
+                    else File.Delete(file);
+                    break;
                 case "relog":
                     GameHost.Relog();
                     Frames.Run();
@@ -225,6 +238,13 @@ namespace Example
                     Write("modifiers: movement " + player.GetEquipmentMovementModifier() + ", run stamina " + player.GetEquipmentRunStaminaModifier());
                     Write(Drawn(player));
                     break;
+                case "other":
+                    Write("other player: " + Drawn(s_other));
+                    break;
+                case "files":
+                    foreach (string f in Directory.GetFiles(Paths.ConfigPath, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                        Write(Path.GetRelativePath(Paths.ConfigPath, f) + " (" + new FileInfo(f).Length + " bytes)");
+                    break;
                 case "chest":
                     Write("chest: " + string.Join(", ", GameHost.Chest.GetInventory().GetAllItems().Select(Describe)));
                     break;
@@ -236,7 +256,7 @@ namespace Example
                             Write("item " + Describe(item) + ": " + pair.Key + " = " + pair.Value);
                     break;
                 default:
-                    throw new ArgumentException("show inventory|equipped|screen|chest|data");
+                    throw new ArgumentException("show inventory|equipped|screen|chest|data|other|files");
             }
         }
 
@@ -372,15 +392,17 @@ namespace Example
             return "drawn: " + string.Join(", ", parts);
         }
 
-        /// <summary>Splits a line into words; double quotes keep spaces inside one word.</summary>
+        /// <summary>Splits a line into words; double quotes keep spaces inside one word, and \" is a quote inside it.</summary>
         private static List<string> Split(string line)
         {
             var words = new List<string>();
             var word = new StringBuilder();
-            bool quoted = false, any = false;
+            bool quoted = false, any = false, escaped = false;
             foreach (char c in line.Trim())
             {
-                if (c == '"') { quoted = !quoted; any = true; }
+                if (escaped) { word.Append(c); escaped = false; }
+                else if (c == '\\' && quoted) escaped = true;
+                else if (c == '"') { quoted = !quoted; any = true; }
                 else if (c == ' ' && !quoted) { if (any) words.Add(word.ToString()); word.Clear(); any = false; }
                 else { word.Append(c); any = true; }
             }

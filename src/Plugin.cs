@@ -231,6 +231,7 @@ namespace BraneNo
             // Nothing runs until the local player exists and its Gearhold state is ready.
             if (player == null || !GearholdState.IsReady(player)) return;
             TextureExport.Tick();
+            WeaponEffectsExport.Tick();
             Equipment.LateShieldCheck(player);
             Trinkets.Tick(player);
             Coins.Tick(player);

@@ -61,7 +61,7 @@ namespace BraneNo.Patches
         private static void Postfix(VisEquipment __instance)
         {
             var player = __instance.GetComponent<Player>();
-            if (player != null && Humanoid_SetupVisEquipment_Patch.ShowsLooks(player))
+            if (player != null && (Humanoid_SetupVisEquipment_Patch.ShowsLooks(player) || ColorSync.TryGet(player, out _)))
             {
                 DyeRenderer.ApplyTo(player, __instance);
                 GlowRenderer.ApplyTo(player, __instance);

@@ -222,14 +222,21 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // As the engine copies what it serializes: references into the copied tree point at the copies,
+                    // arrays and lists are copied, runtime-only state (delegates, dictionaries) starts empty.
                     object value = f.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(c, mapped);
                     else if (value is Delegate) f.SetValue(c, null);
                     else if (value is Events.UnityEventBase e) f.SetValue(c, Activator.CreateInstance(e.GetType()));
-                    else if (value is IList list && f.FieldType.IsGenericType && typeof(Object).IsAssignableFrom(f.FieldType.GetGenericArguments()[0]))
+                    else if (value is IDictionary) f.SetValue(c, Activator.CreateInstance(value.GetType()));
+                    else if (value is IList list)
                     {
-                        var copy = (IList)Activator.CreateInstance(f.FieldType);
-                        foreach (object item in list) copy.Add(item is Object io && map.TryGetValue(io, out Object m) ? m : item);
+                        IList copy = value is Array array ? (IList)array.Clone() : (IList)Activator.CreateInstance(value.GetType());
+                        for (int i = 0; i < list.Count; i++)
+                        {
+                            object item = list[i] is Object io && map.TryGetValue(io, out Object m) ? m : list[i];
+                            if (copy.IsFixedSize) copy[i] = item; else copy.Add(item);
+                        }
                         f.SetValue(c, copy);
                     }
                 }

@@ -151,6 +151,32 @@ public static class GameHost
         return look ? player.m_hovering.GetComponent<ItemStand>() : null;
     }
 
+    /// <summary>Another player who joins: a character owned by another peer, drawn from what its ZDO says.</summary>
+    public static Player JoinRemotePlayer()
+    {
+        Player remote = MakeCharacter("OtherPlayer", null);
+        remote.SetPlayerID(9001, "Other");
+        remote.GetComponent<ZNetView>().SetZDO(new ZDO { m_owner = ZDO.s_sessionID + 1 });
+        return remote;
+    }
+
+    /// <summary>A remote player shows this item where its type is worn, as its synced equipment says.</summary>
+    public static void RemoteWears(Player remote, string prefabName)
+    {
+        VisEquipment vis = remote.GetComponent<VisEquipment>();
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefabName).GetComponent<ItemDrop>().m_itemData;
+        int hash = prefabName.GetStableHashCode();
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: vis.SetHelmetItem(hash); break;
+            case ItemDrop.ItemData.ItemType.Chest: vis.SetChestItem(hash); break;
+            case ItemDrop.ItemData.ItemType.Legs: vis.SetLegItem(hash); break;
+            case ItemDrop.ItemData.ItemType.Shoulder: vis.SetShoulderItem(hash, 0, 1); break;
+            case ItemDrop.ItemData.ItemType.Shield: case ItemDrop.ItemData.ItemType.Bow: vis.SetLeftItem(hash, 0, 1); break;
+            default: vis.SetRightItem(hash, 1); break;
+        }
+    }
+
     /// <summary>The chest beside the player.</summary>
     public static Container Chest => s_chest != null ? s_chest : (s_chest = new GameObject("Chest").AddComponent<Container>());
     private static Container s_chest;
