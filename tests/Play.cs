@@ -24,6 +24,23 @@ internal static class Play
 
     internal static string ConfigPath => s_config;
 
+    /// <summary>Runs the example in a process of its own, with these mods installed, on these commands.</summary>
+    internal static string RunExample(string mods, params string[] commands)
+    {
+        string folder = Path.GetDirectoryName(typeof(Session).Assembly.Location);
+        string config = Path.Combine(s_config, "run-" + System.Guid.NewGuid().ToString("N"));
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Example.dll")}\" --config \"{config}\"" + (mods != null ? " --with " + mods : ""))
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+        };
+        using var process = System.Diagnostics.Process.Start(start);
+        foreach (string command in commands.Append("quit")) process.StandardInput.WriteLine(command);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
     /// <summary>The active object of this name on screen (null when none).</summary>
     internal static UnityEngine.GameObject OnScreen(string name) =>
         GameHost.Screen.GetComponentsInChildren<UnityEngine.Transform>(false).FirstOrDefault(t => t.name == name)?.gameObject;

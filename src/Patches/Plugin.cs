@@ -16,7 +16,7 @@ namespace BraneNo.Patches;
 /// </summary>
 internal static class PathOfValheiman
 {
-    internal const string Guid = "modauthor.pathofvalheiman";
+    internal const string Guid = "treextr.pathofvalheiman";
 
     internal static bool Present => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid);
 
