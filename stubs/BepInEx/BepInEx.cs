@@ -130,6 +130,5 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
     }
 }

@@ -51,7 +51,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -184,7 +183,6 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-        public bool isEmpty => m_values.Count == 0;
         public void Clear() => m_values.Clear();
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_values[nameID] = value;
@@ -355,7 +353,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem ps) { m_ps = ps; }
             public bool enabled { get => m_ps.m_customEnabled; set => m_ps.m_customEnabled = value; }
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => m_ps.m_customModes[(int)stream];
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => m_ps.m_customModes[(int)stream] = mode;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => m_ps.m_custom[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => m_ps.m_custom[(int)stream] = gradient;
         }

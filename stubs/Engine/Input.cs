@@ -27,7 +27,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_kept.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool anyKeyDown => s_down.Count > 0;
 
         /// <summary>Host side: these keys go down now and are released after the next frame.</summary>
         public static void Press(params KeyCode[] keys)

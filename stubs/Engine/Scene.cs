@@ -352,8 +352,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static event Action<string> Logged;
-        public static void Log(object message) { Logged?.Invoke(message?.ToString()); System.Console.Error.WriteLine(message); }
+        public static void Log(object message) => System.Console.Error.WriteLine(message);
         public static void LogException(Exception ex) => Log("[Error] " + ex);
     }
 

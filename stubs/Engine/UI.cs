@@ -213,7 +213,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode verticalFit { get; set; }
-        public FitMode horizontalFit { get; set; }
     }
 
     public class BaseMeshEffect : UIBehaviour { }

@@ -301,7 +301,6 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
     public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_actionQueue.Any(a => a.m_item == item);
     public bool IsTeleportable() => m_inventory.IsTeleportable();
 

@@ -38,7 +38,6 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
     public bool IsContainerOpen() => m_currentContainer != null;
-    public Container GetCurrentContainer() => m_currentContainer;
     public int GetGridRows() => m_gridRows;
 
     public void Show(Container container = null)

@@ -44,12 +44,10 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     /// <summary>Host side: every message shown, localized.</summary>
     public static event Action<MessageType, string> Shown;
-    public readonly List<string> m_messages = new List<string>();
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
         string shown = Localization.instance.Localize(text) + (amount > 0 ? " x" + amount : "");
-        m_messages.Add(shown);
         Shown?.Invoke(type, shown);
     }
 }
@@ -77,8 +75,6 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 /// <summary>The shared data of one network object. Every peer sees the same ZDO of an object.</summary>
