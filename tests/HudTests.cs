@@ -5,13 +5,6 @@ using Xunit;
 /// <summary>HUD bars, their editor, the bow ammo overlay and hotkey rebinding.</summary>
 public class HudTests
 {
-    private static void Put(Example.Session game, string prefab, string slot)
-    {
-        Vector2i at = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab && i.m_gridPos.y < 7).m_gridPos;
-        game.Run($"drag {at.x + 1} {at.y + 1}");
-        game.Run("click " + slot);
-    }
-
     private static RectTransform Rect(string name) => (RectTransform)Play.OnScreen(name).transform;
 
     [Fact]
@@ -23,10 +16,10 @@ public class HudTests
         game.Run("give MeadHealthMinor 2");
         game.Run("give Bread 2");
         game.Run("inventory open");
-        Put(game, "CookedMeat", "SlotQuick1");
-        Put(game, "Bread", "SlotQuick2");
-        Put(game, "Raspberry", "SlotFood1");
-        Put(game, "MeadHealthMinor", "SlotMead1");
+        Play.Put(game, "CookedMeat", "SlotQuick1");
+        Play.Put(game, "Bread", "SlotQuick2");
+        Play.Put(game, "Raspberry", "SlotFood1");
+        Play.Put(game, "MeadHealthMinor", "SlotMead1");
         Assert.DoesNotContain("BraneNoQuickslotsBar", game.Run("show screen hudroot"));
         game.Run("inventory close");
         string hud = game.Run("show screen hudroot");

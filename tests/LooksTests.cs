@@ -5,9 +5,6 @@ using Xunit;
 /// <summary>Looks, dyes, glows, presets, badges, the character-select preview and typing.</summary>
 public class LooksTests
 {
-    private static ItemDrop.ItemData Item(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
-
     private static VisEquipment Vis => Player.m_localPlayer.GetComponent<VisEquipment>();
 
     /// <summary>The texture a model's renderer draws: the property block's when it has one, else the material's.</summary>
@@ -100,7 +97,7 @@ public class LooksTests
         game.Run("click \"Cell 1,1\" alt-right");
         game.Run("click \"Bronze sword#2\"");
         game.Run("click SAVE");
-        Assert.Equal("SwordBronze", Item("SwordGlowing").m_customData["BraneNo.Skin"]);
+        Assert.Equal("SwordBronze", Play.Item("SwordGlowing").m_customData["BraneNo.Skin"]);
         Assert.Equal("SwordBronze".GetStableHashCode(), Vis.CurrentHash("right"));
     }
 
@@ -140,28 +137,28 @@ public class LooksTests
         game.Run("click COLOR");
         game.Run("click SwatchBlue");
         Assert.Contains("right SwordGlowing (dyed)", game.Run("show equipped"));
-        Assert.True(Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Dye"));
+        Assert.True(Play.Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Dye"));
 
         game.Run("click GLOW");
         game.Run("click SwatchGreen");
         game.Run("frames 4");
         GameObject model = Vis.Models("right")[0];
-        Assert.True(Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Glow"));
+        Assert.True(Play.Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Glow"));
         Color green = model.transform.Find("fx").GetComponent<ParticleSystem>().main.startColor.color;
         Assert.True(green.g > green.r);
         Assert.True(model.GetComponentInChildren<Light>().color.g > model.GetComponentInChildren<Light>().color.r);
         game.Run("click SHINE");
         game.Run("click SwatchRed");
-        Assert.True(Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Shine"));
+        Assert.True(Play.Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Shine"));
 
         game.Run("click GLOW");
         game.Run("slide PickerSlider#2 40");
         game.Run("frames 5");
         game.Run("click SAVE");
-        string glow = Item("SwordGlowing").m_customData["BraneNo.Glow"];
+        string glow = Play.Item("SwordGlowing").m_customData["BraneNo.Glow"];
         Assert.Equal(3, glow.Split(':').Length);
         game.Run("relog");
-        Assert.Equal(glow, Item("SwordGlowing").m_customData["BraneNo.Glow"]);
+        Assert.Equal(glow, Play.Item("SwordGlowing").m_customData["BraneNo.Glow"]);
         game.Run("inventory open");
         game.Run("click \"Cell 1,1\" alt-right");
         UnityEngine.UI.Slider saturation = Play.OnScreen("Content").GetComponentsInChildren<UnityEngine.UI.Slider>()[1];
@@ -202,7 +199,7 @@ public class LooksTests
         game.Run("inventory open");
         Assert.Contains("MGH_LookSparkle", game.Run("show screen SlotHelmet"));
         Assert.DoesNotContain("MGH_LookSparkle", game.Run("show screen SlotChest"));
-        Vector2i sword = Item("SwordGlowing").m_gridPos;
+        Vector2i sword = Play.Item("SwordGlowing").m_gridPos;
         string cell = $"\"Cell {sword.x + 1},{sword.y + 1}\"";
         Assert.DoesNotContain("MGH_LookSparkle", game.Run("show screen " + cell));
         game.Run("click " + cell + " alt-right");

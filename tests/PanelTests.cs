@@ -60,18 +60,18 @@ public class PanelTests
         game.Run("config \"3 - Behaviour\" AutoEquip false");
         game.Run("give Wishbone");
         game.Run("inventory open");
-        ItemDrop.ItemData bronze = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "HelmetBronze");
+        ItemDrop.ItemData bronze = Play.Item("HelmetBronze");
         game.Run($"drag {bronze.m_gridPos.x + 1} {bronze.m_gridPos.y + 1}");
         game.Run("click SlotHelmet");
         Assert.Equal(new Vector2i(0, 7), bronze.m_gridPos);
         Assert.True(Player.m_localPlayer.IsItemEquiped(bronze));
 
-        ItemDrop.ItemData wishbone = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Wishbone");
+        ItemDrop.ItemData wishbone = Play.Item("Wishbone");
         game.Run($"drag {wishbone.m_gridPos.x + 1} {wishbone.m_gridPos.y + 1}");
         game.Run("click SlotUtility");
         Assert.True(Player.m_localPlayer.IsItemEquiped(wishbone));
 
-        ItemDrop.ItemData leather = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "HelmetLeather");
+        ItemDrop.ItemData leather = Play.Item("HelmetLeather");
         Vector2i before = leather.m_gridPos;
         game.Run($"drag {before.x + 1} {before.y + 1}");
         Assert.Contains("This item does not fit into Chest", game.Run("click SlotChest"));
@@ -129,7 +129,7 @@ public class PanelTests
         game.Run("give HelmetLeather");
         game.Run("give ArrowWood 20");
         game.Run("give ArrowFlint 20");
-        ItemDrop.ItemData helmet = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "HelmetLeather");
+        ItemDrop.ItemData helmet = Play.Item("HelmetLeather");
         game.Run("equip HelmetLeather");
         Assert.Equal(new Vector2i(0, 7), helmet.m_gridPos);
         game.Run("unequip HelmetLeather");

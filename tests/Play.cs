@@ -46,4 +46,16 @@ internal static class Play
         GameHost.Screen.GetComponentsInChildren<UnityEngine.Transform>(false).FirstOrDefault(t => t.name == name)?.gameObject;
 
     internal static ItemDrop.ItemData ItemAt(int x, int y) => Player.m_localPlayer.GetInventory().GetItemAt(x, y);
+
+    /// <summary>The first item of this prefab in the local player's inventory.</summary>
+    internal static ItemDrop.ItemData Item(string prefab) =>
+        Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
+
+    /// <summary>Lifts the item of this prefab from the grid and drops it on a panel slot (inventory open).</summary>
+    internal static void Put(Session game, string prefab, string slot)
+    {
+        Vector2i at = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab && i.m_gridPos.y < 7).m_gridPos;
+        game.Run($"drag {at.x + 1} {at.y + 1}");
+        game.Run("click " + slot);
+    }
 }

@@ -10,15 +10,6 @@ public class SetTests
 {
     private static Inventory Inv => Player.m_localPlayer.GetInventory();
 
-    private static void PutInQuick1(Example.Session game, string prefab)
-    {
-        game.Run("inventory open");
-        Vector2i at = Inv.GetAllItems().First(i => i.m_dropPrefab.name == prefab).m_gridPos;
-        game.Run($"drag {at.x + 1} {at.y + 1}");
-        game.Run("click SlotQuick1");
-        game.Run("inventory close");
-    }
-
     [Fact]
     public void J23_set_keys_and_tabs_store_the_leaving_set_and_bring_back_the_arriving_one()
     {
@@ -28,7 +19,9 @@ public class SetTests
         game.Run("config \"2 - Hotkeys\" NextSet F3");
         game.Run("give HelmetLeather");
         game.Run("give CookedMeat 5");
-        PutInQuick1(game, "CookedMeat");
+        game.Run("inventory open");
+        Play.Put(game, "CookedMeat", "SlotQuick1");
+        game.Run("inventory close");
 
         Assert.Contains("Set 2 active", game.Run("key F2"));
         Assert.Contains("BraneNo.Set.0 = ", game.Run("show data"));
@@ -72,7 +65,7 @@ public class SetTests
         game.Run("config \"2 - Hotkeys\" Set1 F1");
         game.Run("config \"2 - Hotkeys\" Set2 F2");
         game.Run("give Wishbone");
-        Vector2i utility = Inv.GetAllItems().First(i => i.m_dropPrefab.name == "Wishbone").m_gridPos;
+        Vector2i utility = Play.Item("Wishbone").m_gridPos;
         game.Run("key F2");
         game.Run("prefab remove Wishbone");
         try

@@ -5,18 +5,7 @@ using Xunit;
 /// <summary>Coins, quick, food, mead and custom slots with their hotkeys, auto-eat and the inventory rules.</summary>
 public class SlotTests
 {
-    private static ItemDrop.ItemData Item(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
-
     private static Inventory Inv => Player.m_localPlayer.GetInventory();
-
-    /// <summary>Lifts the item of this prefab from the grid and drops it on a panel slot (inventory open).</summary>
-    private static void Put(Example.Session game, string prefab, string slot)
-    {
-        Vector2i at = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab && i.m_gridPos.y < 7).m_gridPos;
-        game.Run($"drag {at.x + 1} {at.y + 1}");
-        game.Run("click " + slot);
-    }
 
     [Fact]
     public void J12_coins_go_into_the_coin_slot_and_purse_weigh_nothing_and_pay_with_the_purse()
@@ -50,24 +39,24 @@ public class SlotTests
         game.Run("give SwordBronze");
         game.Run("give Resin 5");
         game.Run("inventory open");
-        Put(game, "CookedMeat", "SlotQuick1");
-        Put(game, "SwordBronze", "SlotQuick2");
-        Put(game, "Resin", "SlotQuick3");
+        Play.Put(game, "CookedMeat", "SlotQuick1");
+        Play.Put(game, "SwordBronze", "SlotQuick2");
+        Play.Put(game, "Resin", "SlotQuick3");
         game.Run("inventory close");
         Assert.Contains("foods: Cooked boar meat", game.Run("key Z") + game.Run("show equipped"));
-        Assert.Equal(2, Item("CookedMeat").m_stack);
+        Assert.Equal(2, Play.Item("CookedMeat").m_stack);
         game.Run("key B");
-        Assert.True(Item("SwordBronze").m_equipped);
+        Assert.True(Play.Item("SwordBronze").m_equipped);
 
         game.Run("config \"3 - Behaviour\" QuickslotsUseOnTarget true");
         game.Run("look itemstand");
         game.Run("key Z");
-        Assert.Equal(1, Item("CookedMeat").m_stack);
+        Assert.Equal(1, Play.Item("CookedMeat").m_stack);
         Assert.Single(Player.m_localPlayer.GetFoods());
 
         game.Run("config \"1 - Inventory\" QuickslotCount 2");
         game.Run("frames 2");
-        Assert.True(Item("Resin").m_gridPos.y < 7);
+        Assert.True(Play.Item("Resin").m_gridPos.y < 7);
         game.Run("inventory open");
         Assert.DoesNotContain("SlotQuick3", game.Run("show screen BraneNoPanel"));
     }
@@ -81,10 +70,10 @@ public class SlotTests
         game.Run("give CookedMeat 3");
         game.Run("give MeadHealthMinor 2");
         game.Run("inventory open");
-        Put(game, "MeadHealthMinor", "SlotFood1");
+        Play.Put(game, "MeadHealthMinor", "SlotFood1");
         Assert.Contains("This item does not fit into Food 1", game.Run("click SlotFood1"));
         game.Run("click SlotMead1");
-        Put(game, "CookedMeat", "SlotMead2");
+        Play.Put(game, "CookedMeat", "SlotMead2");
         Assert.Contains("This item does not fit into Mead 2", game.Run("click SlotMead2"));
         game.Run("click SlotFood1");
         game.Run("inventory close");
@@ -93,7 +82,7 @@ public class SlotTests
         string shown = game.Run("show equipped");
         Assert.Contains("foods: Cooked boar meat", shown);
         Assert.Contains("Potion_health_minor", shown);
-        Assert.Equal(1, Item("MeadHealthMinor").m_stack);
+        Assert.Equal(1, Play.Item("MeadHealthMinor").m_stack);
     }
 
     [Fact]
@@ -103,12 +92,12 @@ public class SlotTests
         game.Run("give CookedMeat 3");
         game.Run("give Bread 2");
         game.Run("inventory open");
-        Put(game, "CookedMeat", "SlotFood1");
-        Put(game, "Bread", "SlotFood2");
+        Play.Put(game, "CookedMeat", "SlotFood1");
+        Play.Put(game, "Bread", "SlotFood2");
         game.Run("config \"1 - Inventory\" FoodSlots 1");
         game.Run("frames 2");
-        Assert.True(Item("Bread").m_gridPos.y < 7);
-        Assert.Equal(new Vector2i(0, 10), Item("CookedMeat").m_gridPos);
+        Assert.True(Play.Item("Bread").m_gridPos.y < 7);
+        Assert.Equal(new Vector2i(0, 10), Play.Item("CookedMeat").m_gridPos);
     }
 
     [Fact]
@@ -121,15 +110,15 @@ public class SlotTests
         game.Run("give Wishbone");
         game.Run("give Demister");
         game.Run("inventory open");
-        Put(game, "Demister", "SlotCustom1");
+        Play.Put(game, "Demister", "SlotCustom1");
         Assert.Contains("This item does not fit into Custom 1", game.Run("click SlotCustom1"));
         game.Run("drag 8 1");
-        Put(game, "Wishbone", "SlotCustom1");
+        Play.Put(game, "Wishbone", "SlotCustom1");
         game.Run("frames 5");
         Assert.Contains("\"Wishbone\"", game.Run("show screen Body"));
         game.Run("inventory close");
         game.Run("key K");
-        Assert.True(Item("Wishbone").m_equipped);
+        Assert.True(Play.Item("Wishbone").m_equipped);
 
         game.Run("config \"1 - Inventory\" CustomSlot2 Demister");
         game.Run("inventory open");
@@ -146,9 +135,9 @@ public class SlotTests
         game.Run("give Raspberry 5");
         game.Run("give Bread 2");
         game.Run("inventory open");
-        Put(game, "CookedMeat", "SlotFood1");
-        Put(game, "Raspberry", "SlotQuick1");
-        Put(game, "Bread", "SlotQuick2");
+        Play.Put(game, "CookedMeat", "SlotFood1");
+        Play.Put(game, "Raspberry", "SlotQuick1");
+        Play.Put(game, "Bread", "SlotQuick2");
         game.Run("config \"3 - Behaviour\" AutoEat true");
         game.Run("frames 40");
         Assert.Empty(Player.m_localPlayer.GetFoods());
@@ -160,7 +149,7 @@ public class SlotTests
 
         game.Run("config \"3 - Behaviour\" AutoEatEarly true");
         game.Run("frames 620");
-        Assert.Equal(3, Item("Raspberry").m_stack);
+        Assert.Equal(3, Play.Item("Raspberry").m_stack);
     }
 
     [Fact]
@@ -169,7 +158,7 @@ public class SlotTests
         var game = Play.New();
         game.Run("give Wood 50");
         game.Run("inventory open");
-        Put(game, "Wood", "SlotQuick1");
+        Play.Put(game, "Wood", "SlotQuick1");
         game.Run("give Wood 10");
         game.Run("craft HelmetLeather");
         Assert.Equal(50, Play.ItemAt(0, 9).m_stack);
@@ -187,7 +176,7 @@ public class SlotTests
         game.Run("give SwordBronze");
         game.Run("give Wood 50");
         game.Run("inventory open");
-        Put(game, "Wood", "SlotQuick1");
+        Play.Put(game, "Wood", "SlotQuick1");
         game.Run("give Wood 20");
         game.Run("give Stone 5");
         game.Run("chest add Wood");
@@ -197,8 +186,8 @@ public class SlotTests
         Assert.Contains("Wood x21", chest);
         Assert.Contains("SwordBronze", chest);
         Assert.Equal(50, Play.ItemAt(0, 9).m_stack);
-        Assert.True(Item("SwordBronze").m_equipped);
-        Assert.Equal(5, Item("Stone").m_stack);
+        Assert.True(Play.Item("SwordBronze").m_equipped);
+        Assert.Equal(5, Play.Item("Stone").m_stack);
     }
 
     [Fact]
@@ -207,7 +196,7 @@ public class SlotTests
         var game = Play.New();
         game.Run("give CopperOre 5");
         game.Run("inventory open");
-        Put(game, "CopperOre", "SlotQuick1");
+        Play.Put(game, "CopperOre", "SlotQuick1");
         game.Run("click SetTab2");
         Assert.DoesNotContain(Inv.GetAllItems(), i => i.m_dropPrefab.name == "CopperOre");
         game.Run("inventory close");
@@ -215,7 +204,7 @@ public class SlotTests
         game.Run("click SetTab1");
         game.Run("inventory open");
         game.Run("click SetTab1");
-        Assert.Equal(5, Item("CopperOre").m_stack);
+        Assert.Equal(5, Play.Item("CopperOre").m_stack);
     }
 
     [Fact]
@@ -228,11 +217,11 @@ public class SlotTests
         game.Run("equip ArrowFlint");
         game.Run("give Raspberry 3");
         game.Run("inventory open");
-        game.Run($"drag {Item("Raspberry").m_gridPos.x + 1} {Item("Raspberry").m_gridPos.y + 1}");
+        game.Run($"drag {Play.Item("Raspberry").m_gridPos.x + 1} {Play.Item("Raspberry").m_gridPos.y + 1}");
         game.Run("drag 1 1");
         game.Run("inventory close");
         game.Run("key LeftAlt+Alpha1");
-        Assert.True(Item("ArrowWood").m_equipped);
+        Assert.True(Play.Item("ArrowWood").m_equipped);
         Assert.Empty(Player.m_localPlayer.GetFoods());
         game.Run("key Alpha1");
         Assert.Single(Player.m_localPlayer.GetFoods());

@@ -5,9 +5,6 @@ using Xunit;
 /// <summary>Wearing gear: AutoEquip, AutoShield, the extra trinket and utility slots, ammo slots and Weapon 2.</summary>
 public class WearingTests
 {
-    private static ItemDrop.ItemData Item(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
-
     [Fact]
     public void J9_picked_up_or_crafted_gear_is_worn_and_filed_only_where_its_slot_is_free()
     {
@@ -15,8 +12,8 @@ public class WearingTests
         game.Run("give HelmetLeather");
         Assert.True(Play.ItemAt(0, 7).m_equipped);
         game.Run("give HelmetBronze");
-        Assert.False(Item("HelmetBronze").m_equipped);
-        Assert.True(Item("HelmetBronze").m_gridPos.y < 7);
+        Assert.False(Play.Item("HelmetBronze").m_equipped);
+        Assert.True(Play.Item("HelmetBronze").m_gridPos.y < 7);
 
         game.Run("give Wood 10");
         game.Run("craft ArmorLeatherChest");
@@ -29,7 +26,7 @@ public class WearingTests
 
         game.Run("config \"3 - Behaviour\" AutoEquip false");
         game.Run("craft ArmorLeatherLegs");
-        Assert.False(Item("ArmorLeatherLegs").m_equipped);
+        Assert.False(Play.Item("ArmorLeatherLegs").m_equipped);
     }
 
     [Fact]
@@ -38,7 +35,7 @@ public class WearingTests
         var game = Play.New();
         game.Run("give SwordBronze");
         game.Run("give ShieldWood");
-        ItemDrop.ItemData shield = Item("ShieldWood");
+        ItemDrop.ItemData shield = Play.Item("ShieldWood");
         Assert.Equal(new Vector2i(7, 7), shield.m_gridPos);
         game.Run("unequip SwordBronze");
         Assert.False(shield.m_equipped);
@@ -50,7 +47,7 @@ public class WearingTests
         game.Run("config \"3 - Behaviour\" AutoShieldWithAxes false");
         game.Run("give AxeBronze");
         game.Run("equip AxeBronze");
-        Assert.True(Item("AxeBronze").m_equipped);
+        Assert.True(Play.Item("AxeBronze").m_equipped);
         Assert.False(shield.m_equipped);
     }
 
@@ -92,7 +89,7 @@ public class WearingTests
         game.Run("equip ArrowFlint");
         Assert.Contains("Wood arrow x20", game.Run("key LeftAlt+Alpha1"));
         Assert.Contains("Flint arrow x30", game.Run("key LeftAlt+Alpha2"));
-        Assert.True(Item("ArrowFlint").m_equipped);
+        Assert.True(Play.Item("ArrowFlint").m_equipped);
         Assert.Contains("Ammo slot 3 is empty", game.Run("key LeftAlt+Alpha3"));
 
         game.Run("inventory open");
@@ -110,24 +107,24 @@ public class WearingTests
         game.Run("give SwordBronze");
         game.Run("give AxeBronze");
         game.Run("inventory open");
-        game.Run($"drag {Item("AxeBronze").m_gridPos.x + 1} {Item("AxeBronze").m_gridPos.y + 1}");
+        game.Run($"drag {Play.Item("AxeBronze").m_gridPos.x + 1} {Play.Item("AxeBronze").m_gridPos.y + 1}");
         game.Run("click SlotHolster");
         game.Run("inventory close");
         game.Run("key R");
-        Assert.True(Item("AxeBronze").m_equipped);
-        Assert.Equal(new Vector2i(6, 10), Item("SwordBronze").m_gridPos);
+        Assert.True(Play.Item("AxeBronze").m_equipped);
+        Assert.Equal(new Vector2i(6, 10), Play.Item("SwordBronze").m_gridPos);
 
         game.Run("config \"2 - Hotkeys\" Weapon2Swap G");
         game.Run("key R");
-        Assert.False(Item("AxeBronze").m_equipped);
-        Assert.Equal(new Vector2i(6, 10), Item("SwordBronze").m_gridPos);
+        Assert.False(Play.Item("AxeBronze").m_equipped);
+        Assert.Equal(new Vector2i(6, 10), Play.Item("SwordBronze").m_gridPos);
         game.Run("key R");
         game.Run("key G");
-        Assert.True(Item("SwordBronze").m_equipped);
+        Assert.True(Play.Item("SwordBronze").m_equipped);
 
         game.Run("config \"3 - Behaviour\" EnableWeapon2 false");
         game.Run("frames 25");
-        Assert.True(Item("AxeBronze").m_gridPos.y < 7);
+        Assert.True(Play.Item("AxeBronze").m_gridPos.y < 7);
     }
 
     [Fact]
@@ -137,7 +134,7 @@ public class WearingTests
         game.Run("give SwordBronze");
         game.Run("give AxeBronze");
         game.Run("inventory open");
-        game.Run($"drag {Item("AxeBronze").m_gridPos.x + 1} {Item("AxeBronze").m_gridPos.y + 1}");
+        game.Run($"drag {Play.Item("AxeBronze").m_gridPos.x + 1} {Play.Item("AxeBronze").m_gridPos.y + 1}");
         game.Run("click SlotHolster");
         game.Run("give HelmetLeather");
         Assert.Contains("rightBack AxeBronze", game.Run("show equipped"));
