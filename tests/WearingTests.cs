@@ -100,15 +100,21 @@ public class WearingTests
         Assert.Equal(open, game.Run("show screen BraneNoPanel").Contains("SlotAmmo2"));
     }
 
-    [Fact]
-    public void J17_the_hide_key_swaps_with_weapon_2_unless_an_own_key_is_bound()
+    /// <summary>A sword in hand and an axe in the Weapon 2 slot, with the inventory open.</summary>
+    private static Example.Session SwordInHandAxeInWeapon2()
     {
         var game = Play.New();
         game.Run("give SwordBronze");
         game.Run("give AxeBronze");
         game.Run("inventory open");
-        game.Run($"drag {Play.Item("AxeBronze").m_gridPos.x + 1} {Play.Item("AxeBronze").m_gridPos.y + 1}");
-        game.Run("click SlotHolster");
+        Play.Put(game, "AxeBronze", "SlotHolster");
+        return game;
+    }
+
+    [Fact]
+    public void J17_the_hide_key_swaps_with_weapon_2_unless_an_own_key_is_bound()
+    {
+        var game = SwordInHandAxeInWeapon2();
         game.Run("inventory close");
         game.Run("key R");
         Assert.True(Play.Item("AxeBronze").m_equipped);
@@ -130,12 +136,7 @@ public class WearingTests
     [Fact]
     public void J18_the_weapon_2_item_is_drawn_on_the_back_only_with_ShowWeapon2OnBody()
     {
-        var game = Play.New();
-        game.Run("give SwordBronze");
-        game.Run("give AxeBronze");
-        game.Run("inventory open");
-        game.Run($"drag {Play.Item("AxeBronze").m_gridPos.x + 1} {Play.Item("AxeBronze").m_gridPos.y + 1}");
-        game.Run("click SlotHolster");
+        var game = SwordInHandAxeInWeapon2();
         game.Run("give HelmetLeather");
         Assert.Contains("rightBack AxeBronze", game.Run("show equipped"));
         game.Run("config \"3 - Behaviour\" ShowWeapon2OnBody false");
