@@ -152,8 +152,15 @@ public class LooksTests
         Assert.True(Play.Item("SwordGlowing").m_customData.ContainsKey("BraneNo.Shine"));
 
         game.Run("click GLOW");
-        game.Run("slide PickerSlider#2 40");
+        game.Run("slide PickerSlider#2 41");
+        game.Run("slide PickerSlider#3 50");
         game.Run("frames 5");
+        foreach (Color drawn in new[] { model.transform.Find("fx").GetComponent<ParticleSystem>().main.startColor.color, model.GetComponentInChildren<Light>().color })
+        {
+            Color.RGBToHSV(drawn, out _, out float s, out float v);
+            Assert.Equal(0.41f, s, 0.02f);
+            Assert.Equal(0.5f, v, 0.02f);
+        }
         game.Run("click SAVE");
         string glow = Play.Item("SwordGlowing").m_customData["BraneNo.Glow"];
         Assert.Equal(3, glow.Split(':').Length);

@@ -43,9 +43,13 @@ public class SyncTests
         game.Run("other-player wear ArmorLeatherChest");
         game.Run("other-player wear SwordGlowing");
         Assert.Equal("other player: drawn: right SwordGlowing, chest ArmorLeatherChest\n", game.Run("show other"));
-        game.Run("other-player colors \"1;Chest=#3677D9;R=~120~\"");
+        game.Run("other-player colors \"1;Chest=#3677D9;R=~120:41:50~\"");
         game.Run("frames 12");
         Assert.Contains("right SwordGlowing (glow), chest ArmorLeatherChest (dyed), body chest (dyed)", game.Run("show other"));
+        Player other = Player.GetAllPlayers().Single(p => p != Player.m_localPlayer);
+        Color.RGBToHSV(other.GetComponent<VisEquipment>().Models("right")[0].GetComponentInChildren<ParticleSystem>().main.startColor.color, out _, out float saturation, out float brightness);
+        Assert.Equal(0.41f, saturation, 0.01f);
+        Assert.Equal(0.5f, brightness, 0.01f);
         game.Run("other-player wear ArmorBronzeChest");
         Assert.Contains("chest ArmorBronzeChest (dyed)", game.Run("show other"));
         game.Run("config \"4 - UI\" ShowOthersColors false");

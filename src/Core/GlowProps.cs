@@ -7,7 +7,8 @@ namespace BraneNo.Core
 {
     /// <summary>
     /// A colour choice for an item: unset, white, or a hue in degrees from 0 to 359, toned or not
-    /// with its own saturation and brightness (0 to 100).
+    /// with its own saturation and brightness (0 to 100). A toned colour is drawn at its own
+    /// saturation, with the source's brightness scaled by its own.
     /// </summary>
     internal struct GlowValue
     {
@@ -52,8 +53,8 @@ namespace BraneNo.Core
             // white turns a blue glow into a grey of the same brightness.
             if (s < 0.12f || v <= 0f) return c;
             // hdr keeps values above 1, so an emissive colour keeps its intensity through the
-            // re-hue.
-            var rgb = Color.HSVToRGB(White ? 0f : Hue / 360f, White ? 0f : s, v, hdr: true);
+            // re-hue, relative to its source when toned.
+            var rgb = Color.HSVToRGB(White ? 0f : Hue / 360f, White ? 0f : Toned ? Sat / 100f : s, Toned ? v * Val / 100f : v, hdr: true);
             rgb.a = c.a;
             return rgb;
         }
