@@ -191,6 +191,15 @@ public class SlotTests
     }
 
     [Fact]
+    public void J21_place_stacks_without_a_message_returns_the_number_moved()
+    {
+        var game = Play.New();
+        game.Run("chest add Wood 30");
+        game.Run("give Wood 7");
+        Assert.Equal(7, GameHost.Chest.GetInventory().StackAll(Player.m_localPlayer.GetInventory(), false));
+    }
+
+    [Fact]
     public void J22_gear_stored_in_another_set_that_may_not_teleport_makes_the_inventory_not_teleportable()
     {
         var game = Play.New();

@@ -238,9 +238,9 @@ namespace BraneNo.Patches
             if (!Topology.IsLocalInventory(fromInventory) || !GearholdState.IsReady(player))
                 return true;
             var grid = Topology.GridRows(player);
-            // The target count is taken before the loop so the message can report how many items
-            // moved.
-            var before = message ? __instance.CountItems(null) : 0;
+            // The target count is taken before the loop so the result and the message report how
+            // many items moved.
+            var before = __instance.CountItems(null);
             foreach (var item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
             {
                 if (item.m_gridPos.y >= grid)

@@ -390,7 +390,7 @@ namespace BraneNo.UI
             image.raycastTarget = false;
 
             AddTooltip(gui, button.gameObject, "Looks & colors",
-                "Change how your armour and shield look and dye them.\n(Also: right-click an armour slot.)");
+                "Change how your armour and shield look and dye them.\n(Also: Shift+right-click an armour slot.)");
         }
 
         /// <summary>Plain-language hover descriptions, borrowed from the game's
