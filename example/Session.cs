@@ -152,9 +152,20 @@ namespace Example
                     else { s_removed.Remove(prefab); ObjectDB.instance.m_items.Add(prefab); }
                     break;
                 case "othermod":
-                    player.GetInventory().SetHeight(int.Parse(w[2]));
-                    Write("another mod set the inventory height to " + w[2]);
+                    if (w[1] == "rows") player.SetInventorySize(int.Parse(w[2]));
+                    else player.GetInventory().SetHeight(int.Parse(w[2]));
+                    Write("another mod set the inventory " + w[1] + " to " + w[2]);
                     Frames.Run();
+                    break;
+                case "state":
+                    SetState(player, w[1], w[2] == "on");
+                    Frames.Run();
+                    break;
+                case "world":
+                    ZoneSystem.instance.SetGlobalKey((GlobalKeys)Enum.Parse(typeof(GlobalKeys), w[2], true), w[3] == "on");
+                    break;
+                case "learn":
+                    player.AddKnownRecipe(ObjectDB.instance.GetRecipe(w[1]) ?? throw new ArgumentException("no recipe makes " + w[1]));
                     break;
                 case "type":
                     GameObject field = Find(w[1]);
@@ -211,6 +222,28 @@ namespace Example
                     break;
                 default:
                     throw new ArgumentException("unknown command " + w[0]);
+            }
+        }
+
+        /// <summary>What the player is doing, or which of the game's screens is open, as the game would have it.</summary>
+        private static void SetState(Player player, string state, bool on)
+        {
+            switch (state)
+            {
+                case "swimming": player.m_swimming = on; player.m_onGround = !on; break;
+                case "attacking": player.m_attacking = on; break;
+                case "dodging": player.m_dodging = on; break;
+                case "teleporting": player.m_teleporting = on; break;
+                case "cutscene": player.m_inCutscene = on; break;
+                case "queued": player.SetActionQueued(on); break;
+                case "chat": Chat.instance.m_focused = on; break;
+                case "console": Console.s_visible = on; break;
+                case "menu": Menu.s_visible = on; break;
+                case "map": Minimap.s_open = on; break;
+                case "text": TextInput.s_visible = on; break;
+                case "store": StoreGui.s_visible = on; break;
+                case "build": Hud.s_pieceSelectionVisible = on; break;
+                default: throw new ArgumentException("no state " + state);
             }
         }
 

@@ -12,14 +12,16 @@ public class Character : MonoBehaviour
     protected readonly SEMan m_seman = new SEMan();
     public float m_health = 100f;
     public HitData.DamageModifiers m_damageModifiers;
+    /// <summary>Host side: what the character is doing (the game's animation and physics decide it).</summary>
+    public bool m_attacking, m_dodging, m_swimming, m_teleporting, m_inCutscene, m_onGround = true;
 
     public bool IsDead() => m_health <= 0f;
-    public virtual bool InAttack() => false;
-    public virtual bool InDodge() => false;
-    public bool IsOnGround() => true;
-    public bool IsSwimming() => false;
-    public virtual bool IsTeleporting() => false;
-    public virtual bool InCutscene() => false;
+    public virtual bool InAttack() => m_attacking;
+    public virtual bool InDodge() => m_dodging;
+    public bool IsOnGround() => m_onGround;
+    public bool IsSwimming() => m_swimming;
+    public virtual bool IsTeleporting() => m_teleporting;
+    public virtual bool InCutscene() => m_inCutscene;
     public SEMan GetSEMan() => m_seman;
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => m_damageModifiers;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -301,7 +303,16 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
     public void AddUniqueKeyValue(string key, string value) => m_uniqueKeyValues[key] = value;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
+    /// <summary>The game teaches the player a recipe (known by the name of the item it makes).</summary>
+    public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_actionQueue.Any(a => a.m_item == item);
+
+    /// <summary>Host side: an action waits in the player's queue (on), or the queue has run (off).</summary>
+    public void SetActionQueued(bool queued)
+    {
+        m_actionQueue.Clear();
+        if (queued) m_actionQueue.Add(new MinorActionData());
+    }
     public bool IsTeleportable() => m_inventory.IsTeleportable();
 
     protected override GameObject GetHoverObject() => m_hovering;

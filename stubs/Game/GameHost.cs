@@ -40,6 +40,7 @@ public static class GameHost
             Game.instance = s_world.AddComponent<Game>();
             ZoneSystem.instance = s_world.AddComponent<ZoneSystem>();
             MessageHud.instance = s_world.AddComponent<MessageHud>();
+            Chat.instance = s_world.AddComponent<Chat>();
             EventSystem.current = s_world.AddComponent<EventSystem>();
             StoreGui.instance = s_world.AddComponent<StoreGui>();
             foreach (var (key, text) in s_words) Localization.instance.AddWord(key, text);

@@ -256,8 +256,10 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_rootObject;
+    /// <summary>Host side: the build menu is open.</summary>
+    public static bool s_pieceSelectionVisible;
     private void Awake() => instance = this;
-    public static bool IsPieceSelectionVisible() => false;
+    public static bool IsPieceSelectionVisible() => s_pieceSelectionVisible;
 }
 
 /// <summary>The HUD's row of the first inventory row's items, with their keys 1-8.</summary>

@@ -74,7 +74,7 @@ internal static class Prefabs
         var recipes = new List<Recipe>();
         foreach (var (item, wood, amount) in new[]
         {
-            ("HelmetLeather", 2, 1), ("HelmetBronze", 4, 1), ("ArmorLeatherChest", 3, 1), ("ArmorLeatherLegs", 3, 1), ("CapeDeerHide", 2, 1),
+            ("HelmetLeather", 2, 1), ("HelmetBronze", 4, 1), ("ArmorLeatherChest", 3, 1), ("ArmorBronzeChest", 5, 1), ("ArmorLeatherLegs", 3, 1), ("CapeDeerHide", 2, 1),
             ("SwordBronze", 2, 1), ("AxeBronze", 2, 1), ("ShieldWood", 4, 1), ("Bow", 3, 1), ("ArrowWood", 1, 20), ("TrinketBronzeHealth", 2, 1),
         })
         {

@@ -75,6 +75,13 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+
+    /// <summary>Host side: the world key is set (on) or removed (off).</summary>
+    public void SetGlobalKey(GlobalKeys key, bool on)
+    {
+        if (on) m_globalKeys.Add(key);
+        else m_globalKeys.Remove(key);
+    }
 }
 
 /// <summary>The shared data of one network object. Every peer sees the same ZDO of an object.</summary>
