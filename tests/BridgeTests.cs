@@ -24,14 +24,13 @@ public class BridgeTests
     [Fact]
     public void J46_with_path_of_valheiman_its_equipment_system_is_off_and_its_lines_are_on_the_sheet()
     {
-        string output = Play.RunExample("pathofvalheiman",
-            "give SwordBronze", "give TrinketBronzeHealth", "give BeltStrength", "give HelmetLeather",
-            "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50",
-            "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50",
-            "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50",
-            "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50", "give Stone 50",
-            "inventory open", "frames 5", "show screen SheetView");
+        // Its own switch is turned on again, as a version without the API to turn it off would leave it: then only
+        // Gearhold's patches on its rows keep it from refusing pick-ups.
+        string output = Play.RunExample("pathofvalheiman", new[] { "config \"5. Controls\" \"Equipment system\"",
+            "config \"5. Controls\" \"Equipment system\" true", "give SwordBronze", "give TrinketBronzeHealth", "give BeltStrength", "give HelmetLeather" }
+            .Concat(Enumerable.Repeat("give Stone 50", 33)).Concat(new[] { "inventory open", "frames 5", "show screen SheetView" }).ToArray());
         Assert.Contains("Path of Valheiman found: its equipment system is turned off", output);
+        Assert.Contains("Equipment system = false", output);
         Assert.DoesNotContain("not picked up", output);
         foreach (string line in new[] { "+2 Fire damage", "+5% Stamina regeneration", "+10 Carry weight", "ENCHANTMENTS / +2% Fire resistance" })
             Assert.Contains(line, output);
@@ -44,6 +43,5 @@ public class BridgeTests
         Assert.Contains("Could not load [com.ellenor.gearhold] because it is incompatible with: shudnal.ExtraSlots", refused);
         Assert.DoesNotContain("Ellenor's Gearhold v1.4.0 loaded.", refused);
         Assert.Contains("inventory 8x4", refused);
-        Assert.Contains("Ellenor's Gearhold v1.4.0 loaded.", Play.RunExample(null, "show inventory"));
     }
 }

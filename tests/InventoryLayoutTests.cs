@@ -18,4 +18,14 @@ public class InventoryLayoutTests
         Assert.Contains("Gearhold: rows not changed – row 8–9 still holds items", refused);
         Assert.Contains("9 grid rows", game.Run("show inventory"));
     }
+
+    [Fact]
+    public void J1_rows_an_inventory_mod_sells_are_added_to_the_grid_and_kept_after_a_relog()
+    {
+        var game = Play.New();
+        game.Run("othermod rows 6");
+        Assert.Contains("9 grid rows", game.Run("show inventory"));
+        game.Run("relog");
+        Assert.Contains("9 grid rows", game.Run("show inventory"));
+    }
 }

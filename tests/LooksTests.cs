@@ -75,6 +75,21 @@ public class LooksTests
         game.Run("click \"SORT: NAME\"");
         Assert.Equal(new[] { "HelmetLeather", "HelmetLeather", "HelmetBronze" }, LookGrid(game));
         game.Run("click \"SORT: POWER\"");
+        Assert.Equal(new[] { "HelmetLeather", "HelmetBronze", "HelmetLeather" }, LookGrid(game));
+    }
+
+    [Fact]
+    public void J33_the_look_of_a_known_recipe_is_offered_without_being_unlocked()
+    {
+        var game = Play.New();
+        game.Run("give ArmorLeatherChest");
+        game.Run("learn ArmorBronzeChest");
+        game.Run("inventory open");
+        game.Run("click SlotChest shift-right");
+        game.Run("click \"Bronze plate cuirass\"");
+        Assert.Equal("ArmorBronzeChest".GetStableHashCode(), Vis.CurrentHash("chest"));
+        game.Run("frames 45");
+        Assert.DoesNotContain("BraneNo.Looks =", game.Run("show data"));
     }
 
     /// <summary>The icons of the look grid in screen order: the original, then the looks on offer.</summary>
@@ -170,6 +185,21 @@ public class LooksTests
         game.Run("click \"Cell 1,1\" alt-right");
         UnityEngine.UI.Slider saturation = Play.OnScreen("Content").GetComponentsInChildren<UnityEngine.UI.Slider>()[1];
         Assert.Equal(int.Parse(glow.Split(':')[1]), saturation.value, 0.5);
+    }
+
+    [Fact]
+    public void J36_a_stored_glow_reads_back_as_a_hue_a_toned_colour_white_or_nothing()
+    {
+        var game = Play.New();
+        game.Run("give SwordGlowing");
+        foreach (var (text, drawn) in new[] { ("120", Color.HSVToRGB(1 / 3f, 0.9f, 1f)), ("120:41:50", Color.HSVToRGB(1 / 3f, 0.41f, 0.5f)),
+            ("white", Color.white), ("no number", new Color(1f, 0.45f, 0.1f)) })
+        {
+            Play.Item("SwordGlowing").m_customData["BraneNo.Glow"] = text;
+            game.Run("relog");
+            game.Run("frames 5");
+            Assert.Equal(drawn.ToString(), Vis.Models("right")[0].GetComponentInChildren<ParticleSystem>().main.startColor.color.ToString());
+        }
     }
 
     [Fact]

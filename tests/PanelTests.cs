@@ -142,15 +142,17 @@ public class PanelTests
     }
 
     [Fact]
-    public void J42_a_layout_file_moves_a_part_on_the_next_panel_build()
+    public void J42_a_layout_file_moves_parts_on_the_next_panel_build_keeping_what_it_leaves_out_or_cannot_read()
     {
         var game = Play.New();
-        File.WriteAllText(Path.Combine(Play.ConfigPath, "BraneNo.layout.json"), "{ \"Kopf\": { \"x\": 120, \"y\": 300 } }");
+        File.WriteAllText(Path.Combine(Play.ConfigPath, "BraneNo.layout.json"),
+            "{ \"Kopf\": { \"x\": 120, \"y\": 300 }, \"Beine\": { \"x\": 90 }, \"Brust\": { \"x\": 1.2.3 } }");
         try
         {
-            game.Run("relog");
-            game.Run("inventory open");
+            Assert.Contains("Gearhold: layout file ignored", game.Run("relog") + game.Run("inventory open"));
             Assert.Equal(new Vector2(120, -300), ((RectTransform)Play.OnScreen("SlotHelmet").transform).anchoredPosition);
+            Assert.Equal(new Vector2(90, -354), ((RectTransform)Play.OnScreen("SlotLegs").transform).anchoredPosition);
+            Assert.Equal(new Vector2(58, -266), ((RectTransform)Play.OnScreen("SlotChest").transform).anchoredPosition);
         }
         finally { File.Delete(Path.Combine(Play.ConfigPath, "BraneNo.layout.json")); }
     }

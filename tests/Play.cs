@@ -14,12 +14,13 @@ internal static class Play
 
     static Play() => System.AppDomain.CurrentDomain.ProcessExit += (_, __) => Directory.Delete(s_config, true);
 
+    /// <summary>A command that fails (the example prints "error: …" and goes on) fails the test.</summary>
     internal static Session New()
     {
         foreach (ConfigEntryBase entry in Chainloader.PluginInfos.Values.SelectMany(p => p.Instance.Config.Entries))
             entry.BoxedValue = entry.DefaultValue;
         if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-        return new Session(s_config);
+        return new Session(s_config, null, line => Assert.False(line.StartsWith("error: "), line));
     }
 
     internal static string ConfigPath => s_config;
@@ -38,6 +39,7 @@ internal static class Play
         process.StandardInput.Close();
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
+        Assert.DoesNotMatch("(?m)^error: ", output);
         return output;
     }
 

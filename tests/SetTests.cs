@@ -33,13 +33,30 @@ public class SetTests
         foreach (int set in new[] { 2, 3, 1 })
             Assert.Contains($"Set {set} active", game.Run("key F3"));
 
-        game.Run("give Wood 5");
         game.Run("inventory open");
         game.Run("click SetTab2");
         Assert.Contains("SetTab2 [button, not clickable]", game.Run("show screen BraneNoPanel"));
-        game.Run("drag 1 7");
-        Assert.Contains("Put down the item you are holding first", game.Run("click SetTab1"));
         Assert.Contains("a=1;", game.Run("show data"));
+    }
+
+    [Fact]
+    public void J23_a_set_switch_is_refused_while_swimming_attacking_an_action_is_queued_or_an_item_is_held()
+    {
+        var game = Play.New();
+        game.Run("config \"2 - Hotkeys\" Set2 F2");
+        foreach (var (state, refusal) in new[] { ("swimming", "Can't switch sets while swimming"), ("attacking", "Can't switch sets while attacking"),
+            ("queued", "Wait until your gear is equipped") })
+        {
+            game.Run($"state {state} on");
+            Assert.Contains(refusal, game.Run("key F2"));
+            game.Run($"state {state} off");
+        }
+        game.Run("give Wood 5");
+        game.Run("inventory open");
+        game.Run("drag 1 7");
+        Assert.Contains("Put down the item you are holding first", game.Run("click SetTab2"));
+        game.Run("drag 1 7");
+        Assert.Contains("Set 2 active", game.Run("click SetTab2"));
     }
 
     [Fact]

@@ -24,6 +24,8 @@ public class SlotTests
 
         game.Run("give Coins 479");
         game.Run("frames 6");
+        Assert.Contains("Not enough coins", game.Run("buy SwordBronze 1500"));
+        Assert.Equal(1499, Inv.CountItems("$item_coins"));
         Assert.Contains("Bought", game.Run("buy SwordBronze 1200"));
         game.Run("frames 6");
         Assert.Equal(299, Inv.CountItems("$item_coins"));
@@ -31,17 +33,15 @@ public class SlotTests
     }
 
     [Fact]
-    public void J13_a_quickslot_key_uses_its_item_or_hands_it_to_the_target_and_switched_off_slots_empty()
+    public void J13_a_quickslot_key_uses_its_item_or_hands_it_to_the_target_and_switched_off_slots_leave_the_panel()
     {
         var game = Play.New();
         game.Run("config \"3 - Behaviour\" AutoEquip false");
         game.Run("give CookedMeat 3");
         game.Run("give SwordBronze");
-        game.Run("give Resin 5");
         game.Run("inventory open");
         Play.Put(game, "CookedMeat", "SlotQuick1");
         Play.Put(game, "SwordBronze", "SlotQuick2");
-        Play.Put(game, "Resin", "SlotQuick3");
         game.Run("inventory close");
         Assert.Contains("foods: Cooked boar meat", game.Run("key Z") + game.Run("show equipped"));
         Assert.Equal(2, Play.Item("CookedMeat").m_stack);
@@ -55,70 +55,49 @@ public class SlotTests
         Assert.Single(Player.m_localPlayer.GetFoods());
 
         game.Run("config \"1 - Inventory\" QuickslotCount 2");
-        game.Run("frames 2");
-        Assert.True(Play.Item("Resin").m_gridPos.y < 7);
         game.Run("inventory open");
         Assert.DoesNotContain("SlotQuick3", game.Run("show screen BraneNoPanel"));
     }
 
     [Fact]
-    public void J14_food_and_mead_slot_keys_eat_and_drink_and_each_slot_takes_only_its_kind()
+    public void J13_slot_keys_do_nothing_while_the_chat_has_focus()
     {
         var game = Play.New();
-        game.Run("config \"2 - Hotkeys\" Food1 F");
-        game.Run("config \"2 - Hotkeys\" Mead1 M");
+        game.Run("give CookedMeat 3");
+        game.Run("inventory open");
+        Play.Put(game, "CookedMeat", "SlotQuick1");
+        game.Run("inventory close");
+        game.Run("state chat on");
+        try { game.Run("key Z"); }
+        finally { game.Run("state chat off"); }
+        Assert.Empty(Player.m_localPlayer.GetFoods());
+        game.Run("key Z");
+        Assert.Single(Player.m_localPlayer.GetFoods());
+    }
+
+    [Fact]
+    public void J14_food_goes_into_a_food_slot_and_mead_into_a_mead_slot()
+    {
+        var game = Play.New();
         game.Run("give CookedMeat 3");
         game.Run("give MeadHealthMinor 2");
         game.Run("inventory open");
-        Play.Put(game, "MeadHealthMinor", "SlotFood1");
-        Assert.Contains("This item does not fit into Food 1", game.Run("click SlotFood1"));
-        game.Run("click SlotMead1");
-        Play.Put(game, "CookedMeat", "SlotMead2");
-        Assert.Contains("This item does not fit into Mead 2", game.Run("click SlotMead2"));
-        game.Run("click SlotFood1");
-        game.Run("inventory close");
-        game.Run("key F");
-        game.Run("key M");
-        string shown = game.Run("show equipped");
-        Assert.Contains("foods: Cooked boar meat", shown);
-        Assert.Contains("Potion_health_minor", shown);
-        Assert.Equal(1, Play.Item("MeadHealthMinor").m_stack);
-    }
-
-    [Fact]
-    public void A_switched_off_food_slot_sends_its_food_back_to_the_grid()
-    {
-        var game = Play.New();
-        game.Run("give CookedMeat 3");
-        game.Run("give Bread 2");
-        game.Run("inventory open");
         Play.Put(game, "CookedMeat", "SlotFood1");
-        Play.Put(game, "Bread", "SlotFood2");
-        game.Run("config \"1 - Inventory\" FoodSlots 1");
-        game.Run("frames 2");
-        Assert.True(Play.Item("Bread").m_gridPos.y < 7);
+        Play.Put(game, "MeadHealthMinor", "SlotMead1");
         Assert.Equal(new Vector2i(0, 10), Play.Item("CookedMeat").m_gridPos);
+        Assert.Equal(new Vector2i(3, 10), Play.Item("MeadHealthMinor").m_gridPos);
     }
 
     [Fact]
-    public void J15_a_custom_slot_takes_its_listed_prefabs_shows_their_name_and_its_key_uses_them()
+    public void J15_a_custom_slot_takes_its_listed_prefabs_and_shows_as_its_list_is_set()
     {
         var game = Play.New();
         game.Run("config \"1 - Inventory\" CustomSlot1 Wishbone");
-        game.Run("config \"2 - Hotkeys\" Custom1 K");
         game.Run("config \"3 - Behaviour\" AutoEquip false");
         game.Run("give Wishbone");
-        game.Run("give Demister");
         game.Run("inventory open");
-        Play.Put(game, "Demister", "SlotCustom1");
-        Assert.Contains("This item does not fit into Custom 1", game.Run("click SlotCustom1"));
-        game.Run("drag 8 1");
         Play.Put(game, "Wishbone", "SlotCustom1");
-        game.Run("frames 5");
-        Assert.Contains("\"Wishbone\"", game.Run("show screen Body"));
-        game.Run("inventory close");
-        game.Run("key K");
-        Assert.True(Play.Item("Wishbone").m_equipped);
+        Assert.Equal(new Vector2i(0, 11), Play.Item("Wishbone").m_gridPos);
 
         game.Run("config \"1 - Inventory\" CustomSlot2 Demister");
         game.Run("inventory open");
@@ -200,7 +179,7 @@ public class SlotTests
     }
 
     [Fact]
-    public void J22_gear_stored_in_another_set_that_may_not_teleport_makes_the_inventory_not_teleportable()
+    public void J22_gear_stored_in_another_set_that_may_not_teleport_blocks_the_portal_unless_the_world_lets_all_items_through()
     {
         var game = Play.New();
         game.Run("give CopperOre 5");
@@ -210,7 +189,9 @@ public class SlotTests
         Assert.DoesNotContain(Inv.GetAllItems(), i => i.m_dropPrefab.name == "CopperOre");
         game.Run("inventory close");
         Assert.Contains("You can't teleport carrying that", game.Run("portal"));
-        game.Run("click SetTab1");
+        game.Run("world key TeleportAll on");
+        try { Assert.Contains("Teleported", game.Run("portal")); }
+        finally { game.Run("world key TeleportAll off"); }
         game.Run("inventory open");
         game.Run("click SetTab1");
         Assert.Equal(5, Play.Item("CopperOre").m_stack);

@@ -59,6 +59,25 @@ public class SyncTests
     }
 
     [Fact]
+    public void J40_a_colour_string_of_another_version_or_a_malformed_one_leaves_the_gear_plain()
+    {
+        var game = Play.New();
+        game.Run("other-player join");
+        game.Run("other-player wear ArmorLeatherChest");
+        game.Run("other-player wear SwordGlowing");
+        try
+        {
+            foreach (string colors in new[] { "2;Chest=#3677D9;R=~120~", "1;Chest=#36ZZD9;R=~120" })
+            {
+                game.Run($"other-player colors \"{colors}\"");
+                game.Run("frames 12");
+                Assert.Equal("other player: drawn: right SwordGlowing, chest ArmorLeatherChest\n", game.Run("show other"));
+            }
+        }
+        finally { game.Run("other-player leave"); }
+    }
+
+    [Fact]
     public void J41_new_dye_and_zone_numbers_are_picked_up_within_a_second_and_redraw_the_dyes()
     {
         var game = RedChest();

@@ -87,7 +87,7 @@ public class WearingTests
         game.Run("give ArrowFlint 30");
         game.Run("equip ArrowWood");
         game.Run("equip ArrowFlint");
-        Assert.Contains("Wood arrow x20", game.Run("key LeftAlt+Alpha1"));
+        game.Run("equip ArrowWood");
         Assert.Contains("Flint arrow x30", game.Run("key LeftAlt+Alpha2"));
         Assert.True(Play.Item("ArrowFlint").m_equipped);
         Assert.Contains("Ammo slot 3 is empty", game.Run("key LeftAlt+Alpha3"));

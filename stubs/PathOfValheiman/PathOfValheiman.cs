@@ -1,5 +1,6 @@
 // Stand-in for the Path of Valheiman mod: item implicits and affixes worked out from the item, and an equipment
-// system of its own that keeps the rows past the first four for its gear until it is turned off.
+// system of its own that keeps the rows past the first four for its gear until it is turned off (by its setting, or
+// by another mod through its API).
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -17,6 +18,7 @@ namespace PathOfValheiman
         private void Awake()
         {
             Log = Logger;
+            Valheiman.Api.Equipment.Setting = Config.Bind("5. Controls", "Equipment system", true, "Gear goes into the rows past the first four.");
             m_harmony = new Harmony("treextr.pathofvalheiman");
             m_harmony.PatchAll(typeof(PathOfValheimanPlugin).Assembly);
         }
@@ -63,12 +65,13 @@ namespace Valheiman.Api
 
     public static class Equipment
     {
-        public static bool Enabled { get; private set; } = true;
+        internal static BepInEx.Configuration.ConfigEntry<bool> Setting;
+        public static bool Enabled => Setting.Value;
 
         /// <summary>Another mod takes over the equipment rows.</summary>
         public static void TurnOff(string by)
         {
-            Enabled = false;
+            Setting.Value = false;
             PathOfValheiman.PathOfValheimanPlugin.Log.LogInfo("Equipment system turned off by " + by);
         }
     }
@@ -81,14 +84,16 @@ namespace PassiveTree.Gear
         /// <summary>Whether the rows past the first four of this inventory are Path of Valheiman's gear rows.</summary>
         public static bool HoldsOurRows(Inventory inventory) => Valheiman.Api.Equipment.Enabled && inventory.GetHeight() > 4;
 
-        /// <summary>The gear rows are no room for loot: only the first four rows count as free.</summary>
-        [HarmonyPatch(typeof(Inventory), nameof(Inventory.GetEmptySlots))]
+        /// <summary>The gear rows are no room for loot: once the loot (all but the gear worn) fills as many cells as the
+        /// first four rows hold, nothing more is picked up.</summary>
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.Pickup))]
         public static class GameRows
         {
-            public static bool Prefix(Inventory __instance, ref int __result)
+            public static bool Prefix(Humanoid __instance, ref bool __result)
             {
-                if (!HoldsOurRows(__instance)) return true;
-                __result = 4 * __instance.GetWidth() - __instance.GetAllItems().Count(i => i.m_gridPos.y < 4);
+                Inventory inventory = __instance.GetInventory();
+                if (!HoldsOurRows(inventory) || inventory.GetAllItems().Count(i => !i.m_equipped) < 4 * inventory.GetWidth()) return true;
+                __result = false;
                 return false;
             }
         }
