@@ -313,6 +313,7 @@ public class Player : Humanoid
         m_actionQueue.Clear();
         if (queued) m_actionQueue.Add(new MinorActionData());
     }
+
     public bool IsTeleportable() => m_inventory.IsTeleportable();
 
     protected override GameObject GetHoverObject() => m_hovering;
