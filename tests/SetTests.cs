@@ -154,8 +154,8 @@ public class SetTests
     public void J2_a_height_changed_by_another_mod_is_set_back_unless_an_item_would_be_cut_off()
     {
         var game = Play.New();
-        game.Run("othermod height 20");
-        Assert.Contains("Gearhold sets it back to 13", game.Run("frames 21"));
+        // The once-a-second check may fall in the command's own frame, so both outputs are read.
+        Assert.Contains("Gearhold sets it back to 13", game.Run("othermod height 20") + game.Run("frames 21"));
         Assert.Equal(13, Inv.GetHeight());
 
         game.Run("give Wood 5");

@@ -121,7 +121,10 @@ public class SlotTests
         game.Run("frames 40");
         Assert.Empty(Player.m_localPlayer.GetFoods());
         game.Run("inventory close");
-        game.Run("frames 21");
+        // Steps to the first meal, then checks that nothing more is eaten within the second after it.
+        for (int i = 0; i < 21 && Player.m_localPlayer.GetFoods().Count == 0; i++) game.Run("frames 1");
+        Assert.Equal(new[] { "$item_cookedmeat" }, Player.m_localPlayer.GetFoods().Select(f => f.m_name));
+        game.Run("frames 19");
         Assert.Equal(new[] { "$item_cookedmeat" }, Player.m_localPlayer.GetFoods().Select(f => f.m_name));
         game.Run("frames 45");
         Assert.Equal(new[] { "$item_cookedmeat", "$item_raspberries", "$item_bread" }, Player.m_localPlayer.GetFoods().Select(f => f.m_name));
