@@ -86,11 +86,12 @@ public class SyncTests
         try
         {
             game.Run("file write BraneNo.dye.json \"{ \\\"valMax\\\": 2 }\"");
-            Assert.Contains("Gearhold dye numbers loaded from BraneNo.dye.json", game.Run("frames 21"));
+            // The once-a-second file check rides on the half-second colour sync, so it can come 31 frames apart.
+            Assert.Contains("Gearhold dye numbers loaded from BraneNo.dye.json", game.Run("frames 31"));
             Assert.NotSame(before, Drawn(Player.m_localPlayer, "chest"));
 
             game.Run("file write BraneNo.zones.json \"{ \\\"ArmorLeatherChest_body_d\\\": { \\\"maxZones\\\": 2 } }\"");
-            game.Run("frames 21");
+            game.Run("frames 31");
             game.Run("inventory open");
             game.Run("click SlotChest shift-right");
             string menu = game.Run("show screen Menu");
@@ -101,7 +102,7 @@ public class SyncTests
         {
             game.Run("file delete BraneNo.dye.json");
             game.Run("file delete BraneNo.zones.json");
-            game.Run("frames 21");
+            game.Run("frames 31");
         }
     }
 
