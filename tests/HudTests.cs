@@ -56,6 +56,15 @@ public class HudTests
         Assert.Contains("FoodBarScale = 1.5", game.Run("config \"4 - UI\" FoodBarScale"));
         game.Run("click RESET");
         Assert.Contains("FoodBarScale = 0.75", game.Run("config \"4 - UI\" FoodBarScale"));
+        // A smaller HUD narrows the sliders; the food bar's -700 is not clamped into the mead bar.
+        var hud = (RectTransform)Hud.instance.m_rootObject.transform;
+        hud.sizeDelta = new Vector2(1000, 1080);
+        try
+        {
+            game.Run("click MEAD");
+            Assert.Contains("MeadBarX = 380", game.Run("config \"4 - UI\" MeadBarX"));
+        }
+        finally { hud.sizeDelta = new Vector2(1920, 1080); }
         game.Run("click DONE");
         Assert.DoesNotContain("BraneNoBarPosition", game.Run("show screen"));
     }

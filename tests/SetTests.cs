@@ -94,6 +94,8 @@ public class SetTests
             Assert.Contains("1 items of this set wait for their mod to return", game.Run("show screen BraneNoPanel"));
         }
         finally { game.Run("prefab add Wishbone"); }
+        game.Run("frames 6");
+        Assert.DoesNotContain("wait for their mod", game.Run("show screen BraneNoPanel"));
         game.Run("relog");
         Assert.Equal("Wishbone", Play.ItemAt(utility.x, utility.y).m_dropPrefab.name);
     }

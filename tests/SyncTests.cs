@@ -59,6 +59,18 @@ public class SyncTests
     }
 
     [Fact]
+    public void J40_another_players_shield_keeps_its_dye_from_the_colour_string()
+    {
+        var game = Play.New();
+        game.Run("other-player join");
+        game.Run("other-player wear ShieldWood");
+        game.Run("other-player colors \"1;Shield=#3677D9\"");
+        game.Run("frames 12");
+        try { Assert.Equal("other player: drawn: left ShieldWood (dyed)\n", game.Run("show other")); }
+        finally { game.Run("other-player leave"); }
+    }
+
+    [Fact]
     public void J40_a_colour_string_of_another_version_or_a_malformed_one_leaves_the_gear_plain()
     {
         var game = Play.New();

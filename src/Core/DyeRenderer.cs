@@ -340,12 +340,12 @@ internal static class DyeRenderer {
         // The held and sheathed items: from the synced record when there is one, else by what is equipped.
         ColorSync.Record record;
         // Record slots 0 to 3 map to right, left, right back and left back. With no zones given,
-        // each model's own textures set the zones.
+        // each model's own textures set the zones. A shield keeps the shield dye given above.
         if (ColorSync.TryGet(player, out record)) {
             DyeWeaponCore(s_right(vis), record.Weapon(0).Dyes, null);
-            DyeWeaponCore(s_left(vis), record.Weapon(1).Dyes, null);
+            if (!IsShield(s_leftHash(vis))) DyeWeaponCore(s_left(vis), record.Weapon(1).Dyes, null);
             DyeWeaponCore(s_rightBack(vis), record.Weapon(2).Dyes, null);
-            DyeWeaponCore(s_leftBack(vis), record.Weapon(3).Dyes, null);
+            if (!IsShield(s_leftBackHash(vis))) DyeWeaponCore(s_leftBack(vis), record.Weapon(3).Dyes, null);
         } else {
             ItemDrop.ItemData one = Access.LeftItem(player);
             ItemDrop.ItemData sheathed = Equipment.ItemIn(player, GearSlot.Holster);
@@ -527,7 +527,7 @@ internal static class DyeRenderer {
         // 0.5 and 0.5 * 2 / 2 = 0.5. For a saturation range of 0..2, +50 gives 0.5 * 2 = 1.0,
         // while -50 gives 0.5 * 0 = 0, because a lower limit of 0 leaves nothing to go below.
         int p = shader.FindPropertyIndex(property);
-        Vector2 range = p >= 0 ? shader.GetPropertyRangeLimits(p) : new Vector2(-1f, 1f);
+        Vector2 range = p >= 0 && shader.GetPropertyType(p) == UnityEngine.Rendering.ShaderPropertyType.Range ? shader.GetPropertyRangeLimits(p) : new Vector2(-1f, 1f);
         if (hue) return amount * (range.y - range.x) / 2f;
         return amount >= 0f ? amount * range.y : -amount * range.x;
     }

@@ -423,7 +423,7 @@ namespace BraneNo.Core
                     continue;
                 Vector2i target = Topology.FindFreeGridCell(player);
                 if (target.x < 0)
-                { player.Message(MessageHud.MessageType.Center, "Gearhold: no room to move " + item.m_shared.m_name + " into the inventory"); return; }
+                { player.Message(MessageHud.MessageType.Center, "Gearhold: no room to move " + item.m_shared.m_name + " into the inventory"); break; }
                 // m_gridPos is moved in place, so the item keeps its identity and no copy is made;
                 // Access.Changed then reports the inventory edit.
                 item.m_gridPos = target;
@@ -446,7 +446,14 @@ namespace BraneNo.Core
                 Vector2i cell = placement.Cell;
                 // Occupied cells are not overwritten; their record goes back to remainder and
                 // stays stored.
-                ItemDrop.ItemData clone = inventory.GetItemAt(cell.x, cell.y) == null ? ItemRecords.Instantiate(placement.Record) : null;
+                // A record that throws stays stored, as in a switch.
+                ItemDrop.ItemData clone;
+                try { clone = inventory.GetItemAt(cell.x, cell.y) == null ? ItemRecords.Instantiate(placement.Record) : null; }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning($"Set {active + 1}: rebuilding a stored item threw: {e}");
+                    clone = null;
+                }
                 if (clone != null && Access.AddItemAt(inventory, clone, clone.m_stack, cell.x, cell.y))
                 {
                     ItemDrop.ItemData item = inventory.GetItemAt(cell.x, cell.y);

@@ -399,7 +399,7 @@ namespace BraneNo.Core
                     var free = Topology.FindFreeGridCell(player);
                     // Stops at the first item without room. The remaining orphans stay where they
                     // are.
-                    if (free.x < 0) { player.Message(MessageHud.MessageType.Center, "Gearhold: no room to move " + item.m_shared.m_name + " into the inventory"); return; }
+                    if (free.x < 0) { player.Message(MessageHud.MessageType.Center, "Gearhold: no room to move " + item.m_shared.m_name + " into the inventory"); break; }
                     item.m_gridPos = free;
                     Plugin.Log.LogInfo("Moved " + item.m_shared.m_name + " out of a hidden cell it does not belong in, into the inventory.");
                 }
@@ -421,7 +421,10 @@ namespace BraneNo.Core
             {
                 var cell = placement.Cell;
                 // An occupied cell is not instantiated, and its record stays stored.
-                var item = inventory.GetItemAt(cell.x, cell.y) == null ? ItemRecords.Instantiate(placement.Record) : null;
+                // A record that throws stays stored, as in a switch.
+                ItemDrop.ItemData item;
+                try { item = inventory.GetItemAt(cell.x, cell.y) == null ? ItemRecords.Instantiate(placement.Record) : null; }
+                catch (Exception e) { Plugin.Log.LogWarning($"Set {active + 1}: rebuilding a stored item threw: {e}"); item = null; }
                 if (item != null && Access.AddItemAt(inventory, item, item.m_stack, cell.x, cell.y))
                 {
                     var added = inventory.GetItemAt(cell.x, cell.y);

@@ -395,6 +395,10 @@ internal static class Transmog
         return worn.m_dropPrefab.name.GetStableHashCode();
     }
 
+    // The worn item's variant while its own piece is drawn, also when its look no longer resolves.
+    private static int Variant(ItemDrop.ItemData worn, string look) =>
+        worn != null && Hash(worn, look) == worn.m_dropPrefab.name.GetStableHashCode() ? worn.m_variant : 0;
+
     // A shield takes the shield look and a weapon its own item look;
     // anything else keeps its real piece.
     private static string HandLook(ItemDrop.ItemData item, Player player)
@@ -423,9 +427,9 @@ internal static class Transmog
         {
             // The variant is passed only when the real piece is drawn, because it belongs to that
             // piece; a borrowed look gets variant 0. The quality always comes from the worn item.
-            vis.SetLeftItem(Hash(left, HandLook(left, player)), left != null && HandLook(left, player) == null ? left.m_variant : 0, left != null ? left.m_quality : 0);
+            vis.SetLeftItem(Hash(left, HandLook(left, player)), Variant(left, HandLook(left, player)), left != null ? left.m_quality : 0);
             vis.SetRightItem(Hash(right, HandLook(right, player)), right != null ? right.m_quality : 0);
-            vis.SetLeftBackItem(Hash(hiddenLeft, HandLook(hiddenLeft, player)), hiddenLeft != null && HandLook(hiddenLeft, player) == null ? hiddenLeft.m_variant : 0, hiddenLeft != null ? hiddenLeft.m_quality : 0);
+            vis.SetLeftBackItem(Hash(hiddenLeft, HandLook(hiddenLeft, player)), Variant(hiddenLeft, HandLook(hiddenLeft, player)), hiddenLeft != null ? hiddenLeft.m_quality : 0);
             // The right-hand setters take no variant, only a hash and a quality.
             vis.SetRightBackItem(Hash(hiddenRight, HandLook(hiddenRight, player)), hiddenRight != null ? hiddenRight.m_quality : 0);
         }
@@ -435,8 +439,8 @@ internal static class Transmog
         vis.SetHelmetItem(Hash(Access.HelmetItem(player), GetLook(player, Piece.Helmet)));
         ItemDrop.ItemData shoulder = Access.ShoulderItem(player);
         string look = GetLook(player, Piece.Shoulder);
-        // The shoulder follows the same variant rule as the left hand: variant only when no look
-        // is set.
-        vis.SetShoulderItem(Hash(shoulder, look), shoulder != null && look == null ? shoulder.m_variant : 0, shoulder != null ? shoulder.m_quality : 0);
+        // The shoulder follows the same variant rule as the left hand: variant only when its own
+        // piece is drawn.
+        vis.SetShoulderItem(Hash(shoulder, look), Variant(shoulder, look), shoulder != null ? shoulder.m_quality : 0);
     }
 }

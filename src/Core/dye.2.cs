@@ -362,11 +362,11 @@ namespace BraneNo.Core
 
 		// Maps an amount in -1..1 onto a shader slider's range: hue across half the range's width,
 		// saturation and brightness toward its upper limit when positive and its lower limit when
-		// negative. A shader without the property is taken to use -1..1.
+		// negative. A shader without the property, or with it not as a range, is taken to use -1..1.
 		private static float Scale( Shader shader, string property, float amount, bool hue )
 		{
 			int index = shader.FindPropertyIndex( property );
-			Vector2 range = index >= 0 ? shader.GetPropertyRangeLimits( index ) : new Vector2( -1f, 1f );
+			Vector2 range = index >= 0 && shader.GetPropertyType( index ) == UnityEngine.Rendering.ShaderPropertyType.Range ? shader.GetPropertyRangeLimits( index ) : new Vector2( -1f, 1f );
 			if( hue )
 			{
 				// A -1..1 hue amount covers half the slider width each way: with a range of
@@ -417,12 +417,15 @@ namespace BraneNo.Core
 			{
 				if( entry.from == source && entry.value == key && entry.made != null )
 				{
+					// A hit moves the entry to the end, so the first entry is the least recently used.
+					s_cache.Remove( entry );
+					s_cache.Add( entry );
 					return entry.made;
 				}
 			}
 			Texture2D made = Make( source, dye );
 			s_cache.Add( ( source, key, made ) );
-			// Oldest first: the ninth entry evicts the first, and its texture is destroyed, so a
+			// Least recently used first: the ninth entry evicts the first, and its texture is destroyed, so a
 			// caller still holding it loses it.
 			if( s_cache.Count > CacheSize )
 			{

@@ -378,8 +378,8 @@ namespace BraneNo.UI {
         }
 
         private static void Percent(StringBuilder sb, string label, float value, bool higherIsBetter) {
-            // Values under 0.05% either way would round to "+0%" or "-0%", so they are not shown.
-            if (value > -0.0005f && value < 0.0005f) {
+            // Values under 0.5% either way would round to "+0%" or "-0%", so they are not shown.
+            if (value > -0.005f && value < 0.005f) {
                 return;
             }
             // For stamina costs a drop counts as good, so a negative value is coloured Good.

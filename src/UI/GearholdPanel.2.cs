@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -474,15 +475,19 @@ namespace BraneNo.UI
                     if (s_holsterTitle != null && s_holsterTitle.activeSelf != enabled) { s_holsterTitle.SetActive(enabled); }
                     if (s_holsterKey != null && s_holsterKey.activeSelf != enabled) { s_holsterKey.SetActive(enabled); }
                 }
-                // Visibility is written only when it changes; a disabled slot is skipped for the
-                // rest of the loop.
+                // Visibility is written only when it changes; a disabled slot hides its key button
+                // and is skipped for the rest of the loop.
                 if (slot.Element.gameObject.activeSelf != enabled)
                 {
                     // Captions follow the slot's visibility.
                     slot.Element.gameObject.SetActive(enabled);
                     if (slot.Caption != null) { slot.Caption.gameObject.SetActive(enabled); }
                 }
-                if (!enabled) { continue; }
+                if (!enabled)
+                {
+                    if (slot.KeyButton != null && slot.KeyButton.transform.parent.gameObject.activeSelf) { slot.KeyButton.transform.parent.gameObject.SetActive(false); }
+                    continue;
+                }
                 slot.Item = Equipment.ItemIn(player, slot.Kind);
                 Draw(player, slot, drag);
                 if (slot.KeyButton != null)
@@ -511,7 +516,7 @@ namespace BraneNo.UI
                 s_stats.text = CharacterSheet.Build(player);
                 // When the active set cannot be read, the count is 0 and the plain
                 // shared-inventory hint shows instead.
-                int stranded = GearholdState.TryReadSet(player, active, out SetPackage sheetSet, out _) ? sheetSet.Records.Count : 0;
+                int stranded = GearholdState.TryReadSet(player, active, out SetPackage sheetSet, out _) ? sheetSet.Records.Count(r => ItemRecords.Parse(r).DormantReason() != null) : 0;
                 s_footer.text = stranded > 0
                     ? $"<color=#e0a040>{stranded} items of this set wait for their mod to return</color>"
                     : "Only the Gearhold slots change with the set · the inventory is shared";

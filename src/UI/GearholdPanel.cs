@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BraneNo.Core;
 using static BraneNo.Core.Access;
 using BraneNo.Patches;
@@ -287,6 +288,7 @@ namespace BraneNo.UI
 
             // The quickslots, each with its own key button.
             part = PanelLayout.Get("Quickslot-Titel");
+            UiKit.Place(UiKit.Text(s_body, norse, "QUICKSLOTS · ACTIVE SET", 16f, UiKit.Gold).rectTransform, part.X, part.Y, part.W, part.H);
             for (int i = 0; i < 8; i++)
             {
                 Slot quick = AddPlaced(gui, Topology.QuickSlot(i), null, "Quickslot " + (i + 1));
@@ -708,7 +710,7 @@ namespace BraneNo.UI
                 // When the set can't be read the count is 0 and the footer stays empty; the
                 // message is not shown.
                 int ghostCount = GearholdState.TryReadSet(player, activeSet, out SetPackage package, out ghostMessage)
-                    ? package.Records.Count : 0;
+                    ? package.Records.Count(r => ItemRecords.Parse(r).DormantReason() != null) : 0;
                 s_footer.text = ghostCount > 0
                     ? string.Format("<color=#e0a040>{0} items of this set wait for their mod to return</color>", ghostCount)
                     : "";

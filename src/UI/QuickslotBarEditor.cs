@@ -55,6 +55,10 @@ namespace BraneNo.UI
                 s_tabs[i].interactable = QuickslotBar.All[i] != bar;
 
             var screen = ScreenRect();
+            // Both values are first parked at 0, inside every range, so narrowing the bounds
+            // clamps nothing and no change is reported into the bar just selected.
+            s_x.SetValueWithoutNotify(0f);
+            s_y.SetValueWithoutNotify(0f);
             // Horizontal range is centred on zero: a 1920-wide HUD gives -960 to 960. Vertical
             // runs from 0 to the full height, 1080 at that size.
             s_x.minValue = -Mathf.Ceil(screen.width / 2f);

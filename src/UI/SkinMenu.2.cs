@@ -76,6 +76,7 @@ namespace BraneNo.UI
         /// <summary>The last slider hue: kept for colours without saturation, so the hue slider does not jump.</summary>
         private static float s_lastHue = -1f;
         private static Texture2D s_hueTexture;
+        private static Sprite s_hueSprite;
 
         /// <summary>
         /// One piece's or one weapon's dye accessors, so a single colour section serves both kinds
@@ -831,7 +832,8 @@ namespace BraneNo.UI
                                 s_hueTexture.SetPixel(i, 0, Color.HSVToRGB(i / 255f, 0.85f, 0.9f));
                             s_hueTexture.Apply();
                         }
-                        image.sprite = Sprite.Create(s_hueTexture, new Rect(0, 0, 256, 1), new Vector2(0.5f, 0.5f));
+                        if (s_hueSprite == null) s_hueSprite = Sprite.Create(s_hueTexture, new Rect(0, 0, 256, 1), new Vector2(0.5f, 0.5f));
+                        image.sprite = s_hueSprite;
                         image.type = Image.Type.Simple;
                         image.color = Color.white;
                         break;

@@ -207,6 +207,8 @@ namespace BraneNo.UI
         private static float s_lastHue = -1f;
         /// <summary>The hue strip behind the hue slider, built once.</summary>
         private static Texture2D s_hueTexture;
+        /// <summary>The sprite over the hue strip, made once with it.</summary>
+        private static Sprite s_hueSprite;
         /// <summary>
         /// Added to the section's left padding to give the centre x of the slider captions.
         /// </summary>
@@ -1403,8 +1405,10 @@ namespace BraneNo.UI
                                     Color.HSVToRGB(i / 255f, 0.85f, 0.9f));
                             s_hueTexture.Apply();
                         }
-                        image.sprite = Sprite.Create(s_hueTexture, new Rect(0, 0, 256, 1),
-                                                     new Vector2(0.5f, 0.5f));
+                        if (s_hueSprite == null)
+                            s_hueSprite = Sprite.Create(s_hueTexture, new Rect(0, 0, 256, 1),
+                                                        new Vector2(0.5f, 0.5f));
+                        image.sprite = s_hueSprite;
                         image.type = Image.Type.Simple;
                         image.color = Color.white;
                         break;

@@ -65,6 +65,8 @@ namespace BraneNo.UI
                 return found;
             }
 
+            // A destroyed sprite's key is dropped, so a live sprite of that name can take its place.
+            s_vanillaSprites.Remove(name);
             // FindObjectsOfTypeAll also returns loaded assets that are not in any scene, which is
             // how UI sprites that are not currently shown are reached.
             foreach (Sprite candidate in Resources.FindObjectsOfTypeAll<Sprite>())

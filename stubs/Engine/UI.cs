@@ -155,9 +155,10 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         public class SliderEvent : UnityEvent<float> { }
-        private float m_value;
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
+        private float m_value, m_min, m_max = 1f;
+        // As in Unity, a new bound clamps the value and reports the change.
+        public float minValue { get => m_min; set { m_min = value; this.value = m_value; } }
+        public float maxValue { get => m_max; set { m_max = value; this.value = m_value; } }
         public bool wholeNumbers { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
