@@ -259,6 +259,18 @@ public class LooksTests
     }
 
     [Fact]
+    public void J31_a_text_field_takes_the_games_field_sprite_again_after_it_was_unloaded_and_loaded()
+    {
+        var game = Dressed();
+        game.Run("click SlotChest shift-right");
+        Object.Destroy(Resources.FindObjectsOfTypeAll<Sprite>().Single(s => s.name == "text_field"));
+        game.Run("frames 1");
+        Sprite loaded = Sprite.Create(new Texture2D(8, 8) { name = "text_field" }, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
+        game.Run("click Hide");
+        Assert.Same(loaded, Play.OnScreen("HexField").GetComponent<UnityEngine.UI.Image>().sprite);
+    }
+
+    [Fact]
     public void J31_the_games_key_queries_read_false_while_a_gearhold_text_field_has_focus()
     {
         var game = Dressed();

@@ -163,7 +163,7 @@ namespace BraneNo.Core
                         cell = alternative;
                         // relocated already counts planned grid moves; slot items pushed to a grid
                         // cell here are added on top.
-                        relocated++;
+                        if (placement.IsSlot) relocated++;
                     }
                     // The item is read back from the cell rather than using clone, since AddItemAt
                     // may store a different instance there.

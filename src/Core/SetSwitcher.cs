@@ -171,7 +171,7 @@ namespace BraneNo.Core
                             continue;
                         }
                         cell = spot;
-                        displaced++;
+                        if (placement.IsSlot) displaced++;
                     }
                     // The instance the inventory now holds at that cell is tracked, not the one
                     // passed in.
