@@ -425,8 +425,8 @@ namespace BraneNo.Core
 			}
 			Texture2D made = Make( source, dye );
 			s_cache.Add( ( source, key, made ) );
-			// Least recently used first: the ninth entry evicts the first, and its texture is
-			// destroyed, so a caller still holding it loses it.
+			// Least recent first: the ninth entry evicts the first, and its texture is destroyed, so a
+			// caller still holding it loses it.
 			if( s_cache.Count > CacheSize )
 			{
 				UnityEngine.Object.Destroy( s_cache[0].Item3 );
