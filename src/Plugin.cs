@@ -326,8 +326,8 @@ namespace BraneNo
         private static string KeyName(KeyCode key)
         {
             // Digit keys show as bare numbers ("3"). Keypad digits get a prefix ("Num7").
-            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) return ((int)(key - KeyCode.Alpha0)).ToString();
-            if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9) return "Num" + (int)(key - KeyCode.Keypad0);
+            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) return (key - KeyCode.Alpha0).ToString();
+            if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9) return "Num" + (key - KeyCode.Keypad0);
             switch (key)
             {
                 // Left and right variants share one label, so the label alone does not tell which

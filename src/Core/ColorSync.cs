@@ -104,11 +104,11 @@ internal static class ColorSync
 
         // The hidden hands fall back to whatever sits in the holster slot.
         var holster = Equipment.ItemIn(player, GearSlot.Holster);
-        AppendWeapon(sb, Right, Access.RightItem((Humanoid)player));
-        AppendWeapon(sb, Left, Access.LeftItem((Humanoid)player));
+        AppendWeapon(sb, Right, Access.RightItem(player));
+        AppendWeapon(sb, Left, Access.LeftItem(player));
         // Both hidden hands can resolve to the same holster item.
-        AppendWeapon(sb, RightBack, Access.HiddenRightItem((Humanoid)player) ?? holster);
-        AppendWeapon(sb, LeftBack, Access.HiddenLeftItem((Humanoid)player) ?? holster);
+        AppendWeapon(sb, RightBack, Access.HiddenRightItem(player) ?? holster);
+        AppendWeapon(sb, LeftBack, Access.HiddenLeftItem(player) ?? holster);
 
         // sb starts with ';', so a result reads like "1;Chest=10,0,0|#FF0000". With nothing to
         // write, the result is "" rather than a bare version.

@@ -332,7 +332,7 @@ internal static class DyeRenderer {
         if (vis.m_bodyModel != null) {
             // Renderer.material gives the body renderer its own material instance, so the texture
             // swap does not reach other users of the shared material.
-            Material body = ((Renderer)vis.m_bodyModel).material;
+            Material body = vis.m_bodyModel.material;
             DyeBody(body, s_chestTex, s_chestHash(vis), chestPlan);
             DyeBody(body, s_legsTex, s_legHash(vis), legsPlan);
         }
@@ -479,7 +479,7 @@ internal static class DyeRenderer {
         DyeValue[] specific = ZoneFlash.ModifyItem(item, Dye.GetItemZones(item));
         // Zones come from the look's prefab only when the item itself is dyed. Otherwise they come
         // from the textures of the model shown.
-        DyeWeaponCore(go, specific, Dye.ItemDyed(item) ? WeaponZones(item) : (ZoneSet)null);
+        DyeWeaponCore(go, specific, Dye.ItemDyed(item) ? WeaponZones(item) : null);
     }
 
     /// The zone-by-zone weapon dye over the zones given, or, with none, over those of the model's own

@@ -180,7 +180,7 @@ internal static class Transmog
         }
         s_nextScan = Time.time + 2f;
         long id = player.GetPlayerID();
-        foreach (ItemDrop.ItemData item in ((Humanoid)player).GetInventory().GetAllItems())
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
         {
             // Items crafted by this player always unlock. Other items unlock only when no recipe
             // makes them, such as drops or fished items.

@@ -88,7 +88,7 @@ internal static class BowAmmoOverlay
 
   private static bool Fill(Player player, ItemDrop.ItemData bow, Strip strip)
   {
-    var linked = Core.Access.AmmoItem.Invoke(player);
+    var linked = Access.AmmoItem(player);
     int count = 0;
     for (int i = 0; i < 3; i++)
     {

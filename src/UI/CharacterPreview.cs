@@ -119,7 +119,7 @@ internal static class CharacterPreview
       End();
       return;
     }
-    var root = ((Component)player).transform;
+    var root = player.transform;
     // Circle around the avatar's own forward axis rotated by the drag angle, looking at its chest.
     var center = root.position + Vector3.up * 1f;
     var dir = Quaternion.Euler(0f, s_yaw, 0f) * root.forward;

@@ -751,7 +751,7 @@ namespace BraneNo.UI
                 // Reopens exactly the current tab. Search, sort and the colour tabs use it, and it
                 // becomes the zone redraw action. It stays null when there are no tabs.
                 redraw = tabsFor.HasValue ? () => OpenForPiece(tabPlayer, tabsFor.Value)
-                                           : (Action)(() => OpenWeaponsTab(tabPlayer));
+                                           : () => OpenWeaponsTab(tabPlayer);
             }
 
             // The presets toggle exists only on outfit tabs.
