@@ -46,15 +46,15 @@ namespace BraneNo
 
         // Custom slots: free item slots for other mods' items, configured as
         // comma-separated prefab names, one setting per slot.
-        internal static readonly ConfigEntry<string>[] CustomSlotPrefabs = new ConfigEntry<string>[9];
+        internal static readonly ConfigEntry<string>[] CustomSlotPrefabs = new ConfigEntry<string>[Topology.CustomSlotCount];
 
         // Hotkeys: rebindable.
-        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyQuickslots = new ConfigEntry<KeyboardShortcut>[8];
+        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyQuickslots = new ConfigEntry<KeyboardShortcut>[Topology.QuickslotCount];
         internal static ConfigEntry<KeyboardShortcut> KeySet1, Weapon2SwapKey, KeySet2, KeySet3, KeyNextSet;
-        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyAmmo = new ConfigEntry<KeyboardShortcut>[3];
-        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyFood = new ConfigEntry<KeyboardShortcut>[3];
-        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyMead = new ConfigEntry<KeyboardShortcut>[3];
-        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyCustom = new ConfigEntry<KeyboardShortcut>[9];
+        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyAmmo = new ConfigEntry<KeyboardShortcut>[Topology.AmmoSlotCount];
+        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyFood = new ConfigEntry<KeyboardShortcut>[Topology.FoodSlotCount];
+        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyMead = new ConfigEntry<KeyboardShortcut>[Topology.MeadSlotCount];
+        internal static readonly ConfigEntry<KeyboardShortcut>[] KeyCustom = new ConfigEntry<KeyboardShortcut>[Topology.CustomSlotCount];
 
         // Own food/mead overlay bars.
         internal static ConfigEntry<float> FoodBarX, FoodBarY, MeadBarX, MeadBarY;
@@ -257,7 +257,7 @@ namespace BraneNo
             if (Pressed(KeySet2.Value)) { SetSwitcher.TrySwitch(player, 1); return; }
             if (Pressed(KeySet3.Value)) { SetSwitcher.TrySwitch(player, 2); return; }
             // There are always three sets, so the next set wraps round: 0→1, 1→2, 2→0.
-            if (Pressed(KeyNextSet.Value)) { SetSwitcher.TrySwitch(player, (GearholdState.ActiveSet(player) + 1) % 3); return; }
+            if (Pressed(KeyNextSet.Value)) { SetSwitcher.TrySwitch(player, (GearholdState.ActiveSet(player) + 1) % Topology.SetCount); return; }
             foreach (GearSlot slot in HotkeySlots)
             {
                 ConfigEntry<KeyboardShortcut> key = KeyFor(slot);

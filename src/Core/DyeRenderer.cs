@@ -147,7 +147,7 @@ internal static class DyeRenderer {
         // "-" or an empty look uses the weapon's own drop prefab, as does a look ObjectDB does not
         // find.
         GameObject go = weapon != null && !string.IsNullOrEmpty(Transmog.GetItemLook(weapon))
-                        && Transmog.GetItemLook(weapon) != "-" && ObjectDB.instance != null
+                        && Transmog.GetItemLook(weapon) != Transmog.Hidden && ObjectDB.instance != null
             ? ObjectDB.instance.GetItemPrefab(Transmog.GetItemLook(weapon)) : null;
         return Zones.OfSet(TexturesOf(go != null ? go : weapon != null ? weapon.m_dropPrefab : null));
     }
@@ -179,7 +179,7 @@ internal static class DyeRenderer {
 
     /// The main texture of a look's prefab, or of the item's own; none for the "no look" value.
     private static Texture PrefabOf(ItemDrop.ItemData item, string look) {
-        if (item == null || look == "-") return null;
+        if (item == null || look == Transmog.Hidden) return null;
         GameObject prefab = !string.IsNullOrEmpty(look) && ObjectDB.instance != null
             ? ObjectDB.instance.GetItemPrefab(look) : item.m_dropPrefab;
         return MainTextureOf(prefab != null ? prefab : item.m_dropPrefab);
@@ -342,10 +342,10 @@ internal static class DyeRenderer {
         // Record slots 0 to 3 map to right, left, right back and left back. With no zones given,
         // each model's own textures set the zones. A shield keeps the shield dye given above.
         if (ColorSync.TryGet(player, out record)) {
-            DyeWeaponCore(s_right(vis), record.Weapon(0).Dyes, null);
-            if (!IsShield(s_leftHash(vis))) DyeWeaponCore(s_left(vis), record.Weapon(1).Dyes, null);
-            DyeWeaponCore(s_rightBack(vis), record.Weapon(2).Dyes, null);
-            if (!IsShield(s_leftBackHash(vis))) DyeWeaponCore(s_leftBack(vis), record.Weapon(3).Dyes, null);
+            DyeWeaponCore(s_right(vis), record.Weapon(ColorSync.Right).Dyes, null);
+            if (!IsShield(s_leftHash(vis))) DyeWeaponCore(s_left(vis), record.Weapon(ColorSync.Left).Dyes, null);
+            DyeWeaponCore(s_rightBack(vis), record.Weapon(ColorSync.RightBack).Dyes, null);
+            if (!IsShield(s_leftBackHash(vis))) DyeWeaponCore(s_leftBack(vis), record.Weapon(ColorSync.LeftBack).Dyes, null);
         } else {
             ItemDrop.ItemData one = Access.LeftItem(player);
             ItemDrop.ItemData sheathed = Equipment.ItemIn(player, GearSlot.Holster);

@@ -159,10 +159,10 @@ namespace BraneNo.Core
             {
                 // Record weapon indices 0 to 3 go to right, left, right back and left back, in
                 // that order.
-                Put(s_right(vis), record.Weapon(0));
-                Put(s_left(vis), record.Weapon(1));
-                Put(s_rightBack(vis), record.Weapon(2));
-                Put(s_leftBack(vis), record.Weapon(3));
+                Put(s_right(vis), record.Weapon(ColorSync.Right));
+                Put(s_left(vis), record.Weapon(ColorSync.Left));
+                Put(s_rightBack(vis), record.Weapon(ColorSync.RightBack));
+                Put(s_leftBack(vis), record.Weapon(ColorSync.LeftBack));
                 return;
             }
 

@@ -49,7 +49,7 @@ namespace BraneNo.Core
             var active = GearholdState.ActiveSet(player);
             // An out-of-range target or the set already active is refused with a null reason, so
             // nothing is shown either.
-            if (target < 0 || target >= 3 || target == active) return false;
+            if (target < 0 || target >= Topology.SetCount || target == active) return false;
             if (player.IsDead() || player.IsTeleporting() || Access.IsLoading(player))
                 reason = "Can't switch sets right now";
             else if (player.InAttack() || player.InDodge())
@@ -250,7 +250,7 @@ namespace BraneNo.Core
                     var cell = Topology.FromLogical(player, record.Pos);
                     // When two records map to the same slot cell, the first is placed and the
                     // second stays stored.
-                    if (occupied.Add(cell.y * 8 + cell.x)) placements.Add(new Placement { Record = record, Cell = cell, IsSlot = true });
+                    if (occupied.Add(cell.y * Topology.Width + cell.x)) placements.Add(new Placement { Record = record, Cell = cell, IsSlot = true });
                     else remainder.Records.Add(record.Raw);
                 }
                 else others.Add(record);
@@ -262,15 +262,15 @@ namespace BraneNo.Core
                 var pos = record.Pos;
                 // The stored position is kept if it is inside the 8-column grid and free.
                 // Otherwise the first free cell is used, scanning row by row.
-                if (pos.x < 0 || pos.x >= 8 || pos.y < 0 || pos.y >= rows || inventory.GetItemAt(pos.x, pos.y) != null || occupied.Contains(pos.y * 8 + pos.x))
+                if (pos.x < 0 || pos.x >= Topology.Width || pos.y < 0 || pos.y >= rows || inventory.GetItemAt(pos.x, pos.y) != null || occupied.Contains(pos.y * Topology.Width + pos.x))
                 {
                     pos = new Vector2i(-1, -1);
                     for (var y = 0; y < rows && pos.x < 0; y++)
-                        for (var x = 0; x < 8; x++)
-                            if (inventory.GetItemAt(x, y) == null && !occupied.Contains(y * 8 + x)) { pos = new Vector2i(x, y); break; }
+                        for (var x = 0; x < Topology.Width; x++)
+                            if (inventory.GetItemAt(x, y) == null && !occupied.Contains(y * Topology.Width + x)) { pos = new Vector2i(x, y); break; }
                 }
                 // With no free cell left, the record stays stored.
-                if (pos.x >= 0) { occupied.Add(pos.y * 8 + pos.x); placements.Add(new Placement { Record = record, Cell = pos, IsSlot = false }); }
+                if (pos.x >= 0) { occupied.Add(pos.y * Topology.Width + pos.x); placements.Add(new Placement { Record = record, Cell = pos, IsSlot = false }); }
                 else remainder.Records.Add(record.Raw);
             }
             return placements;
@@ -339,7 +339,7 @@ namespace BraneNo.Core
             // The journal is resolved before sets are checked or items moved, so its fingerprints
             // are compared against the state as it was saved.
             ResolveJournal(player);
-            for (var s = 0; s < 3; s++)
+            for (var s = 0; s < Topology.SetCount; s++)
                 if (player.m_customData.ContainsKey(GearholdState.SetKey(s)) && !GearholdState.TryReadSet(player, s, out _, out var error))
                 {
                     // An unreadable set is moved aside so later reads of that set do not fail on

@@ -44,7 +44,7 @@ internal static class Topology
         int grid = GridRows(player);
         // The cell at column 6 of the first hidden row is never set-owned; IsSlotRecord excludes
         // the same index 6.
-        return pos.y >= grid && !(pos.y == grid && pos.x == 6); // the dead cell stays inert
+        return pos.y >= grid && !(pos.y == grid && pos.x == (int)GearSlot.Coins); // the coin slot belongs to no set
     }
 
     internal static bool IsLocalInventory(Inventory inventory)
@@ -307,7 +307,7 @@ internal static class Topology
         int index = (logical.y - LogicalHiddenBase) * Width + logical.x;
         return logical.x >= 0 && logical.x < Width
             && logical.y >= LogicalHiddenBase && logical.y < LogicalHiddenBase + HiddenRows
-            && index != 6 && Enum.IsDefined(typeof(GearSlot), index);
+            && index != (int)GearSlot.Coins && Enum.IsDefined(typeof(GearSlot), index);
     }
 
     /// <summary>Rows bought through the shared "invrows" key that inventory expansion mods use,

@@ -83,7 +83,7 @@ internal static class WeaponEffectsExport
             // upgraded are still found.
             foreach (Transform node in prefab.GetComponentsInChildren<Transform>(true))
             {
-                if (node.name.IndexOf("UpgraderGlow", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (node.name.IndexOf(Glow.ShineObject, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     shimmer = true;
                 }

@@ -64,7 +64,7 @@ namespace BraneNo.Patches
         {
             if (Plugin.AutoEatFoodSlots.Value)
             {
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < Topology.FoodSlotCount; i++)
                 {
                     // Adding i to Food1 relies on the three food slot values being consecutive in
                     // GearSlot.
@@ -73,7 +73,7 @@ namespace BraneNo.Patches
             }
             if (Plugin.AutoEat.Value)
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < Topology.QuickslotCount; i++)
                 {
                     yield return Topology.QuickSlot(i);
                 }

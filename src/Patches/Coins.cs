@@ -214,7 +214,7 @@ namespace BraneNo.Patches
         /// </summary>
         private static void Postfix(Inventory __instance, string name, ref int __result)
         {
-            if (name == "$item_coins" && Topology.IsLocalInventory(__instance) && GearholdState.IsReady(Player.m_localPlayer))
+            if (name == Topology.CoinsName && Topology.IsLocalInventory(__instance) && GearholdState.IsReady(Player.m_localPlayer))
             {
                 __result += Coins.Purse(Player.m_localPlayer);
             }
@@ -232,7 +232,7 @@ namespace BraneNo.Patches
         private static void Prefix(Inventory __instance, string name, ref int amount)
         {
             Player player = Player.m_localPlayer;
-            if (name != "$item_coins" || !Topology.IsLocalInventory(__instance) || !GearholdState.IsReady(player))
+            if (name != Topology.CoinsName || !Topology.IsLocalInventory(__instance) || !GearholdState.IsReady(player))
             {
                 return;
             }

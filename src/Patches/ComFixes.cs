@@ -318,7 +318,7 @@ namespace BraneNo.Patches
                 return;
             var publicKey = allowAllItems
                 || ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
-            for (var set = 0; set < 3; set++)
+            for (var set = 0; set < Topology.SetCount; set++)
             {
                 if (!GearholdState.TryReadSet(player, set, out var package, out _))
                     continue;

@@ -116,7 +116,7 @@ internal static class Equipment
             // slot 1.
             if (at.HasValue && Topology.IsAmmoSlot(at.Value)) return;
             // Three ammo slots; when all are taken the item stays where it is.
-            for (int p = 0; p < 3; p++)
+            for (int p = 0; p < Topology.AmmoSlotCount; p++)
             {
                 if (ItemIn(player, Topology.AmmoSlot(p)) != null) continue;
                 MoveToCell(player, item, Topology.Cell(player, Topology.AmmoSlot(p)));

@@ -86,7 +86,7 @@ internal static class TombStone_Interact_Patch
         var zdo = nview.GetZDO();
         // A missing key gives -1; only sets 0 to 2 on a grave owned by this profile are acted on.
         int set = zdo.GetInt(GraveMarker.ZdoKey, 0) - 1;
-        if (set < 0 || set >= 3
+        if (set < 0 || set >= Topology.SetCount
             || zdo.GetLong(ZDOVars.s_owner, 0L) != Game.instance.GetPlayerProfile().GetPlayerID())
             return;
         // No switch when already in that set or when no item sits in a set-owned cell.

@@ -25,7 +25,7 @@ internal static class BowAmmoOverlay
   /// <summary>
   /// One strip per hotbar cell; index x matches inventory column x of the first row.
   /// </summary>
-  private static readonly Strip[]   s_strips   = new Strip[8];
+  private static readonly Strip[]   s_strips   = new Strip[Topology.Width];
   private static FieldInfo          s_elementGo;
   private static bool               s_failed;
 
@@ -34,9 +34,9 @@ internal static class BowAmmoOverlay
 
   private sealed class Strip
   {
-    public readonly RectTransform[] Rows = new RectTransform[3];  // one row per ammo slot
-    public readonly Image[] Icons = new Image[3];                 // the row's icon, next to the label
-    public readonly TMP_Text[] Labels = new TMP_Text[3];
+    public readonly RectTransform[] Rows = new RectTransform[Topology.AmmoSlotCount];  // one row per ammo slot
+    public readonly Image[] Icons = new Image[Topology.AmmoSlotCount];                 // the row's icon, next to the label
+    public readonly TMP_Text[] Labels = new TMP_Text[Topology.AmmoSlotCount];
     public RectTransform Root;                                    // bottom-anchored: grows upward
   }
 
@@ -90,14 +90,14 @@ internal static class BowAmmoOverlay
   {
     var linked = Access.AmmoItem(player);
     int count = 0;
-    for (int i = 0; i < 3; i++)
+    for (int i = 0; i < Topology.AmmoSlotCount; i++)
     {
       // Counted first so rows can be placed top-down before any of them is laid out.
       var stack = Equipment.ItemIn(player, Topology.AmmoSlot(i));
       if (stack != null && stack.m_shared.m_ammoType == bow.m_shared.m_ammoType) { count++; }
     }
     int row = 0;
-    for (int i = 0; i < 3; i++)
+    for (int i = 0; i < Topology.AmmoSlotCount; i++)
     {
       var stack = Equipment.ItemIn(player, Topology.AmmoSlot(i));
       bool show = stack != null && stack.m_shared.m_ammoType == bow.m_shared.m_ammoType;
@@ -141,7 +141,7 @@ internal static class BowAmmoOverlay
     // The cell's own amount label is handed to the text factory so the rows can match its look; it
     // may be absent.
     var amount = element.transform.Find("amount")?.GetComponent<TMP_Text>();
-    for (int row = 0; row < 3; row++)  // one row per ammo slot
+    for (int row = 0; row < Topology.AmmoSlotCount; row++)  // one row per ammo slot
     {
       var cell = UiKit.Rect("Ammo" + (row + 1), strip.Root);
       cell.anchorMin = cell.anchorMax = new Vector2(0f, 0f);

@@ -33,7 +33,7 @@ namespace BraneNo.UI
         /// </summary>
         private static readonly Vector3[] s_corners = new Vector3[4];
         private static InventoryGui s_gui;
-        private static readonly Button[] s_tabs = new Button[3];
+        private static readonly Button[] s_tabs = new Button[Topology.SetCount];
         private static RectTransform s_root;
         private static RectTransform s_body;
         private static TMP_Text s_stats;
@@ -170,7 +170,7 @@ namespace BraneNo.UI
             UiKit.Place(UiKit.Text(s_root, plain,
                 "INVENTORY · LOADOUTS · QUICKSLOTS", 14f, UiKit.Dim).rectTransform, part.X, part.Y, part.W, part.H);
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Topology.SetCount; i++)
             {
                 // A for loop shares one variable across all iterations, so each tab's click
                 // handler captures its own copy; capturing i directly would make every tab switch
@@ -258,13 +258,13 @@ namespace BraneNo.UI
             UiKit.Place(UiKit.Text(s_body, norse, "FOOD", 16f, UiKit.Gold).rectTransform, part.X, part.Y, part.W, part.H);
             part = PanelLayout.Get("Mead-Titel");
             UiKit.Place(UiKit.Text(s_body, norse, "MEAD", 16f, UiKit.Gold).rectTransform, part.X, part.Y, part.W, part.H);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Topology.FoodSlotCount; i++)
             {
                 Slot food = AddPlaced(gui, GearSlot.Food1 + i, null, "Food " + (i + 1));
                 food.Label = "Food " + (i + 1);
                 food.KeyButton = AddPlacedKey(gui, food.Kind, food.Label, "Food-Taste " + (i + 1));
             }
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Topology.MeadSlotCount; i++)
             {
                 Slot mead = AddPlaced(gui, GearSlot.Mead1 + i, null, "Mead " + (i + 1));
                 mead.Label = "Mead " + (i + 1);
@@ -466,7 +466,7 @@ namespace BraneNo.UI
             // on.
             s_ammoBox.SetActive(false);
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Topology.AmmoSlotCount; i++)
             {
                 Slot ammo = AddPlaced(gui, Topology.AmmoSlot(i), null, "Ammo " + (i + 1));
                 ammo.Label = "Ammo " + (i + 1);

@@ -845,7 +845,7 @@ namespace BraneNo.UI
                 {
                     // Hide is stored as the look "-". A null icon without noSlash makes AddCell
                     // draw the red slash.
-                    AddCell(gui, null, "Hide", x, y, current == "-", () => choose("-"), false, LookCell);
+                    AddCell(gui, null, "Hide", x, y, current == Transmog.Hidden, () => choose(Transmog.Hidden), false, LookCell);
                     AddCaption(gui, "Hide", x, y);
                 }
                 else
@@ -866,7 +866,7 @@ namespace BraneNo.UI
                 ItemDrop.ItemData before = original;
                 string beforeName = original != null
                     ? Localization.instance.Localize(original.m_shared.m_name) : "Nothing worn";
-                if (current == "-")
+                if (current == Transmog.Hidden)
                 { before = null; beforeName = "Hidden"; }
                 else if (current != null && ObjectDB.instance != null
                          && ObjectDB.instance.GetItemPrefab(current) != null)
@@ -1012,7 +1012,7 @@ namespace BraneNo.UI
                     // Empty wells are still drawn for empty slots, so every row keeps the same
                     // shape.
                     if (!have) continue;
-                    if (looks[p] == "-")
+                    if (looks[p] == Transmog.Hidden)
                         UiKit.Place(UiKit.Text(s_content, gui.m_craftingStationName, "–", 22f, UiKit.Dim, TextAlignmentOptions.Center)
                             .rectTransform, bx, ox, 46f, 46f);
                     else if (looks[p] != null)

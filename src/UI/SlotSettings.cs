@@ -21,7 +21,7 @@ internal static class SlotSettings
     /// Slot i here is GearSlot.Custom1 + i and CustomSlotPrefabs[i], so the config needs at least
     /// nine prefab entries.
     /// </summary>
-    private static readonly TMP_Text[] s_customNames = new TMP_Text[9];
+    private static readonly TMP_Text[] s_customNames = new TMP_Text[Core.Topology.CustomSlotCount];
     private static InventoryGui s_gui;
     private static RectTransform s_window;
     private static float s_nextRefresh;
