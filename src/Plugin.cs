@@ -405,8 +405,8 @@ namespace BraneNo
 
         // ---------------------------------------------------------------- input
 
-        private static readonly System.Func<Player, bool> s_takeInput =
-            AccessTools.MethodDelegate<System.Func<Player, bool>>(AccessTools.Method(typeof(Player), "TakeInput"));
+        private static readonly Func<Player, bool> s_takeInput =
+            AccessTools.MethodDelegate<Func<Player, bool>>(AccessTools.Method(typeof(Player), "TakeInput"));
 
         private static bool InputBlocked()
         {

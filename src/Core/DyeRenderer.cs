@@ -263,7 +263,7 @@ internal static class DyeRenderer {
     /// Pieces whose zones all share one colour and are not a target skip the zone lookup. A model
     /// with fewer than two zones is also painted as one colour unless the dye is a target.
     /// </summary>
-    private static DyeRenderer.Plan PlanFor(Player player, Transmog.Piece piece) {
+    private static Plan PlanFor(Player player, Transmog.Piece piece) {
         DyeValue[] dyes = ZoneFlash.Modify(player, piece, Dye.GetZones(player, piece));
 
         // One colour over every zone needs no zones; different colours, or a target, are painted
@@ -347,10 +347,9 @@ internal static class DyeRenderer {
             DyeWeaponCore(s_rightBack(vis), record.Weapon(ColorSync.RightBack).Dyes, null);
             if (!IsShield(s_leftBackHash(vis))) DyeWeaponCore(s_leftBack(vis), record.Weapon(ColorSync.LeftBack).Dyes, null);
         } else {
-            ItemDrop.ItemData one = Access.LeftItem(player);
             ItemDrop.ItemData sheathed = Equipment.ItemIn(player, GearSlot.Holster);
             DyeWeapon(player, s_right(vis), Access.RightItem(player));
-            DyeWeapon(player, s_left(vis), one);
+            DyeWeapon(player, s_left(vis), Access.LeftItem(player));
             // A hidden hand item wins. Otherwise the holster item is tried on both back positions,
             // and DyeWeapon drops anything that is not a weapon.
             DyeWeapon(player, s_rightBack(vis), Access.HiddenRightItem(player) ?? sheathed);
@@ -383,7 +382,7 @@ internal static class DyeRenderer {
     }
 
     /// How many of a group's renderers the dye reached.
-    private static int DyeObjects(List<GameObject> objects, DyeRenderer.Plan plan) {
+    private static int DyeObjects(List<GameObject> objects, Plan plan) {
         int touched = 0;
         if (objects == null) return 0;
 
@@ -396,7 +395,7 @@ internal static class DyeRenderer {
     /// texture per slot, never both from one call. The order is neutral clear, then hue floats for
     /// a uniform plan, then a texture copy, then floats when no texture exists.
     /// </summary>
-    private static int DyeObject(GameObject go, DyeRenderer.Plan plan) {
+    private static int DyeObject(GameObject go, Plan plan) {
         int touched = 0;
         if (go == null) return 0;
 
@@ -409,26 +408,26 @@ internal static class DyeRenderer {
             // _MainTex would stay under new hue floats or a neutral dye. Renderers we never
             // textured keep their blocks.
             if (s_textured.Remove(r)) {
-                for (int m_ = 0; m_ < materials.Length; m_++) r.SetPropertyBlock(null, m_);
+                for (int m = 0; m < materials.Length; m++) r.SetPropertyBlock(null, m);
             }
             for (int i = 0; i < materials.Length; i++) {
                 Material material = materials[i];
                 if (material == null) continue;
 
-                bool has = material.HasProperty(s_hue);
+                bool hasHue = material.HasProperty(s_hue);
                 Texture tint = material.HasProperty("_MainTex") ? material.GetTexture("_MainTex") : null;
                 DyeValue dye = plan.First;
                 // Only hue-shader slots are cleared here. Texture-only slots were already cleared
                 // above if we had dyed them.
                 if (plan.Uniform && dye.IsNeutral) {
                     // No colour: the game's own values.
-                    if (has) r.SetPropertyBlock(null, i);
+                    if (hasHue) r.SetPropertyBlock(null, i);
                     continue;
                 }
 
                 // A uniform dye on a hue shader uses the floats even when the material has a
                 // texture, so no texture copy is made.
-                if (plan.Uniform && has) {
+                if (plan.Uniform && hasHue) {
                     // The shared block is filled from this renderer and slot first, so values it
                     // already carries are kept. Nothing is left over from the renderer handled
                     // before it.
@@ -449,7 +448,7 @@ internal static class DyeRenderer {
                         : TextureDye.GetZoned(tint, plan.Zones, plan.Dyes, false);
                     r.GetPropertyBlock(s_block, i);
                     s_block.SetTexture("_MainTex", tex);
-                    if (has) {
+                    if (hasHue) {
                         s_block.SetFloat(s_hue, 0f);
                         s_block.SetFloat(s_saturation, 0f);
                         s_block.SetFloat(s_value, 0f);
@@ -460,7 +459,7 @@ internal static class DyeRenderer {
                     continue;
                 }
                 // No texture to dye: the hue floats are all there is.
-                if (has) {
+                if (hasHue) {
                     r.GetPropertyBlock(s_block, i);
                     s_block.SetFloat(s_hue, Scale(material.shader, "_Hue", dye.Hue / 180f, true));
                     s_block.SetFloat(s_saturation, Scale(material.shader, "_Saturation", dye.Saturation / 100f, false));
@@ -497,7 +496,7 @@ internal static class DyeRenderer {
             if (!(r is MeshRenderer) && !(r is SkinnedMeshRenderer)) continue;
             Material[] materials = r.sharedMaterials;
             if (s_textured.Remove(r)) {
-                for (int m_ = 0; m_ < materials.Length; m_++) r.SetPropertyBlock(null, m_);
+                for (int m = 0; m < materials.Length; m++) r.SetPropertyBlock(null, m);
             }
             if (!coloured) continue;
 

@@ -47,8 +47,8 @@ namespace BraneNo.Core
         internal Color Apply(Color c)
         {
             if (!IsSet) return c;
-            float h, s, v;
-            Color.RGBToHSV(c, out h, out s, out v);
+            float s, v;
+            Color.RGBToHSV(c, out _, out s, out v);
             // Colours with saturation below 0.12, and black, stay as they are. Value is kept, so
             // white turns a blue glow into a grey of the same brightness.
             if (s < 0.12f || v <= 0f) return c;
@@ -63,8 +63,8 @@ namespace BraneNo.Core
         internal Color ApplyShine(Color c)
         {
             if (!IsSet || White) return c;
-            float h, s, v;
-            Color.RGBToHSV(c, out h, out s, out v);
+            float s, v;
+            Color.RGBToHSV(c, out _, out s, out v);
             // Unlike Apply, pale colours are tinted too. Hue 120 on a grey with s 0.1 and v 0.5
             // gives a green with s 0.8 and v 0.9.
             var rgb = Color.HSVToRGB(Hue / 360f, Mathf.Max(s, 0.8f), Mathf.Max(v, 0.9f), hdr: true);
@@ -268,7 +268,7 @@ namespace BraneNo.Core
 
         static readonly FieldInfo s_trailColors = AccessTools.Field(typeof(MeleeWeaponTrail), "_colors");
         static readonly MaterialPropertyBlock s_block = new MaterialPropertyBlock();
-        static readonly System.Collections.Generic.HashSet<string> s_reported = new System.Collections.Generic.HashSet<string>();
+        static readonly HashSet<string> s_reported = new HashSet<string>();
         int m_frames;
         bool m_captured, m_forShine;
         GlowValue m_glow, m_shine;

@@ -156,7 +156,7 @@ internal static class ItemRecords
         Vector2i storedPos, out string? difference)
     {
         difference = null;
-        ItemDrop.ItemData s = record.Header;
+        ItemDrop.ItemData stored = record.Header;
         // Checks run in this order and only the first difference is named; a parse error takes
         // priority over every field.
         if (!record.Parsed)
@@ -168,35 +168,35 @@ internal static class ItemRecords
         {
             difference = "prefab";
         }
-        else if (s.m_stack != live.m_stack)
+        else if (stored.m_stack != live.m_stack)
         {
             difference = "stack";
         }
-        else if (s.m_quality != live.m_quality)
+        else if (stored.m_quality != live.m_quality)
         {
             difference = "quality";
         }
-        else if (s.m_variant != live.m_variant)
+        else if (stored.m_variant != live.m_variant)
         {
             difference = "variant";
         }
-        else if (s.m_crafterID != live.m_crafterID || s.m_crafterName != live.m_crafterName)
+        else if (stored.m_crafterID != live.m_crafterID || stored.m_crafterName != live.m_crafterName)
         {
             difference = "crafter";
         }
-        else if (s.m_worldLevel != live.m_worldLevel)
+        else if (stored.m_worldLevel != live.m_worldLevel)
         {
             difference = "world level";
         }
-        else if (UnityEngine.Mathf.Abs(s.m_durability - live.m_durability) > 0.011f)
+        else if (UnityEngine.Mathf.Abs(stored.m_durability - live.m_durability) > 0.011f)
         {
             difference = "durability";
         }
-        else if (s.m_gridPos != storedPos)
+        else if (stored.m_gridPos != storedPos)
         {
             difference = "position";
         }
-        else if (!SameCustomData(s.m_customData, live.m_customData))
+        else if (!SameCustomData(stored.m_customData, live.m_customData))
         {
             difference = "custom data";
         }

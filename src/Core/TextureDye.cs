@@ -35,7 +35,7 @@ namespace BraneNo.Core
 
         // The zone's own hue moves by the dye, so every pixel of a zone lands on the same hue; saturation
         // and value are pushed towards full or towards zero by the dye's percentages.
-        internal static UnityEngine.Color ShiftHsv(float hue, float saturation, float value, DyeValue dye, float zoneHue)
+        internal static Color ShiftHsv(float hue, float saturation, float value, DyeValue dye, float zoneHue)
         {
             // Example: zoneHue 0.9 with a dye hue of 72 gives 0.9 + 0.2 = 1.1, which wraps to 0.1.
             float h = zoneHue + dye.Hue / 360f;
@@ -45,13 +45,13 @@ namespace BraneNo.Core
             // × 0.5 = 0.2. At +100 it reaches 1, and at -100 it reaches 0.
             float s = sat >= 0f ? saturation + (1f - saturation) * sat : saturation * (1f + sat);
             float v = val >= 0f ? value + (1f - value) * val : value * (1f + val);
-            return UnityEngine.Color.HSVToRGB(h, s, v);
+            return Color.HSVToRGB(h, s, v);
         }
 
-        internal static UnityEngine.Color ShiftColor(UnityEngine.Color colour, DyeValue dye)
+        internal static Color ShiftColor(Color colour, DyeValue dye)
         {
             float h, s, v;
-            UnityEngine.Color.RGBToHSV(colour, out h, out s, out v);
+            Color.RGBToHSV(colour, out h, out s, out v);
             // A target dye returns the target colour whatever the input was.
             if (dye.IsTarget) return dye.TargetColor;
             // Passing the colour's own hue as zoneHue shifts a single colour the same way Make
@@ -156,45 +156,45 @@ namespace BraneNo.Core
 
         // Read through a render texture, so a texture the CPU cannot read still gives up its pixels,
         // scaled down to at most maxSize on its longer side.
-        internal static Texture2D ReadBack(UnityEngine.Texture source, int maxSize, bool mipmaps)
+        internal static Texture2D ReadBack(Texture source, int maxSize, bool mipmaps)
         {
             float scale = Mathf.Min(1f, (float)maxSize / Mathf.Max(source.width, source.height));
             int width = Mathf.Max(1, Mathf.RoundToInt(source.width * scale));
             int height = Mathf.Max(1, Mathf.RoundToInt(source.height * scale));
-            var temporary = UnityEngine.RenderTexture.GetTemporary(width, height, 0,
-                UnityEngine.RenderTextureFormat.ARGB32, UnityEngine.RenderTextureReadWrite.sRGB);
+            var temporary = RenderTexture.GetTemporary(width, height, 0,
+                RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
             // ReadPixels reads from whatever render texture is active, so the active one is
             // swapped in for the copy and then put back.
-            UnityEngine.RenderTexture previous = UnityEngine.RenderTexture.active;
-            UnityEngine.Graphics.Blit(source, temporary);
-            UnityEngine.RenderTexture.active = temporary;
-            var texture = new UnityEngine.Texture2D(width, height, UnityEngine.TextureFormat.RGBA32, mipmaps);
-            texture.ReadPixels(new UnityEngine.Rect(0, 0, width, height), 0, 0);
-            UnityEngine.RenderTexture.active = previous;
-            UnityEngine.RenderTexture.ReleaseTemporary(temporary);
+            RenderTexture previous = RenderTexture.active;
+            Graphics.Blit(source, temporary);
+            RenderTexture.active = temporary;
+            var texture = new Texture2D(width, height, TextureFormat.RGBA32, mipmaps);
+            texture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            RenderTexture.active = previous;
+            RenderTexture.ReleaseTemporary(temporary);
             // The caller owns the returned texture and must destroy it.
             return texture;
         }
 
         // The texture's main colour as hue, saturation and value: the hue is averaged around the circle,
         // weighted towards saturated pixels, and near-black pixels count for little.
-        internal static UnityEngine.Vector3 Dominant(Texture source)
+        internal static Vector3 Dominant(Texture source)
         {
-            if (s_dominant.TryGetValue(source, out UnityEngine.Vector3 cached)) return cached;
+            if (s_dominant.TryGetValue(source, out Vector3 cached)) return cached;
 
             // A 64-pixel read is enough for an average and keeps this cheap. The result is kept
             // per texture object.
             Texture2D small = ReadBack(source, 64, false);
-            UnityEngine.Color32[] pixels = small.GetPixels32();
+            Color32[] pixels = small.GetPixels32();
             UnityEngine.Object.Destroy(small);
 
             float x = 0f, y = 0f, sat = 0f, val = 0f, total = 0f;
-            foreach (UnityEngine.Color32 pixel in pixels)
+            foreach (Color32 pixel in pixels)
             {
                 // Pixels under half opacity take no part.
                 if (pixel.a < 128) continue;
                 float h, s, v;
-                UnityEngine.Color.RGBToHSV(pixel, out h, out s, out v);
+                Color.RGBToHSV(pixel, out h, out s, out v);
                 // Example: s 0.02, v 0.5 weighs 0.05, and s 0.8, v 0.05 weighs 0.08. The 0.05
                 // floor lets an all-grey texture still produce a total.
                 float weight = Mathf.Max(0.05f, s) * (v > 0.08f ? 1f : 0.1f);
@@ -211,9 +211,9 @@ namespace BraneNo.Core
             if (hue < 0f) hue++;
             // Every counted pixel weighs at least 0.005, so the total is zero only when no pixel
             // reaches half opacity. Mid-grey is used then.
-            UnityEngine.Vector3 result = total > 0f
-                ? new UnityEngine.Vector3(hue, sat / total, val / total)
-                : new UnityEngine.Vector3(0f, 0f, 0.5f);
+            Vector3 result = total > 0f
+                ? new Vector3(hue, sat / total, val / total)
+                : new Vector3(0f, 0f, 0.5f);
             s_dominant[source] = result;
             return result;
         }
@@ -223,31 +223,31 @@ namespace BraneNo.Core
             Texture2D target = ReadBack(source, MaxSize, mipmaps: true);
             target.name = source.name + "_gearhold_dye";
 
-            UnityEngine.Color32[] pixels = target.GetPixels32();
+            Color32[] pixels = target.GetPixels32();
             // A whole-texture target dye uses the texture's dominant colour as the chip that the
             // target map measures against.
-            UnityEngine.Vector3 dominant = dye.IsTarget ? Dominant(source) : default;
-            TargetMap map = dye.IsTarget ? TargetMap.Make(dye, UnityEngine.Color.HSVToRGB(dominant.x, dominant.y, dominant.z)) : default;
+            Vector3 dominant = dye.IsTarget ? Dominant(source) : default;
+            TargetMap map = dye.IsTarget ? TargetMap.Make(dye, Color.HSVToRGB(dominant.x, dominant.y, dominant.z)) : default;
             float shift = dye.Hue / 360f;
             float satShift = dye.Saturation / 100f;
             float brightnessShift = dye.Brightness / 100f;
 
             for (int i = 0; i < pixels.Length; i++)
             {
-                UnityEngine.Color32 o = pixels[i];
+                Color32 o = pixels[i];
                 // With coverage on, fully transparent pixels are left exactly as they are.
                 if (coverage && o.a == 0) continue;
 
                 float h, s, v;
                 // Alpha is forced opaque so the conversion sees the colour alone.
-                UnityEngine.Color.RGBToHSV(new UnityEngine.Color32(o.r, o.g, o.b, 255), out h, out s, out v);
+                Color.RGBToHSV(new Color32(o.r, o.g, o.b, 255), out h, out s, out v);
 
                 h += shift;
                 h -= Mathf.Floor(h);
                 s = satShift >= 0 ? s + (1f - s) * satShift : s * (1f + satShift);
                 v = brightnessShift >= 0 ? v + (1f - v) * brightnessShift : v * (1f + brightnessShift);
 
-                UnityEngine.Color32 shifted;
+                Color32 shifted;
                 if (dye.IsTarget)
                 {
                     float L, a, b;
@@ -255,17 +255,17 @@ namespace BraneNo.Core
                     // values above.
                     Oklab.FromRgb(o.r, o.g, o.b, out L, out a, out b);
                     map.Apply(L, a, b, out byte r, out byte g, out byte bl);
-                    shifted = new UnityEngine.Color32(r, g, bl, 255);
+                    shifted = new Color32(r, g, bl, 255);
                 }
                 else
                 {
-                    shifted = UnityEngine.Color.HSVToRGB(h, s, v);
+                    shifted = Color.HSVToRGB(h, s, v);
                 }
 
                 // With coverage on, a pixel takes the dye in proportion to its alpha; alpha 128
                 // takes about half. Alpha is always kept from the source.
-                UnityEngine.Color32 result = coverage ? UnityEngine.Color32.Lerp(o, shifted, o.a / 255f) : shifted;
-                pixels[i] = new UnityEngine.Color32(result.r, result.g, result.b, o.a);
+                Color32 result = coverage ? Color32.Lerp(o, shifted, o.a / 255f) : shifted;
+                pixels[i] = new Color32(result.r, result.g, result.b, o.a);
             }
 
             target.SetPixels32(pixels);
@@ -275,11 +275,11 @@ namespace BraneNo.Core
 
         private static ZonedPixels PixelsOf(Texture source, ZoneSet zones)
         {
-            foreach ((Texture s, int z, ZonedPixels parsed) in s_zoned)
-                if (s == source && z == zones.Id) return parsed;
+            foreach ((Texture s, int z, ZonedPixels cached) in s_zoned)
+                if (s == source && z == zones.Id) return cached;
 
             Texture2D readable = ReadBack(source, MaxSize, false);
-            var parsed_ = new ZonedPixels
+            var parsed = new ZonedPixels
             {
                 Source = readable.GetPixels32(),
                 Width = readable.width,
@@ -290,24 +290,24 @@ namespace BraneNo.Core
 
             // Each pixel's weights belong to the pixel and the zone set alone, so they are worked out once
             // here and reused for every dye.
-            int count = parsed_.Source.Length;
+            int count = parsed.Source.Length;
             int zoneCount = zones.Count;
             // Weights sit at [pixel × zoneCount + zone] and Lab at [pixel × 3 + channel].
-            parsed_.Weights = new byte[count * zoneCount];
-            parsed_.Lab = new float[count * 3];
+            parsed.Weights = new byte[count * zoneCount];
+            parsed.Lab = new float[count * 3];
 
-            UnityEngine.Texture metal = DyeRenderer.MetalOf(source);
-            UnityEngine.Color32[] metalPixels = null;
+            Texture metal = DyeRenderer.MetalOf(source);
+            Color32[] metalPixels = null;
             int metalW = 0, metalH = 0;
             // The metal map is read at its own size, and both sizes go to MetalAt, since the two
             // textures need not match.
             if (metal != null)
             {
-                UnityEngine.Texture2D gone = ReadBack(metal, MaxSize, false);
-                metalPixels = gone.GetPixels32();
-                metalW = gone.width;
-                metalH = gone.height;
-                UnityEngine.Object.Destroy(gone);
+                Texture2D readableMetal = ReadBack(metal, MaxSize, false);
+                metalPixels = readableMetal.GetPixels32();
+                metalW = readableMetal.width;
+                metalH = readableMetal.height;
+                UnityEngine.Object.Destroy(readableMetal);
             }
 
             // This buffer is reused per pixel. It first holds squared distances, then their
@@ -315,16 +315,16 @@ namespace BraneNo.Core
             var distance2 = new float[zoneCount];
             for (int i = 0; i < count; i++)
             {
-                UnityEngine.Color32 c = parsed_.Source[i];
+                Color32 c = parsed.Source[i];
                 Oklab.FromRgb(c.r, c.g, c.b, out float L, out float a, out float b);
-                parsed_.Lab[i * 3] = L;
-                parsed_.Lab[i * 3 + 1] = a;
-                parsed_.Lab[i * 3 + 2] = b;
+                parsed.Lab[i * 3] = L;
+                parsed.Lab[i * 3 + 1] = a;
+                parsed.Lab[i * 3 + 2] = b;
 
                 // Pixels are row-major, so x is the index modulo the width and y is the index
                 // divided by it.
-                UnityEngine.Vector4 feature = Zones.Feature(L, a, b,
-                    Zones.MetalAt(metalPixels, metalW, metalH, i % parsed_.Width, i / parsed_.Width, parsed_.Width, parsed_.Height),
+                Vector4 feature = Zones.Feature(L, a, b,
+                    Zones.MetalAt(metalPixels, metalW, metalH, i % parsed.Width, i / parsed.Width, parsed.Width, parsed.Height),
                     zones.Params);
 
                 // Measured from the nearest center, so the nearest zone always weighs in at one and the
@@ -345,13 +345,13 @@ namespace BraneNo.Core
                     total += distance2[z];
                 }
                 for (int z = 0; z < zoneCount; z++)
-                    parsed_.Weights[i * zoneCount + z] = (byte)Mathf.RoundToInt(distance2[z] / total * 255f);
+                    parsed.Weights[i * zoneCount + z] = (byte)Mathf.RoundToInt(distance2[z] / total * 255f);
             }
 
-            s_zoned.Add((source, zones.Id, parsed_));
+            s_zoned.Add((source, zones.Id, parsed));
             // The oldest parsed texture goes first once the cap is passed.
             if (s_zoned.Count > ZonedCacheSize) s_zoned.RemoveAt(0);
-            return parsed_;
+            return parsed;
         }
 
         private static readonly List<(Texture Source, int Zones, ZonedPixels Pixels)> s_zoned =
@@ -359,7 +359,7 @@ namespace BraneNo.Core
 
         // A pixel weighted across several zones takes the mix of what each zone's dye would make of it;
         // a pixel that no shifted zone claims is left as it is.
-        private static UnityEngine.Texture2D MakeZoned(Texture source, ZoneSet zones, DyeValue[] dyes, bool coverage)
+        private static Texture2D MakeZoned(Texture source, ZoneSet zones, DyeValue[] dyes, bool coverage)
         {
             ZonedPixels parsed = PixelsOf(source, zones);
 
@@ -371,9 +371,9 @@ namespace BraneNo.Core
             var shifted = new bool[zoneCount];
             for (int z = 0; z < zoneCount; z++)
             {
-                float h, s;
+                float h;
                 // A zone's hue comes from its chip. Only the hue is kept.
-                UnityEngine.Color.RGBToHSV(zones.Chips[z], out h, out s, out _);
+                Color.RGBToHSV(zones.Chips[z], out h, out _, out _);
                 hues[z] = h;
                 // Zones past the end of dyes count as unshifted.
                 shifted[z] = z < dyes.Length && !dyes[z].IsNeutral;
@@ -381,10 +381,10 @@ namespace BraneNo.Core
                     targets[z] = TargetMap.Make(dyes[z], zones.Chips[z]);
             }
 
-            var output = new UnityEngine.Color32[count];
+            var output = new Color32[count];
             for (int p = 0; p < count; p++)
             {
-                UnityEngine.Color32 original = parsed.Source[p];
+                Color32 original = parsed.Source[p];
                 if (coverage && original.a == 0) { output[p] = original; continue; }
 
                 int mixedZones = 0;
@@ -399,7 +399,7 @@ namespace BraneNo.Core
                 // zero-sum check also guards the division below.
                 if (mixedZones < 2 || sumZones == 0) { output[p] = original; continue; }
 
-                UnityEngine.Color.RGBToHSV(original, out float h, out float s, out float v);
+                Color.RGBToHSV(original, out float h, out float s, out float v);
 
                 float mr = 0f, mg = 0f, mb = 0f;
                 for (int z = 0; z < zoneCount; z++)
@@ -422,7 +422,7 @@ namespace BraneNo.Core
                     }
                     else
                     {
-                        UnityEngine.Color dyed = ShiftHsv(h, s, v, dyes[z], hues[z]);
+                        Color dyed = ShiftHsv(h, s, v, dyes[z], hues[z]);
                         r = dyed.r; g = dyed.g; b = dyed.b;
                     }
                     mr += r * weight;
@@ -431,12 +431,12 @@ namespace BraneNo.Core
                 }
 
                 // Converting to Color32 clamps each channel to 0..1 before scaling to bytes.
-                UnityEngine.Color32 mixed = new UnityEngine.Color(mr, mg, mb);
-                if (coverage) mixed = UnityEngine.Color32.Lerp(original, mixed, original.a / 255f);
-                output[p] = new UnityEngine.Color32(mixed.r, mixed.g, mixed.b, original.a);
+                Color32 mixed = new Color(mr, mg, mb);
+                if (coverage) mixed = Color32.Lerp(original, mixed, original.a / 255f);
+                output[p] = new Color32(mixed.r, mixed.g, mixed.b, original.a);
             }
 
-            var result = new UnityEngine.Texture2D(parsed.Width, parsed.Height, UnityEngine.TextureFormat.RGBA32, true);
+            var result = new Texture2D(parsed.Width, parsed.Height, TextureFormat.RGBA32, true);
             result.name = source.name + "_gearhold_zones";
             result.SetPixels32(output);
             result.Apply(updateMipmaps: true, makeNoLongerReadable: true);
@@ -445,7 +445,7 @@ namespace BraneNo.Core
 
         private sealed class ZonedPixels
         {
-            public UnityEngine.Color32[] Source;
+            public Color32[] Source;
             public byte[] Weights;
             public float[] Lab;
             public int Width;
@@ -462,7 +462,7 @@ namespace BraneNo.Core
             private float _cL, _ca, _cb;
             private float _cos, _sin;
 
-            internal static TargetMap Make(DyeValue dye, UnityEngine.Color chip)
+            internal static TargetMap Make(DyeValue dye, Color chip)
             {
                 var map = default(TargetMap);
                 Oklab.FromColor(dye.TargetColor, out map._tL, out map._ta, out map._tb);

@@ -34,18 +34,18 @@ namespace BraneNo.Core
 
     internal static class Zones
     {
-        internal static int MaxZones { get { return P.MaxZones; } }
-        private static int SampleSize { get { return P.Sample; } }
-        private static float MinShare { get { return P.MinShare; } }
-        private static int StartClusters { get { return P.StartClusters; } }
-        private static float MergeDistance { get { return P.MergeDistance; } }
+        internal static int MaxZones { get { return s_params.MaxZones; } }
+        private static int SampleSize { get { return s_params.Sample; } }
+        private static float MinShare { get { return s_params.MinShare; } }
+        private static int StartClusters { get { return s_params.StartClusters; } }
+        private static float MergeDistance { get { return s_params.MergeDistance; } }
 
         private static readonly Dictionary<string, ZoneSet> s_sets = new Dictionary<string, ZoneSet>();
         /// <summary>
         /// One shared set of parameters, replaced on every uncached OfSet call; the zone limits
         /// above read whichever set was loaded last.
         /// </summary>
-        private static ZoneParams P = DyeTuning.Default;
+        private static ZoneParams s_params = DyeTuning.Default;
 
         internal static void Forget() { s_sets.Clear(); }
 
@@ -81,7 +81,7 @@ namespace BraneNo.Core
             // A null entry is treated as a miss and detection runs again.
             if (s_sets.TryGetValue(key, out cached) && cached != null) return cached;
             // The first texture's name picks the parameters for the whole set.
-            P = DyeTuning.ParamsFor(textures[0].name);
+            s_params = DyeTuning.ParamsFor(textures[0].name);
             ZoneSet set = Detect(textures);
             s_sets[key] = set;
             Plugin.Log.LogInfo(string.Format("Colour zones of {0}: {1} ({2})", string.Join(" + ", textures.ConvertAll(t => t.name)), set.Count, string.Join(", ", Array.ConvertAll(set.Share, s => (s * 100f).ToString("0") + "%"))));
@@ -105,11 +105,11 @@ namespace BraneNo.Core
                 int metalHeight = 0;
                 if (metalTexture != null)
                 {
-                    Texture2D small2 = TextureDye.ReadBack(metalTexture, SampleSize, false);
-                    metal = small2.GetPixels32();
-                    metalWidth = small2.width;
-                    metalHeight = small2.height;
-                    UnityEngine.Object.Destroy(small2);
+                    Texture2D smallMetal = TextureDye.ReadBack(metalTexture, SampleSize, false);
+                    metal = smallMetal.GetPixels32();
+                    metalWidth = smallMetal.width;
+                    metalHeight = smallMetal.height;
+                    UnityEngine.Object.Destroy(smallMetal);
                 }
 
                 int filled = 0;
@@ -139,7 +139,7 @@ namespace BraneNo.Core
                         float l, a, b;
                         Oklab.FromRgb(p.r, p.g, p.b, out l, out a, out b);
                         float x = MetalAt(metal, metalWidth, metalHeight, i % w, i / w, w, h);
-                        features.Add(Feature(l, a, b, x, P));
+                        features.Add(Feature(l, a, b, x, s_params));
                         colours.Add(new Color(p.r / 255f, p.g / 255f, p.b / 255f));
                     }
                 }
@@ -147,7 +147,7 @@ namespace BraneNo.Core
             if (features.Count == 0)
             {
                 // With nothing to sample, the result is one mid-grey zone covering everything.
-                return new ZoneSet(new[] { Feature(0.6f, 0f, 0f, 0f, P) }, new[] { new Color(0.5f, 0.5f, 0.5f) }, new[] { 1f }, P);
+                return new ZoneSet(new[] { Feature(0.6f, 0f, 0f, 0f, s_params) }, new[] { new Color(0.5f, 0.5f, 0.5f) }, new[] { 1f }, s_params);
             }
 
             Vector4[] centers = KMeans(features, StartClusters);
@@ -223,7 +223,7 @@ namespace BraneNo.Core
                 chips[i] = new Color(chip.x, chip.y, chip.z, 1f);
                 share[i] = counts[k] / features.Count;
             }
-            return new ZoneSet(ordered, chips, share, P);
+            return new ZoneSet(ordered, chips, share, s_params);
         }
 
         private static int NearestOther(Vector4[] centers, int index)

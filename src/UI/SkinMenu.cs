@@ -266,12 +266,12 @@ namespace BraneNo.UI
             {
                 s_setCaptured = true;
                 int set = GearholdState.ActiveSet(player);
-                string looks0 = Transmog.ReadSetLooks(player, set);
-                string dyes0 = Dye.ReadSet(player, set);
+                string savedLooks = Transmog.ReadSetLooks(player, set);
+                string savedDyes = Dye.ReadSet(player, set);
                 s_revert += () =>
                 {
-                    Transmog.WriteSetLooks(player, set, looks0);
-                    Dye.WriteSet(player, set, dyes0);
+                    Transmog.WriteSetLooks(player, set, savedLooks);
+                    Dye.WriteSet(player, set, savedDyes);
                 };
             }
 
@@ -302,18 +302,18 @@ namespace BraneNo.UI
             // recorded once per session however often its tab is reopened.
             if (s_weaponsCaptured.Add(weapon))
             {
-                string look0 = Transmog.GetItemLook(weapon);
-                string dye0 = Dye.ReadItem(weapon);
-                var glow0 = Glow.Get(weapon);
-                var shine0 = Glow.GetShine(weapon);
+                string savedLook = Transmog.GetItemLook(weapon);
+                string savedDye = Dye.ReadItem(weapon);
+                var savedGlow = Glow.Get(weapon);
+                var savedShine = Glow.GetShine(weapon);
                 // On undo the weapon gets its look, glow, shine and dye back in that order, from
                 // the values read before any change.
                 s_revert += () =>
                 {
-                    Transmog.SetItemLook(player, weapon, look0);
-                    Glow.Set(player, weapon, glow0);
-                    Glow.SetShine(player, weapon, shine0);
-                    Dye.WriteItem(player, weapon, dye0);
+                    Transmog.SetItemLook(player, weapon, savedLook);
+                    Glow.Set(player, weapon, savedGlow);
+                    Glow.SetShine(player, weapon, savedShine);
+                    Dye.WriteItem(player, weapon, savedDye);
                 };
             }
 
@@ -1025,9 +1025,9 @@ namespace BraneNo.UI
                         {
                             RectTransform icon = UiKit.Rect("PresetIcon", s_content);
                             UiKit.Place(icon, bx, ox, SwatchRow, SwatchRow);
-                            Image i2 = icon.gameObject.AddComponent<Image>();
-                            i2.sprite = drop.m_itemData.GetIcon();
-                            i2.preserveAspect = true; i2.raycastTarget = false;
+                            Image iconImage = icon.gameObject.AddComponent<Image>();
+                            iconImage.sprite = drop.m_itemData.GetIcon();
+                            iconImage.preserveAspect = true; iconImage.raycastTarget = false;
                         }
                     }
                 }
