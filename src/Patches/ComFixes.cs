@@ -34,7 +34,7 @@ namespace BraneNo.Patches
             s_shown = item;
             s_shownEquipped = equipped;
             s_wasEnabled = enabled;
-            var vis = VisField.Invoke(player);
+            var vis = VisField(player);
             // The second argument is isRagdoll. It is passed as false so the postfix below does
             // not skip the call.
             if (vis != null && SetupVis != null)

@@ -214,7 +214,7 @@ namespace BraneNo.UI
 
             // The custom slots, each with its own key button; their captions
             // are renamed from the sheet refresh.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < Topology.CustomSlotCount; i++)
             {
                 // Custom1 + i assumes Custom1..Custom9 are consecutive in GearSlot; Food1 and
                 // Mead1 below rely on the same ordering.
@@ -289,7 +289,7 @@ namespace BraneNo.UI
             // The quickslots, each with its own key button.
             part = PanelLayout.Get("Quickslot-Titel");
             UiKit.Place(UiKit.Text(s_body, norse, "QUICKSLOTS · ACTIVE SET", 16f, UiKit.Gold).rectTransform, part.X, part.Y, part.W, part.H);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Topology.QuickslotCount; i++)
             {
                 Slot quick = AddPlaced(gui, Topology.QuickSlot(i), null, "Quickslot " + (i + 1));
                 quick.Label = "Quickslot " + (i + 1);
@@ -374,7 +374,7 @@ namespace BraneNo.UI
             {
                 Player player = Player.m_localPlayer;
                 // Opens only while nothing is held on the cursor, and starts on the helmet piece.
-                if (player != null && DragItem.Invoke(s_gui) == null) SkinMenu.OpenForPiece(player, Transmog.Piece.Helmet);
+                if (player != null && DragItem(s_gui) == null) SkinMenu.OpenForPiece(player, Transmog.Piece.Helmet);
             });
 
             UiKit.Place((RectTransform)button.transform, QuickSize, 48f, 60f, 50f);
@@ -525,7 +525,7 @@ namespace BraneNo.UI
             return text;
         }
 
-        private static Slot AddSlot(InventoryGui gui, GearSlot kind, string label, float x, float y, float size = 64f)
+        private static Slot AddSlot(InventoryGui gui, GearSlot kind, string label, float x, float y, float size = SlotSize)
         {
             GameObject element = UnityEngine.Object.Instantiate(gui.m_playerGrid.m_elementPrefab, s_body);
             element.name = "Slot" + kind;
@@ -631,7 +631,7 @@ namespace BraneNo.UI
             // The active set's tab is disabled so it reads as selected and can't be re-clicked.
             for (int i = 0; i < s_tabs.Length; i++) s_tabs[i].interactable = i != activeSet;
 
-            ItemDrop.ItemData drag = DragItem.Invoke(s_gui);
+            ItemDrop.ItemData drag = DragItem(s_gui);
 
             if (s_ammoBox != null && s_ammoBox.activeSelf != s_ammoOpen) s_ammoBox.SetActive(s_ammoOpen);
             if (s_ammoButton != null) s_ammoButton.text = s_ammoNarrow
@@ -706,13 +706,13 @@ namespace BraneNo.UI
                 }
 
                 // Records of the active set still waiting for their mod.
-                string ghostMessage;
+                string setError;
                 // When the set can't be read the count is 0 and the footer stays empty; the
                 // message is not shown.
-                int ghostCount = GearholdState.TryReadSet(player, activeSet, out SetPackage package, out ghostMessage)
+                int dormantCount = GearholdState.TryReadSet(player, activeSet, out SetPackage package, out setError)
                     ? package.Records.Count(r => ItemRecords.Parse(r).DormantReason() != null) : 0;
-                s_footer.text = ghostCount > 0
-                    ? string.Format("<color=#e0a040>{0} items of this set wait for their mod to return</color>", ghostCount)
+                s_footer.text = dormantCount > 0
+                    ? string.Format("<color=#e0a040>{0} items of this set wait for their mod to return</color>", dormantCount)
                     : "";
             }
         }
@@ -802,7 +802,7 @@ namespace BraneNo.UI
             Player player = Player.m_localPlayer;
             if (player == null || s_gui == null) return;
 
-            ItemDrop.ItemData drag = DragItem.Invoke(s_gui);
+            ItemDrop.ItemData drag = DragItem(s_gui);
             if (drag == null)
             {
                 // An empty hand on an empty slot does nothing.
@@ -847,14 +847,14 @@ namespace BraneNo.UI
             // items already worn are left as placed.
             if (kind >= GearSlot.Quick1 || kind == GearSlot.Coins || Topology.IsExtraSlot(kind) || item.m_equipped) return;
 
-            ItemDrop.ItemData right = RightItem.Invoke(player);
+            ItemDrop.ItemData right = RightItem(player);
             bool holdsOffhand;
             switch (kind)
             {
                 case GearSlot.Shield:
                     // A shield goes on when the left hand is free and the right
                     // holds a one-handed weapon or a torch.
-                    holdsOffhand = wasEquipped || LeftItem.Invoke(player) == null
+                    holdsOffhand = wasEquipped || LeftItem(player) == null
                         && right != null && (right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon
                                              || right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch);
                     break;
@@ -863,7 +863,7 @@ namespace BraneNo.UI
                 case GearSlot.Utility3:
                     // A utility item is equipped when the replaced one was worn or no ammo is
                     // equipped.
-                    holdsOffhand = wasEquipped || AmmoItem.Invoke(player) == null;
+                    holdsOffhand = wasEquipped || AmmoItem(player) == null;
                     break;
                 default:
                     // Everything else is equipped right away.

@@ -55,11 +55,11 @@ internal sealed class QuickslotBar
     /// it, Food and Mead three each.
     /// </summary>
     internal static readonly QuickslotBar
-        Quick = new QuickslotBar("Quickslots", GearSlot.Quick1, 8,
+        Quick = new QuickslotBar("Quickslots", GearSlot.Quick1, Topology.QuickslotCount,
                                  () => Plugin.QuickslotBarX, () => Plugin.QuickslotBarY, () => Plugin.QuickslotBarVertical, () => Plugin.QuickslotBarScale),
-        Food  = new QuickslotBar("Food", GearSlot.Food1, 3,
+        Food  = new QuickslotBar("Food", GearSlot.Food1, Topology.FoodSlotCount,
                                  () => Plugin.FoodBarX, () => Plugin.FoodBarY, () => Plugin.FoodBarVertical, () => Plugin.FoodBarScale),
-        Mead  = new QuickslotBar("Mead", GearSlot.Mead1, 3,
+        Mead  = new QuickslotBar("Mead", GearSlot.Mead1, Topology.MeadSlotCount,
                                  () => Plugin.MeadBarX, () => Plugin.MeadBarY, () => Plugin.MeadBarVertical, () => Plugin.MeadBarScale);
 
     internal static readonly QuickslotBar[] All = { Quick, Food, Mead };
@@ -160,11 +160,11 @@ internal sealed class QuickslotBar
 
             // our own label, copied in the binding's font and drawn above the cell
             TMP_Text key = UiKit.Text(t, binding, "", 16, UiKit.Gold, TextAlignmentOptions.Bottom);
-            RectTransform kr = key.rectTransform;
-            kr.anchorMin = new Vector2(0.5f, 1f); kr.anchorMax = new Vector2(0.5f, 1f);
-            kr.pivot = new Vector2(0.5f, 0f);
-            kr.sizeDelta = new Vector2(m_spacing + 10f, KeyHeight);
-            kr.anchoredPosition = new Vector2(0f, 1f);
+            RectTransform keyRect = key.rectTransform;
+            keyRect.anchorMin = new Vector2(0.5f, 1f); keyRect.anchorMax = new Vector2(0.5f, 1f);
+            keyRect.pivot = new Vector2(0.5f, 0f);
+            keyRect.sizeDelta = new Vector2(m_spacing + 10f, KeyHeight);
+            keyRect.anchoredPosition = new Vector2(0f, 1f);
             key.enableAutoSizing = true;
             key.fontSizeMin = 10f;
             key.fontSizeMax = 16f;
@@ -202,7 +202,7 @@ internal sealed class QuickslotBar
         for (int i = 0; i < m_elements.Length; i++)
         {
             // In preview every slot counts, so an empty bar still shows all its cells.
-            if (preview || Equipment.ItemIn(player, (GearSlot)((int)m_first + i)) != null)
+            if (preview || Equipment.ItemIn(player, m_first + i) != null)
             {
                 shown++;
             }

@@ -1003,9 +1003,9 @@ namespace BraneNo.UI
                 string[] looks = LookPresets.LooksOf(player, index, s_pieces);
                 for (int p = 0; p < s_pieces.Length; p++)
                 {
-                    float bx = left + TabsExtra + 22f + p * 50f; float ox = y + TabsExtra;
+                    float wellX = left + TabsExtra + 22f + p * 50f; float wellY = y + TabsExtra;
                     RectTransform well = UiKit.Rect("PresetLook", s_content);
-                    UiKit.Place(well, bx, ox, 46f, 46f);
+                    UiKit.Place(well, wellX, wellY, 46f, 46f);
                     Image w = well.gameObject.AddComponent<Image>();
                     w.color = new Color(0f, 0f, 0f, have ? 0.4f : 0.18f);
                     w.raycastTarget = false;
@@ -1014,7 +1014,7 @@ namespace BraneNo.UI
                     if (!have) continue;
                     if (looks[p] == Transmog.Hidden)
                         UiKit.Place(UiKit.Text(s_content, gui.m_craftingStationName, "–", 22f, UiKit.Dim, TextAlignmentOptions.Center)
-                            .rectTransform, bx, ox, 46f, 46f);
+                            .rectTransform, wellX, wellY, 46f, 46f);
                     else if (looks[p] != null)
                     {
                         // A look name with no prefab in the object database leaves its well empty.
@@ -1024,7 +1024,7 @@ namespace BraneNo.UI
                         if (drop != null)
                         {
                             RectTransform icon = UiKit.Rect("PresetIcon", s_content);
-                            UiKit.Place(icon, bx, ox, SwatchRow, SwatchRow);
+                            UiKit.Place(icon, wellX, wellY, SwatchRow, SwatchRow);
                             Image iconImage = icon.gameObject.AddComponent<Image>();
                             iconImage.sprite = drop.m_itemData.GetIcon();
                             iconImage.preserveAspect = true; iconImage.raycastTarget = false;

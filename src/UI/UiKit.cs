@@ -381,7 +381,7 @@ namespace BraneNo.UI
 
             Rect bounds = panel.rect;
             // Clamped to 1 so a zero-size panel cannot cause a division by zero.
-            float bounds_area = Mathf.Max(1f, bounds.width * bounds.height);
+            float boundsArea = Mathf.Max(1f, bounds.width * bounds.height);
 
             Image best = null;
             float bestScore = 0f;
@@ -397,8 +397,8 @@ namespace BraneNo.UI
                 {
                     continue;
                 }
-                string sprite_name = image.sprite.name.ToLowerInvariant();
-                if (sprite_name.Contains("mask") || image.name.ToLowerInvariant().Contains("selected"))
+                string spriteName = image.sprite.name.ToLowerInvariant();
+                if (spriteName.Contains("mask") || image.name.ToLowerInvariant().Contains("selected"))
                 {
                     continue;
                 }
@@ -412,7 +412,7 @@ namespace BraneNo.UI
                 }
 
                 Rect rect = image.rectTransform.rect;
-                float ratio = (rect.width * rect.height) / bounds_area;
+                float ratio = (rect.width * rect.height) / boundsArea;
                 if (ratio < 0.5f)
                 {
                     continue;
@@ -470,13 +470,13 @@ namespace BraneNo.UI
         {
             if (template == null)
             {
-                return Line(parent, x, y, width, 2f, UiKit.Rule);
+                return Line(parent, x, y, width, 2f, Rule);
             }
 
             RectTransform rt = Rect("Divider", parent);
             Place(rt, x, y, width, template.rectTransform.rect.height > 1f ? template.rectTransform.rect.height : 18f);
             Image image = rt.gameObject.AddComponent<Image>();
-            CopyLook(image, template, UiKit.Rule);
+            CopyLook(image, template, Rule);
             image.raycastTarget = false;
             return image;
         }
