@@ -1006,9 +1006,9 @@ namespace BraneNo.UI
                     float wellX = left + TabsExtra + 22f + p * 50f; float wellY = y + TabsExtra;
                     RectTransform well = UiKit.Rect("PresetLook", s_content);
                     UiKit.Place(well, wellX, wellY, 46f, 46f);
-                    Image w = well.gameObject.AddComponent<Image>();
-                    w.color = new Color(0f, 0f, 0f, have ? 0.4f : 0.18f);
-                    w.raycastTarget = false;
+                    Image wellImage = well.gameObject.AddComponent<Image>();
+                    wellImage.color = new Color(0f, 0f, 0f, have ? 0.4f : 0.18f);
+                    wellImage.raycastTarget = false;
                     // Empty wells are still drawn for empty slots, so every row keeps the same
                     // shape.
                     if (!have) continue;
@@ -1281,11 +1281,11 @@ namespace BraneNo.UI
 
             string[] names = { "Hue", "Saturation", "Brightness" };
             float[] maxima = { 360f, 100f, 100f };
-            float rows = cellsTop + SwatchRow;
+            float rowsTop = cellsTop + SwatchRow;
             for (int i = 0; i < 3; i++)
             {
                 // Three rows at a 34 pitch, starting 17 below the swatches.
-                float y = rows + 17f + ColorRow * i;
+                float y = rowsTop + 17f + ColorRow * i;
                 UiKit.Place(UiKit.Text(s_content, gui.m_recipeDecription, names[i], 16f, UiKit.Parchment, TextAlignmentOptions.Left)
                     .rectTransform, ox + Pad + ListTop, y, 120f, 24f);
                 // The slider fills the width right of the 120 caption area, less 10.
@@ -1294,7 +1294,7 @@ namespace BraneNo.UI
             }
 
             // The preview, hex field and RESET share one footer row, 122 below the swatches.
-            float footerY = rows + 102f + Pad;
+            float footerY = rowsTop + 102f + Pad;
             RectTransform previewRect = UiKit.Rect("ColorPreview", s_content);
             UiKit.Place(previewRect, ox + Pad + 22f, footerY, ColorRow, 26f);
             preview = previewRect.gameObject.AddComponent<Image>();
@@ -1371,9 +1371,9 @@ namespace BraneNo.UI
             // Fails to white on blank text. Adding "#" lets "ff8800" and "#ff8800" both reach
             // ColorUtility.TryParseHtmlString.
             color = Color.white; if (string.IsNullOrWhiteSpace(text)) return false;
-            string h = text.Trim();
-            if (!h.StartsWith("#")) h = "#" + h;
-            return ColorUtility.TryParseHtmlString(h, out color);
+            string hex = text.Trim();
+            if (!hex.StartsWith("#")) hex = "#" + hex;
+            return ColorUtility.TryParseHtmlString(hex, out color);
         }
 
         /// <summary>A picker slider on a dark track, or on a hue strip for the hue, with
