@@ -14,7 +14,7 @@ namespace BraneNo.Core
         /// <summary>
         /// Each instance gets its own number, counting up from 1 for the life of the process.
         /// </summary>
-        internal readonly int Id = next++;
+        internal readonly int Id = s_next++;
         internal readonly Vector4[] Centers;
         internal readonly Color[] Chips;
         internal readonly float[] Share;
@@ -29,7 +29,7 @@ namespace BraneNo.Core
         }
 
         internal int Count { get { return Centers.Length; } }
-        private static int next = 1;
+        private static int s_next = 1;
     }
 
     internal static class Zones
@@ -290,7 +290,7 @@ namespace BraneNo.Core
                 Vector4[] sums = new Vector4[result.Length];
                 for (int i = 0; i < features.Count; i++) sums[assign[i]] += features[i];
                 // An emptied cluster keeps its previous centre.
-                for (int k2 = 0; k2 < result.Length; k2++) if (counts[k2] > 0f) result[k2] = sums[k2] / counts[k2];
+                for (int center = 0; center < result.Length; center++) if (counts[center] > 0f) result[center] = sums[center] / counts[center];
             }
             return result;
         }
